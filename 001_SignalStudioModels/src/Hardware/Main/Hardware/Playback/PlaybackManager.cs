@@ -1,0 +1,23 @@
+using SignalStudio.ObjectCaching;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.Reflection;
+
+namespace SignalStudio.Hardware.Playback
+{
+    [Obfuscation(Exclude = true)]
+    [Export(typeof(PlaybackManager))]
+    public class PlaybackManager : HardwareManager<PlaybackModel>
+    {
+        public PlaybackManager()
+        {
+        }
+
+        [ImportingConstructor]
+        public PlaybackManager([ImportMany] IEnumerable<PlaybackModel> playbackModels)
+            : base(playbackModels)
+        {
+        }
+    }
+}

@@ -1,0 +1,49 @@
+namespace SignalStudio
+{
+    public class BoolSetting : Setting<bool>
+    {
+        public BoolSetting(string name)
+            : base(name)
+        {
+            this.bits = ParameterBits.Available |
+                ParameterBits.Browsable |
+                ParameterBits.Serializable |
+                ParameterBits.Copyable |
+                ParameterBits.Resettable |
+                ParameterBits.Supportable |
+                ParameterBits.Boolean |
+                ParameterBits.Coupling;
+        }
+
+        public override bool ValueEquals(bool value)
+        {
+            return this.m_value == value;
+        }
+
+        public override string ToString()
+        {
+            return this.m_value ? bool.TrueString : bool.FalseString;
+        }
+
+        public override bool Parse(string text)
+        {
+            bool parsed = true;
+            if (text == bool.TrueString)
+            {
+                this.m_value = true;
+            }
+            else
+            {
+                this.m_value = false;
+                parsed = false;
+            }
+
+            return parsed;
+        }
+
+        public override void Visit(SettingVisitor visitor)
+        {
+            visitor.Dispatch(this);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SignalStudio
+{
+    public class RangeItem<T>
+        where T : struct
+    {
+        public T Max { get; set; }
+        public T Min { get; set; }
+        public T Step { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SignalStudio.MultiBandPATest.Bottom
+{
+  public partial class BottomContentView : UserControl
+  {
+    public BottomContentView()
+    {
+    }
+  }
+}

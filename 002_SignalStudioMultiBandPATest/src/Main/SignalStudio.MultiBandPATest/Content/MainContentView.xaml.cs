@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SignalStudio.MultiBandPATest.Content
+{
+  public partial class MainContentView : UserControl
+  {
+    public MainContentView()
+    {
+    }
+  }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.ComponentModel;
+
+namespace SignalStudio.MultiBandPATest.Models
+{
+    public enum DualbandDpdAlgorithmType
+    {
+        [Description("Memory Polynomial")]
+        Internal,
+        [Description("User Defined Matlab Script")]
+        UserDefinedMatlabScript
+    }
+}

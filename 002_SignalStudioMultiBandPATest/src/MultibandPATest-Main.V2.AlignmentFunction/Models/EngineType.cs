@@ -1,0 +1,8 @@
+namespace SignalStudio.MultiBandPATest.Models
+{
+    public enum EngineType
+    {
+        NormalRuning,
+        Allignment
+    }
+}

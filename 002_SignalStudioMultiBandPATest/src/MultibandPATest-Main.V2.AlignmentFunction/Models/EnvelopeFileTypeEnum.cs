@@ -1,0 +1,13 @@
+using System.ComponentModel;
+
+namespace SignalStudio.MultiBandPATest.Models
+{
+    [TypeConverter(typeof(EnumDescConverter))]
+    public enum EnvelopeFileTypeEnum
+    {
+        [Description("Big Endian 16 bits")]
+        BigEndian16bit,
+        [Description("MATLAB")]
+        Matlab
+    }
+}

@@ -1,0 +1,14 @@
+using System.ComponentModel;
+
+namespace SignalStudio.MultiBandPATest.Models
+{
+    public enum EnvelopeSource
+    {
+        [Description("From Non-predistorted Signal")]
+        NonPredistorted,
+        [Description("From Predistorted Signal")]
+        Predistorted,
+        [Description("User Defined")]
+        UserDefined
+    }
+}

@@ -1,0 +1,14 @@
+using System.ComponentModel;
+
+namespace SignalStudio.MultiBandPATest.Models
+{
+    public enum MeasurementDisplayOption
+    {
+        [Description("Show w/o DPD")]
+        WithOutDpdOnly,
+        [Description("Show w/ DPD")]
+        WithDpdOnly,
+        [Description("Show Both")]
+        ShowBoth
+    }
+}

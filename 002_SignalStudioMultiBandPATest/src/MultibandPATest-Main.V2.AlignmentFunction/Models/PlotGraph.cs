@@ -1,0 +1,6 @@
+using Agilent.BasebandStudio.PowerControls.Models;
+
+namespace SignalStudio.MultiBandPATest.Models
+{
+    public delegate void PlotGraph(double[] waveform, string span, byte[] markers, int index, double offFreq);
+}

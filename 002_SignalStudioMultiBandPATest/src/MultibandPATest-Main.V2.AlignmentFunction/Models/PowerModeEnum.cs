@@ -1,0 +1,14 @@
+using System.ComponentModel;
+using Agilent.BasebandStudio.PowerControls.Models;
+
+namespace SignalStudio.MultiBandPATest.Models
+{
+    [TypeConverter(typeof(EnumDescConverter))]
+    public enum PowerModeEnum
+    {
+        [Description("PA Input")]
+        PAInput,
+        [Description("PA Output")]
+        PAOutput
+    }
+}

@@ -1,0 +1,4 @@
+namespace SignalStudio.MultiBandPATest.Models
+{
+    public delegate void PropertySpecEventHandler(object sender, PropertySpecEventArgs e);
+}

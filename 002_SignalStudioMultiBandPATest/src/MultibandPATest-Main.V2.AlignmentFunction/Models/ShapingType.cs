@@ -1,0 +1,9 @@
+namespace SignalStudio.MultiBandPATest.Models
+{
+    public enum ShapingType
+    {
+        Table,
+        Formular
+
+    }
+}

@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+using System.ComponentModel.Composition;
+using SignalStudio.PATest.Measurement.EVM;
+
+namespace SignalStudio.PATest.Content.Graph.Traces
+{
+    /// <summary>
+    /// Interaction logic for OffsetTitleControl.xaml
+    /// </summary>
+    public partial class OffsetTitleControl : UserControl
+    {
+        public OffsetTitleControl()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

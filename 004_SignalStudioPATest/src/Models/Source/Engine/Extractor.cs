@@ -1,0 +1,35 @@
+using System;
+using Agilent.BasebandStudio.ApplicationLibrary;
+using Agilent.BasebandStudio.ApplicationLibrary.SignalModels;
+using Agilent.BasebandStudio.Utility;
+
+namespace SignalStudio.PATest.Engine
+{
+    public class Extractor : EngineBase
+    {
+        #region Properties
+
+        /// <summary>
+        /// Reference waveform
+        /// </summary>
+        public Complex[] Reference { get; set; }
+
+        /// <summary>
+        /// Captured waveform
+        /// </summary>
+        public Complex[] Captured { get; set; }
+
+        #endregion
+
+        #region Constructor
+        public Extractor(IServiceProvider serviceProvider) : base(serviceProvider) { }
+        #endregion
+
+        #region Methods
+        public override void Run(Connection connection = null)
+        {
+
+        }
+        #endregion
+    }
+}

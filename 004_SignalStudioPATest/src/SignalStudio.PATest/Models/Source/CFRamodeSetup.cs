@@ -1,0 +1,14 @@
+using System;
+using SignalStudio.PATest.Utils;
+using SignalStudio.Utils.TriggerMethodDescription;
+
+namespace SignalStudio.PATest.Models
+{
+    #region Using Enum Type
+    public enum ShapingType
+    {
+        Table = 0,
+        Formular = 1
+    }
+    #endregion
+}

@@ -1,0 +1,51 @@
+using System;
+using System.ComponentModel;
+using SignalStudio;
+using SignalStudio.PATest.Utils;
+using SignalStudio.Utils.TriggerMethodDescription;
+
+namespace SignalStudio.PATest.Models
+{
+    #region Using Enum Type
+    [TypeConverterAttribute(typeof(EnumDescConverter))]
+    public enum PowerModeEnum
+    {
+        [Description("PA Input")]
+        PAInput = 0,
+        [Description("PA Output")]
+        PAOutput = 1
+    }
+    #endregion
+
+    public enum DpdPAModelEnum
+    {
+        [Description("Memory Polynomial")]
+        MemoryPolynomial = 0,
+        [Description("Volterra Series")]
+        Volterra = 1,
+        [Description("Look-up Table")]
+        Lut = 2,
+        [Description("User-defined Executable")]
+        UserDefined = 3,
+        [Description("User-defined MATLAB Script")]
+        MathScript = 4
+    }
+
+    public enum AlignmentCriteria
+    {
+        [Description("AM-AM")]
+        AMAM = 0,
+        [Description("ACP")]
+        ACP = 1
+    }
+
+    public enum MeasurementDisplayOption
+    {
+        [Description("Show w/o DPD")]
+        WithOutDpdOnly = 0,
+        [Description("Show w/ DPD")]
+        WithDpdOnly = 1,
+        [Description("Show Both")]
+        ShowBoth = 2
+    }
+}
