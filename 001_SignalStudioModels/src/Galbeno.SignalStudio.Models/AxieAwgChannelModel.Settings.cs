@@ -27,7 +27,7 @@ namespace SignalStudio
             });
         }
 
-        public static void Assign<TProperty>(AxieAwgChannelModel model, Expression<Func<AxieAwgChannelModel, TProperty>> sourceExpression, AxieAwg axieAwg, Expression<Func<AxieAwg, TProperty>> targetExpression)
+        public static void Assign<TProperty>(this AxieAwgChannelModel model, Expression<Func<AxieAwgChannelModel, TProperty>> sourceExpression, AxieAwg axieAwg, Expression<Func<AxieAwg, TProperty>> targetExpression)
         {
             var sourcePropertyName = StaticMethods.GetPropertyName<AxieAwgChannelModel, TProperty>(sourceExpression);
             var targetPropertyName = StaticMethods.GetPropertyName<AxieAwg, TProperty>(targetExpression);

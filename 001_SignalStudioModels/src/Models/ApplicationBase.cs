@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Signal;
 
 namespace SignalStudio
 {

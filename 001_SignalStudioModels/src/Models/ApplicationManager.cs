@@ -4,7 +4,6 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Signal;
 
 namespace SignalStudio
 {
@@ -86,7 +85,7 @@ namespace SignalStudio
             {
                 foreach (var action in currentSetting.ActionList)
                 {
-                    action(currentSetting);
+                    action.Invoke(currentSetting);
                 }
             }
 

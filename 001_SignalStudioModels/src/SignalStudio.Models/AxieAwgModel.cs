@@ -5,8 +5,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Collections;
 using Newtonsoft.Json;
-using SignalStudio.UserControls;
-using SignalStudio.Utility;
 
 namespace SignalStudio
 {

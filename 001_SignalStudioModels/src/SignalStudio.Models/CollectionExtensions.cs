@@ -52,4 +52,28 @@ namespace SignalStudio
 			return pair.Key;
 		}
 	}
+
+	public static class CollectionExtensions
+	{
+		/// <summary>
+		/// Returns the source itself when it is an array, else a copy of it.
+		/// </summary>
+		public static T[] DirectToArray<T>(this IEnumerable<T> source)
+		{
+			return source as T[] ?? source.ToArray();
+		}
+
+		public static string Join<T>(this IEnumerable<T> source, string separator)
+		{
+			return string.Join(separator, source);
+		}
+
+		/// <summary>
+		/// Writes the items one to a line, in the invariant culture.
+		/// </summary>
+		public static string ToCsv<T>(this IEnumerable<T> source)
+		{
+			return string.Join(Environment.NewLine, source.Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture)));
+		}
+	}
 }

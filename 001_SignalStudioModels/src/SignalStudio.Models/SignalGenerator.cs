@@ -6,7 +6,6 @@ using System.Linq;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using SignalStudio.Visa;
-using SignalStudio.Compatibility;
 
 namespace SignalStudio
 {

@@ -24,14 +24,16 @@ namespace SignalStudio
 		#region IWaveform
 		public override Complex[] IQArray()
 		{
-			return array.ToArray();
+			var result = new Complex[array.Length];
+			array.CopyTo(result);
+			return result;
 		}
 
 		public override void WriteBlock(long index, Complex[] data)
 		{
 			Check(index, data);
 			array.CopyFrom(
-				data: data,
+				sourceArray: data,
 				sourceIndex: 0,
 				destinationIndex: (int)index,
 				length: Math.Min((int)array.Length - (int)index, data.Length)
@@ -42,7 +44,7 @@ namespace SignalStudio
 		{
 			Check(index, data);
 			array.CopyTo(
-				destination: data,
+				destinationArray: data,
 				sourceIndex: (int)index,
 				destinationIndex: 0,
 				length: Math.Min(array.Length - (int)index, data.Length)

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Management;
 using SignalStudio.Visa;
-using SignalStudio.Visible;
 using System.Reflection;
 
 

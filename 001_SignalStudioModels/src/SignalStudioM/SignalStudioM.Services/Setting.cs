@@ -18,6 +18,7 @@ namespace SignalStudio
         Serializable = 0x00000010,
         Copyable = 0x00000020,
         Resettable = 0x00000040,
+        Supportable = 0x00000080,
         Context = 0x00000100,
         String = 0x00000200,
         Enum = 0x00000400,

@@ -1,4 +1,3 @@
-using SignalStudio.Export;
 
 
 namespace SignalStudio.Hardware.Playback

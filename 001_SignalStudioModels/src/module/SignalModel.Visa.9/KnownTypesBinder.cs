@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Serialization;
-using SignalStudio.Extensions;
 using System;
 
 namespace SignalStudio.Models

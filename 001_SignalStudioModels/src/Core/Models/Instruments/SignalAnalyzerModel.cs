@@ -238,7 +238,7 @@ namespace SignalStudio
             {
                 if (string.IsNullOrEmpty(Address))
                     return false;
-                using (var driver = new Drivers.SignalAnalyzer(Address))
+                using (var driver = new SignalAnalyzer(Address))
                     driver.AdjustRange(peakPower);
                 return true;
             }

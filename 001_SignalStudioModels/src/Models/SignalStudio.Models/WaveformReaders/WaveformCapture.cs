@@ -185,7 +185,7 @@ namespace SignalStudio
             {
                 if (RefPowerMode == AutoManual.Auto)
                 {
-                    if (sa.AutoRange(PeakPowerInDb))
+                    if (sa.AutoRange(PeakPowerInDb, String.Empty))
                     {
                         Log.Info("Signal analyzer ADC overrange!");
                     }
@@ -241,7 +241,7 @@ namespace SignalStudio
             {
                 if (RefPowerMode == AutoManual.Auto)
                 {
-                    if (sa.AutoRange(PeakPowerInDb))
+                    if (sa.AutoRange(PeakPowerInDb, String.Empty))
                     {
                         Log.Info("Signal analyzer ADC overrange!");
                     }
@@ -345,7 +345,7 @@ namespace SignalStudio
             {
                 if (RefPowerMode == AutoManual.Auto)
                 {
-                    if (sa.AutoRange(PeakPowerInDb))
+                    if (sa.AutoRange(PeakPowerInDb, String.Empty))
                     {
                         Log.Info("Signal analyzer ADC overrange!");
                     }
@@ -409,7 +409,7 @@ namespace SignalStudio
             {
                 if (RefPowerMode == AutoManual.Auto)
                 {
-                    if (sa.AutoRange(PeakPowerInDb))
+                    if (sa.AutoRange(PeakPowerInDb, String.Empty))
                     {
                         Log.Info("Signal analyzer ADC overrange!");
                     }

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SignalStudio.Engines;
-using SignalStudio.FileIO;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
 using SignalStudio;
-using SignalStudio.Demos;
 using Newtonsoft.Json;
 
 namespace SignalStudio.Hardware

@@ -1,4 +1,3 @@
-using SignalStudio.ObjectCaching;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;

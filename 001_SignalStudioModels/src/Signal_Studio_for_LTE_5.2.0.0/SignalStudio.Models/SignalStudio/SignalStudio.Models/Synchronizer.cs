@@ -1,3 +1,4 @@
+using JsonSubTypes;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;

@@ -1,7 +1,4 @@
 using SignalStudio;
-using SignalStudio.FileIO;
-using SignalStudio.Instruments;
-using SignalStudio.Mathematics;
 using System;
 
 namespace SignalStudio.Hardware.Playback

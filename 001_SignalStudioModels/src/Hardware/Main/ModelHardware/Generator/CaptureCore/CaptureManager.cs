@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using SignalStudio.ObjectCaching;
 using System.Collections;
 using System.Reflection;
 

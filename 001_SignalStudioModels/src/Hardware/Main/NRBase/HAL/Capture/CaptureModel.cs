@@ -1,13 +1,6 @@
-using SignalStudio.Mathematics;
-using SignalStudio.FileIO;
 using System.Numerics;
-using SignalStudio.Instruments;
 using SignalStudio;
-using SignalStudio.ObjectCaching;
-using SignalStudio.Experiment;
-using SignalStudio.Instruments.SpectrumAnalyzer;
 using SignalStudio.Models;
-using SignalStudio.ODT;
 using SignalStudio.Visa;
 
 namespace SignalStudio.Hardware.Capture
@@ -60,7 +53,8 @@ namespace SignalStudio.Hardware.Capture
                 WaveformCapture capture = CreateIQCapture();
                 // RefPower can be defined by the user.
                 capture.RangeWithRefPower = false;
-                Complex[] result = capture.Go(connection).Output;
+                capture.Run(connection);
+                Complex[] result = capture.Output;
                 
                 return result;
             }

@@ -1,8 +1,4 @@
-using SignalStudio.FileIO;
 using SignalStudio.Hardware.Playback;
-using SignalStudio.Instruments.Generator;
-using SignalStudio.Instruments.Source;
-using SignalStudio.Mathematics;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
@@ -10,7 +6,7 @@ namespace SignalStudio.Hardware.EnvelopePlayback
 {
     public abstract class EnvelopePlaybackModel : HardwareModel
     {
-        public Setting<EnvelopeSignalGeneratorModel> EnvelopeSignalGeneratorModelSetting = new Setting<EnvelopeSignalGeneratorModel>(model => model.EnvelopeSignalGeneratorModel)
+        public Setting<EnvelopeSignalGeneratorModel> EnvelopeSignalGeneratorModelSetting = CreateModelSetting((EnvelopePlaybackModel model) => model.EnvelopeSignalGeneratorModel)
                                                     .Init(new EnvelopeSignalGeneratorModel());
 
         public EnvelopeSignalGeneratorModel EnvelopeSignalGeneratorModel

@@ -1,10 +1,5 @@
 using SignalStudio.Hardware.Calibration;
 using SignalStudio.Hardware.Capture;
-using SignalStudio.Instruments;
-using SignalStudio.Instruments.Generator;
-using SignalStudio.Instruments.Hardware;
-using SignalStudio.Instruments.Source;
-using SignalStudio.Mathematics;
 using System.Reflection;
 
 namespace SignalStudio.Hardware.Playback
@@ -17,7 +12,7 @@ namespace SignalStudio.Hardware.Playback
             Warning
         }
 
-        public Setting<CalibrationModel> CalibrationModelSetting = new Setting<CalibrationModel>(model => model.CalibrationModel)
+        public Setting<CalibrationModel> CalibrationModelSetting = CreateModelSetting((PlaybackModel model) => model.CalibrationModel)
                                                                        .Init(new CalibrationModel())
                                                                        .Text("Correction", "2. Processing", "")
                                                                        .Visible(true)

@@ -1091,4 +1091,20 @@ namespace SignalStudio
             return string.Empty;
         }
     }
+
+    /// <summary>
+    /// The executable path and the command line of a process.
+    /// </summary>
+    internal class di<TPath, TCommandLine>
+    {
+        public di(TPath path, TCommandLine commandLine)
+        {
+            this.Path = path;
+            this.CommandLine = commandLine;
+        }
+
+        public TPath Path { get; private set; }
+
+        public TCommandLine CommandLine { get; private set; }
+    }
 }
