@@ -4,7 +4,6 @@ using System.Drawing.Design;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using SignalStudio.Model;
 using System.Linq;
 using Action = System.Action;
 

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SignalStudio.Model;
 using System.Reflection;
 
 namespace SignalStudio.MultiBandPATest.Models

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using SignalStudio.Model;
 
 namespace SignalStudio.MultiBandPATest.Models
 {

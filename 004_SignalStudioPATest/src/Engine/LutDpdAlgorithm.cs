@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SignalStudio.Core;
 using SignalStudio;
 using SignalStudio.Engine;
-using SignalStudio.Engine.Blocks;
 using SignalStudio.PATest.Models;
 
 namespace SignalStudio.PATest.Engine

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using SignalStudio.Core;
 using SignalStudio;
 using SignalStudio.Engine;
 using SignalStudio.PATest.Models;

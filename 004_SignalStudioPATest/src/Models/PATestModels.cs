@@ -14,12 +14,7 @@ using System.Security.Cryptography;
 using System.Timers;
 using System.Windows;
 
-using Agilent.BasebandStudio.TallalorWfmPkgLib2;
-using Agilent.BasebandStudio.Common;
-using Agilent.BasebandStudio.Controls;
 using Agilent.BasebandStudio.Licensing2;
-using Agilent.BasebandStudio.LogViewer;
-using Agilent.BasebandStudio.Properties;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

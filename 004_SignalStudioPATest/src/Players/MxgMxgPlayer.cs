@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using SignalStudio.Logging;
 using SignalStudio.Hardware;
 using SignalStudio.Hardware.EnvelopePlayback;
 using SignalStudio.PATest.Models;

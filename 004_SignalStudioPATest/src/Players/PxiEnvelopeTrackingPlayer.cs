@@ -1,4 +1,3 @@
-using SignalStudio.Logging;
 using SignalStudio.PATest.Models;
 
 namespace SignalStudio.PATest.Engine

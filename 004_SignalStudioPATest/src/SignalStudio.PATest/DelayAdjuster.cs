@@ -1,7 +1,6 @@
 using System;
 
 
-using Agilent.BasebandStudio.Infrastructure.Utility;
 
 using SignalStudio;
 using SignalStudio.Hardware.EnvelopePlayback;

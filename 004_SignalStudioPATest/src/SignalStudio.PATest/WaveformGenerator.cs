@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using SignalStudio.PATest.Models;
-using SignalStudio.Etsi;
 
 namespace SignalStudio.PATest.Engine
 {

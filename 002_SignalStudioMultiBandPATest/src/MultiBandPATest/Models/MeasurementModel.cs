@@ -1,7 +1,6 @@
 using Caliburn.Micro;
 using Newtonsoft.Json;
 using SignalStudio.MultiBandPATest.Engine;
-using SignalStudio.Waveform.UI.Models;
 using System;
 using System.IO;
 using System.Linq;

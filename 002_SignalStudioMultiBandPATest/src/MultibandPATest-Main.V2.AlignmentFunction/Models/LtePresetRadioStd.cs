@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Agilent.BasebandStudio.Arbwfgen.Utilities;
 
 namespace SignalStudio.MultiBandPATest.Models
 {

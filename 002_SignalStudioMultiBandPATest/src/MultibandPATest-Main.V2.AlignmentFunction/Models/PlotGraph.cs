@@ -1,4 +1,3 @@
-using Agilent.BasebandStudio.PowerControls.Models;
 
 namespace SignalStudio.MultiBandPATest.Models
 {

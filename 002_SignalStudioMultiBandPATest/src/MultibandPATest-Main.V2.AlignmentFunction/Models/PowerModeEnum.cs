@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Agilent.BasebandStudio.PowerControls.Models;
 
 namespace SignalStudio.MultiBandPATest.Models
 {

@@ -9,10 +9,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using SignalStudio.MultiBandPATest.Dialogs;
 using SignalStudio.MultiBandPATest.Engine;
-using SignalStudio.MultiBandPATest.Properties;
-using SignalStudio.MultiBandPATest.Views;
 
 namespace SignalStudio.MultiBandPATest.Models
 {

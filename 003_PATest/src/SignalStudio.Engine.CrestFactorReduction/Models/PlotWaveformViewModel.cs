@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
 using Microsoft.Research.DynamicDataDisplay.Charts;
 using Microsoft.Research.DynamicDataDisplay.Common;
-using Platform.VectorSignalAnalysis.Common.Drawing;
 using SignalStudio.PATest.Models;
 
 namespace SignalStudio.PATest.Details.CrestFactorReduction

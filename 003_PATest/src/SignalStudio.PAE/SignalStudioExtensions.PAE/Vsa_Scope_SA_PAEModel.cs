@@ -6,7 +6,6 @@ using System.ComponentModel;
 using Caliburn.Micro;
 using SignalStudio.Hardware.MultiChannelAnalyzer;
 
-using Drivers;
 
 namespace SignalStudio.PAE
 {

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 
 using Agilent.SA.Vsa;
-using Agilent.SA.Vsa.Replay;
-using SignalStudio.UI.Chart;
 using System.Collections.ObjectModel;
 using System.Threading;
 using SignalStudio.Hardware.MultiChannelAnalyzer;

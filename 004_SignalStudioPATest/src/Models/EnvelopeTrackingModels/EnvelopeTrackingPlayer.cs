@@ -3,7 +3,6 @@ using System.Linq;
 using System.Numerics;
 using SignalStudio.Engine;
 using SignalStudio.Hardware;
-using SignalStudio.Hardware.Configuration;
 using SignalStudio.Hardware.Playback;
 using SignalStudio.Hardware.EnvelopePlayback;
 using SignalStudio.PATest.Models;

@@ -1,7 +1,5 @@
 using System;
 using signalstudio.module.patest.Serializable;
-using SignalStudio.Extensibility;
-using SignalStudio.Projects.Digital;
 
 namespace SignalStudio.PATest.Models
 {

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System.Text;
 using System.Linq;
 using System.Windows.Forms.Design;
-using SignalStudio.Extensibility;
 
 
 namespace SignalStudio.PATest.Models

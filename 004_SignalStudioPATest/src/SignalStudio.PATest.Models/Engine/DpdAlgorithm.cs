@@ -1,9 +1,5 @@
 using System;
-using Agilent.BasebandStudio.ApplicationLibrary;
-using Agilent.BasebandStudio.ApplicationLibrary.IO;
-using Agilent.BasebandStudio.ApplicationLibrary.SignalModels;
 using SignalStudio.PATest.Models;
-using SignalStudio.Waveform;
 
 namespace SignalStudio.PATest.Engine
 {

@@ -1,5 +1,4 @@
 using System;
-using Agilent.BasebandStudio.CommunicationChannel.Interface;
 using SignalStudio.Hardware;
 using SignalStudio.Hardware.Capture;
 using SignalStudio.PATest.Models;

@@ -1,4 +1,3 @@
-using SignalStudio.Serialization;
 using System.ComponentModel.Composition;
 
 namespace SignalStudio.MultiBandPATest.Models

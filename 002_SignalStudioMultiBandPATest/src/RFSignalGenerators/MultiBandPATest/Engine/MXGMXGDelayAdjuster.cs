@@ -2,8 +2,6 @@ using System;
 
 namespace SignalStudio.MultiBandPATest.Engine
 {
-    using Agilent.BasebandStudio.Utilities;
-    using SignalStudio.BaseBandGenerators;
     using SignalStudio.MultiBandPATest.Models;
     using SignalStudio.Visa;
 

@@ -1,6 +1,5 @@
 using SignalStudio.Hardware.Capture;
 using SignalStudio.Hardware.Playback;
-using SignalStudio.MultiBandPATest.Display;
 using SignalStudio.MultiBandPATest.Models;
 
 namespace SignalStudio.MultiBandPATest.Content.BlockDiagram

@@ -10,10 +10,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using SignalStudio.Hardware;
 using SignalStudio.Hardware.Playback;
-using SignalStudio.IQLib;
 using SignalStudio.MultiBandPATest.Engine;
-using SignalStudio.Simulation;
-using SignalStudio.MathScript.MathCenter;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using SignalStudio.Hardware.Agilent;
 using SignalStudio.Hardware.MultiChannelAnalyzer;
 using SignalStudio.Hardware;
 

@@ -1,7 +1,4 @@
 using System;
-using Agilent.BasebandStudio.ApplicationLibrary;
-using Agilent.BasebandStudio.ApplicationLibrary.SignalModels;
-using Agilent.BasebandStudio.Utility;
 
 namespace SignalStudio.PATest.Engine
 {

@@ -1,20 +1,11 @@
 using System.Linq;
 using System.Threading;
-using Agilent.BasebandStudio.ApplicationLibrary;
-using Agilent.BasebandStudio.ApplicationLibrary.InstrumentDrivers;
-using Agilent.BasebandStudio.ApplicationLibrary.InstrumentDrivers.PlaybackDrivers;
-using Agilent.BasebandStudio.ApplicationLibrary.IO;
-using Agilent.BasebandStudio.ApplicationLibrary.SignalModels;
 using SignalStudio.Hardware;
 using SignalStudio.Hardware.EnvelopePlayback;
 using SignalStudio.Hardware.Playback;
-using SignalStudio.Hardware.VectorSignalGenerator;
 using SignalStudio.Models;
 using SignalStudio.PATest.Models;
-using SignalStudio.Services;
-using Common.LogUtilities;
 using Newtonsoft.Json;
-using Gen = Agilent.BasebandStudio.ApplicationLibrary.InstrumentDrivers.VectorSignalGenerators;
 
 namespace SignalStudio.PATest.Engine
 {

@@ -1,9 +1,5 @@
 using System;
 using System.Linq;
-using Agilent.BasebandStudio.ApplicationLibrary;
-using Agilent.BasebandStudio.ApplicationLibrary.InstrumentDrivers.VectorSignalGenerators;
-using Agilent.BasebandStudio.ApplicationLibrary.IO;
-using Agilent.BasebandStudio.ApplicationLibrary.SignalModels;
 using SignalStudio.PATest.Models;
 
 namespace SignalStudio.PATest.Engine

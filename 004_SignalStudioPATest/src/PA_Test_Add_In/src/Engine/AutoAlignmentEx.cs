@@ -5,16 +5,9 @@ using System.Threading;
 using SignalStudio.Models;
 using SignalStudio.Engine;
 using SignalStudio.PATest.Models;
-using SignalStudio.Documents;
-using SignalStudio.PulseDescriptions;
 using SignalStudio.Hardware;
-using SignalStudio.Hardware.Scope;
-using SignalStudio.Hardware.PowerSensor;
-using SignalStudio.Hardware.VectorSignalAnalyzer;
-using SignalStudio.WaveformGeneration;
 using System.Xml.Serialization;
 using SignalStudio.Hardware.EnvelopePlayback;
-using Agilent.BasebandStudio.TallalorWfmPkgLib2;
 using Newtonsoft.Json;
 
 namespace SignalStudio.PATest.Engine

@@ -3,7 +3,6 @@ using SignalStudio.PATest.Models;
 using System;
 using System.Linq;
 using SignalStudio.Hardware.EnvelopePlayback;
-using SignalStudio.Hardware.MultiArb;
 
 namespace SignalStudio.PATest.Engine
 {

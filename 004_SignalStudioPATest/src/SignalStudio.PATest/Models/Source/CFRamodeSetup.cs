@@ -1,6 +1,4 @@
 using System;
-using SignalStudio.PATest.Utils;
-using SignalStudio.Utils.TriggerMethodDescription;
 
 namespace SignalStudio.PATest.Models
 {

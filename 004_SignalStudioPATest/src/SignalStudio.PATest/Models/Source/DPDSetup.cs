@@ -1,8 +1,6 @@
 using System;
 using System.ComponentModel;
 using SignalStudio;
-using SignalStudio.PATest.Utils;
-using SignalStudio.Utils.TriggerMethodDescription;
 
 namespace SignalStudio.PATest.Models
 {

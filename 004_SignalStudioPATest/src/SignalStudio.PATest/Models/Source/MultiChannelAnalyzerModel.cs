@@ -3,15 +3,9 @@ using System.ComponentModel;
 
 using SignalStudio.Hardware.MultiChannelAnalyzer;
 using SignalStudio.Hardware;
-using SignalStudio.Hardware.Scope;
 using SignalStudio.PATest.Models;
-using SignalStudio.Hardware.Signal.SignalSourceAnalyzer;
-using SignalStudio.Hardware.ModularMultiChannelModel;
-using SignalStudio.Hardware.Signal.SignalGenerator;
 using Agilent.BasebandStudio.AgtWfmPkgLib2;
 using SignalStudio.PATest.Measurement;
-using SignalStudio.Hardware.Signal;
-using SignalStudio.PATest.ErrorHandling;
 
 namespace SignalStudio.Hardware.MultiChannelAnalyzer
 {

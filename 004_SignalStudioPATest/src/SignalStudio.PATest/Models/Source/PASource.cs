@@ -1,7 +1,5 @@
 using System;
 using System.ComponentModel;
-using SignalStudio.Utils.TriggerMethodDescription;
-using SignalStudio.PATest.Utils;
 
 namespace SignalStudio.PATest.Models
 {

@@ -1,6 +1,4 @@
 using System.ComponentModel;
-using SignalStudio.Utils.TriggerMethodDescription;
-using SignalStudio.PATest.Utils;
 
 namespace SignalStudio.PATest.Models
 {

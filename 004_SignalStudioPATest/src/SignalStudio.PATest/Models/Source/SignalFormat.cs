@@ -1,7 +1,5 @@
 using System;
 using System.ComponentModel;
-using SignalStudio.PATest.Utils;
-using SignalStudio.Utils.TriggerMethodDescription;
 
 namespace SignalStudio.PATest.Models
 {

@@ -10,7 +10,6 @@ using SignalStudio.MultiBandPATest.Details.CrestFactorReduction;
 using SignalStudio.MultiBandPATest.Details.EnvelopeTracking;
 using SignalStudio.MultiBandPATest.Details.PA;
 using SignalStudio.MultiBandPATest.Details.Waveform;
-using Agilent.SystemDesigner.Numerics;
 using SignalStudio.MultiBandPATest.Details.Etps;
 using SignalStudio.MultiBandPATest.Models;
 using SignalStudio.ViewModelCore;
@@ -18,10 +17,8 @@ using CrestFactorReductionModel = SignalStudio.MultiBandPATest.Models.CrestFacto
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Documents;
-using Agilent.SystemDesigner.Dsp;
 using SignalStudio.MultiBandPATest.Views;
 using WaveformModel = SignalStudio.MultiBandPATest.Models.WaveformModel;
-using Agilent.SystemDesigner.Waveform;
 using System.Windows.Controls;
 
 namespace SignalStudio.MultiBandPATest.Content.BlockDiagram

@@ -1,5 +1,4 @@
 using Caliburn.Micro;
-using SignalStudio.Interfaces;
 using SignalStudio.MultiBandPATest.Models;
 
 namespace SignalStudio.MultiBandPATest.Details.CrestFactorReduction

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.ComponentModel.Composition;
 using SignalStudio.PATest.Details;
-using SignalStudio.PATest.Models.Common;
 using SignalStudio.PATest.Measurement;
 
 namespace SignalStudio.PATest.Content.Graph.Traces

@@ -6,7 +6,6 @@ using Caliburn.Micro;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.Charts;
-using System.Windows.Interactivity;
 using System.ComponentModel.Composition;
 using SignalStudio.PATest.Models;
 

@@ -1,5 +1,4 @@
 using System;
-using Agilent.BasebateStudio.Engine.Dpd;
 using Agilent.BasebandStudio.AgtWfmPkgLib2;
 using SignalStudio.PATest.Models;
 using SignalStudio.Models;

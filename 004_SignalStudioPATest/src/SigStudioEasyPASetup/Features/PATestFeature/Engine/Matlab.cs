@@ -1,6 +1,4 @@
 using SignalStudio;
-using SignalStudio.Dynamic;
-using SignalStudio.PATest.Builder;
 using SignalStudio.PATest.Engine;
 using SignalStudio.PATest.Models;
 

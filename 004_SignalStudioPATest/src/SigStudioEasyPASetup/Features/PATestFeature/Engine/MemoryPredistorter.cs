@@ -3,12 +3,9 @@ using System.Linq;
 using System.Windows.Forms;
 using SignalStudio.PATest.Models;
 using Agilent.BasebandStudio.AgtWfmPkgLib2;
-using Agilent.BasebateStudio.Engine.Dpd;
 using SignalStudio;
 using SignalStudio.PATest;
-using SignalStudio.PATest.Builder;
 using SignalStudio.Models;
-using SignalStudio.Dynamic;
 
 namespace SignalStudio.PATest.Engine
 {   

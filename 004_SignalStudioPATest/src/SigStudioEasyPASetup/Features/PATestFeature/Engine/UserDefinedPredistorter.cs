@@ -1,9 +1,6 @@
-using Agilent.BasebateStudio.Engine.Dpd;
 using Agilent.BasebandStudio.AgtWfmPkgLib2;
 using SignalStudio;
-using SignalStudio.Dynamic;
 using SignalStudio.Models;
-using SignalStudio.PATest.Builder;
 using SignalStudio.PATest.Models;
 using System;
 

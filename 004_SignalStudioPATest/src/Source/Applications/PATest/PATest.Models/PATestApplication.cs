@@ -10,7 +10,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading.Tasks;
 using Agilent.BasebandStudio.AgtWfmPkgLib2;
-using AgtWfmPkgPInvoke;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SignalStudio.Engine;

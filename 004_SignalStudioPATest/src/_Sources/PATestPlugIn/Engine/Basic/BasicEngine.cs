@@ -1,12 +1,8 @@
-using SignalStudio.Core.Commands;
-using SignalStudio.Device;
 using SignalStudio.Engine;
-using SignalStudio.Hardware.Base;
 using SignalStudio.Hardware.Calibration;
 using SignalStudio.Hardware.Capture;
 using SignalStudio.Hardware.Playback;
 using SignalStudio.PATest.Models;
-using SignalStudio.PATest.Utility;
 using System;
 using System.Threading.Tasks;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using SignalStudio;
-using SignalStudio.Utilities;
 
 namespace PAEAnalyzer.HardWare
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using SignalStudio;
 using SignalStudio.Engine;
-using SignalStudio.Hardware.Drivers;
 using SignalStudio.PATest.Models;
 
 namespace SignalStudio.PATest.Engine

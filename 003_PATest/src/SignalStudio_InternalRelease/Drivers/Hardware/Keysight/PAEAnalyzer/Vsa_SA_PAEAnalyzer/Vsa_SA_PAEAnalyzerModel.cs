@@ -4,15 +4,11 @@ using System.Linq;
 using System.Reflection;
 using SignalStudio;
 using System.ComponentModel.Composition;
-using SignalStudio.Utilities;
 using SignalStudio.Hardware;
 using SignalStudio.Hardware.MultiChannelAnalyzer;
-using SignalStudio.Analyze;
-using SignalStudio.Hardware.Analyzer;
 using System.Diagnostics;
 using PAEAnalyzer.HardWare;
 using SignalStudio.PAE;
-using SignalStudio.Signal;
 
 namespace SignalStudio.HardWare
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SignalStudio.PATest.Extension;
 using SignalStudio.PATest.Measurement.SEM;
 
 namespace SignalStudio.PATest.Measurement.SEM

@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Agilent.SA.Vsa.Interfaces;
 using Caliburn.Micro;
-using Common.Utilities;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
-using SignalStudio.Plotter;
-using SignalStudio.Xaml;
 using SignalStudio.PATest.Details;
 using SignalStudio.PATest.Measurement;
 using SignalStudio.PATest.Models;

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 
-using SignalStudio.PATest.Extension;
 
 namespace SignalStudio.PATest.Measurement.SEM
 {
