@@ -22,23 +22,8 @@ using Newtonsoft.Json.Linq;
 
 using SignalStudio;
 using SignalStudio.Controls;
-using SignalStudio.Eta;
 using SignalStudio.Hardware;
-using SignalStudio.Hardware.ArbGeneratorPlayback;
 using SignalStudio.Hardware.EnvelopePlayback;
-using SignalStudio.PATest.Engine.CalibrationFiles;
-using SignalStudio.PATest.Engine.CalibrationHandler;
-using SignalStudio.PATest.Engine.Configuration;
-using SignalStudio.PATest.Engine.ETHandler;
-using SignalStudio.PATest.Engine.OpticalInput;
-using SignalStudio.PATest.Engine.Predistortion;
-using SignalStudio.PATest.Engine.RFInput;
-using SignalStudio.PATest.Engine.SigAnHandler;
-using SignalStudio.PATest.Engine.ThermalProtector;
-using SignalStudio.PATest.Resource;
-using SignalStudio.Plugins;
-using SignalStudio.UserPlugin.Eta;
-using SignalStudio.UserPlugin.Pslm;
 
 namespace SignalStudio.PATest.Models
 {

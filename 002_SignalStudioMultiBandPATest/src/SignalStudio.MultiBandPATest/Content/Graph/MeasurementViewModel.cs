@@ -5,7 +5,6 @@ using Caliburn.Micro;
 using System.ComponentModel;
 using Microsoft.Win32;
 using SignalStudio.MultiBandPATest.Models;
-using SignalStudio.UI;
 using System.Windows;
 using System.Diagnostics;
 

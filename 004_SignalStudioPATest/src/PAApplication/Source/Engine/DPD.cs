@@ -9,9 +9,7 @@ using SignalStudio.Hardware.Playback;
 using SignalStudio.PATest.Engine;
 using SignalStudio.PATest.Measurement.ACP;
 using SignalStudio.PATest.Models;
-using SignalStudio.PATest.Models.Configuration;
 using SignalStudio.PATest.Models.Engine;
-using SignalStudio.PATest.Views;
 
 namespace SignalStudio.PATest.Engine
 {

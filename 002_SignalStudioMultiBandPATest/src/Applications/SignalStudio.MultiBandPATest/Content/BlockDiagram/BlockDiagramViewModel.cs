@@ -7,17 +7,14 @@ using SignalStudio.Controls;
 using SignalStudio.Hardware;
 using SignalStudio.MultiBandPATest.Bottom;
 using SignalStudio.MultiBandPATest.Details.CrestFactorReduction;
-using SignalStudio.MultiBandPATest.Details.EnvelopeTracking;
 using SignalStudio.MultiBandPATest.Details.PA;
 using SignalStudio.MultiBandPATest.Details.Waveform;
 using SignalStudio.MultiBandPATest.Details.Etps;
 using SignalStudio.MultiBandPATest.Models;
-using SignalStudio.ViewModelCore;
 using CrestFactorReductionModel = SignalStudio.MultiBandPATest.Models.CrestFactorReductionModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Documents;
-using SignalStudio.MultiBandPATest.Views;
 using WaveformModel = SignalStudio.MultiBandPATest.Models.WaveformModel;
 using System.Windows.Controls;
 

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using SignalStudio.Controls;
-using SignalStudio.Interfaces;
 using System.Windows.Controls;
 
 namespace SignalStudio.MultiBandPATest.Details.CrestFactorReduction

@@ -9,10 +9,7 @@ using Microsoft.Research.DynamicDataDisplay.DataSources;
 using System.ComponentModel;
 using SignalStudio.PATest.Controls;
 using System.Windows.Controls;
-using SignalStudio.ViewModels;
-using SignalStudio.PATest.Utilities;
 using SignalStudio.PATest.Measurement.EVM;
-using SignalStudio.PATest.Measurement.PAE;
 using SignalStudio.PATest.Models;
 using SignalStudio.PATest.Details;
 

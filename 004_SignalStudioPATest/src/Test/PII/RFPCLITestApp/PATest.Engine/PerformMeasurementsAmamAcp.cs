@@ -1,7 +1,6 @@
 using System;
 using SignalStudio.PATest.Models;
 using SignalStudio.PATest.Measurement;
-using SignalStudio.PATest.Measurement.Evm;
 using SignalStudio.PATest.Measurement.ChannelPower;
 using SignalStudio.Hardware;
 

@@ -5,9 +5,7 @@ using Newtonsoft.Json;
 using SignalStudio.PATest.Models;
 using SignalStudio.PATest.Measurement;
 using SignalStudio.PATest.Measurement.ChannelPower;
-using SignalStudio.PATest.Measurement.Acp;
 using SignalStudio.Hardware;
-using SignalStudio.PATest.Measurement.Evm;
 
 namespace SignalStudio.PATest.Engine
 {

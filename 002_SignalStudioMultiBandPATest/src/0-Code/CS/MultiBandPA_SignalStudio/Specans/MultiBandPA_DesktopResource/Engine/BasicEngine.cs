@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using SignalStudio;
-using SignalStudio.Common;
 using SignalStudio.Engine;
 using SignalStudio.Hardware;
 using SignalStudio.Hardware.Capture;
@@ -13,7 +12,6 @@ using SignalStudio.Hardware.Playback;
 using SignalStudio.MultiBandPATest.Models;
 using SignalStudio.Measurements;
 using SignalStudio.Measurements.ACP;
-using SignalStudio.Persistence;
 
 namespace SignalStudio.MultiBandPATest.Engine
 {

@@ -8,7 +8,6 @@ using Caliburn.Micro;
 using Microsoft.Research.DynamicDataDisplay.Filters;
 using Microsoft.Research.DynamicDataDisplay.ViewportRestrictions;
 using Newtonsoft.Json.Linq;
-using SignalStudio.Helper;
 using System.Windows.Media;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.DataSources;

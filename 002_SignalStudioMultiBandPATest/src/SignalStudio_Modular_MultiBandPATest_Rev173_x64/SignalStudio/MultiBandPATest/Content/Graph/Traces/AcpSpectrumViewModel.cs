@@ -3,8 +3,6 @@ using Microsoft.Research.DynamicDataDisplay.DataSources;
 using SignalStudio.Measurements;
 using SignalStudio.Measurements.ACP;
 using SignalStudio.MultiBandPATest.Models;
-using SignalStudio.Services;
-using SignalStudio.UserControls;
 using System;
 using System.ComponentModel.Composition;
 using System.Linq;

@@ -5,8 +5,6 @@ using System.ComponentModel.Composition;
 using System.ComponentModel;
 using SignalStudio.Controls.Graph.DockingManager.DockableContent;
 using Caliburn.Micro;
-using SignalStudio.Controls.ContentViews.XyGraphTabContent;
-using SignalStudio.Controls.XyGraph.Interfaces;
 using SignalStudio.PATest.Models;
 using SignalStudio.PATest.Content.Graph.Traces;
 
