@@ -21,7 +21,6 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
 using SignalStudio;
-using SignalStudio.Controls;
 using SignalStudio.Hardware;
 using SignalStudio.Hardware.EnvelopePlayback;
 

@@ -1,5 +1,4 @@
 using System;
-using signalstudio.module.patest.Serializable;
 
 namespace SignalStudio.PATest.Models
 {

@@ -1,7 +1,6 @@
 using SignalStudio.Engine;
 using System;
 using System.Linq;
-using Agilent.BasebS.UI.Core.Numeric;
 
 namespace SignalStudio.PATest.Models
 {
@@ -447,7 +446,7 @@ namespace SignalStudio.PATest.Models
         private const int MAX_SIZE_OF_PLOT = 262144;
     }
 
-    public class ShortTimeNumericControl : NumericControlBase
+    public class ShortTimeNumericControl : NumericControlBaseEx
     {
         public ShortTimeNumericControl()
         {

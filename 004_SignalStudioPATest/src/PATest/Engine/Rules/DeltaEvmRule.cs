@@ -1,4 +1,5 @@
 using System;
+using SignalStudio.PATest.Models;
 
 namespace SignalStudio.PATest.Engine
 {

@@ -1,4 +1,5 @@
 using System;
+using SignalStudio.PATest.Models;
 using System.Linq;
 using System.Threading;
 

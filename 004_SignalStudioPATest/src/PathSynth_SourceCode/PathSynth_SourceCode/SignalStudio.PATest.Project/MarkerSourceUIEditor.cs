@@ -115,7 +115,7 @@ namespace SignalStudio.PATest.Models
         private static void
             GetAvailableEnumOptions(EnumSetting<MarkerMappingEnum> marker, MarkerSourceEditControl m_DataUI)
         {
-            foreach (MarkerMappingEnum mark in marker.ValidValues)
+            foreach (MarkerMappingEnum mark in marker.CommonValidValues)
             {
                 if (mark.Equals(MarkerMappingEnum.None))
                 { m_DataUI.EnableNone = true; }

@@ -22,7 +22,11 @@ namespace SignalStudio.PATest.Models
         [Description("ARB")]
         Arb = 0,
         [Description("Real-time")]
-        Realtime = 1
+        Realtime = 1,
+        [Description("Analysis")]
+        Analysis = 2,
+        Normal = Arb,
+        Baseband = Arb
     }
 
     public enum WaveformFormat

@@ -21,7 +21,6 @@ using SignalStudio.PATest.Measurement;
 using SignalStudio.Hardware.MultiChannelAnalyzer;
 using SignalStudio.Hardware;
 using SignalStudio.PATest.Models.Helper;
-using SignalStudio.PATest.Measurement.Helper;
 using SignalStudio.PATest.Measurement.EVM;
 
 namespace SignalStudio.PATest.Models

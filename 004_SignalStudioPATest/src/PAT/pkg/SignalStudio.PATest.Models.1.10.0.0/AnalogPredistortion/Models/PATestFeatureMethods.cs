@@ -3,7 +3,7 @@ using SignalStudio;
 using SignalStudio.Engine;
 using SignalStudio.Hardware;
 using SignalStudio.Hardware.Playback;
-using SignalStudio.Hardware.Playback.Modules;
+using ModeEnum = SignalStudio.PATest.Models.Mode;
 using SignalStudio.PATest.Models;
 using SignalStudio.Server.PATest;
 using SignalStudio.Server.SweepRunner;

@@ -5,7 +5,7 @@ using SignalStudio.Hardware;
 using SignalStudio.Hardware.Playback;
 using SignalStudio.PATest.Models;
 using SignalStudio.Server.PATest;
-using MatlabServiceBase = SignalStudio.PATest.Models.MatlabServiceBase;
+using MatlabServiceBase = SignalStudio.MatlabServiceBase;
 
 
 namespace SignalStudio.PATest.Engine
