@@ -3,13 +3,13 @@ namespace SignalStudio
     using SignalStudio.Hardware.MultiChannelAnalyzer;
     using System;
     using System.Collections.Generic;
-    using Vsa = Agilent.SA.Vsa;
+    using VsaApi = Agilent.SA.Vsa;
     using System.Threading;
     using System.IO;
 
     public abstract class MultiChannelVsa : Instrument
     {
-        protected Vsa.Application app;
+        protected VsaApi.Application app;
 
         public bool StartNewCopy { get; set; }
 
@@ -56,9 +56,9 @@ namespace SignalStudio
                 }
                 catch (TimeoutException)
                 {
-                    var isReading = (measurement.Status.Value & Vsa.VsaMeasurementStatus.Reading) != 0;
-                    var isWaitingForTrigger = (measurement.Status.Value & Vsa.VsaMeasurementStatus.WaitingForTrigger) != 0;
-                    var isAdcOverload = (measurement.Status.Value & Vsa.VsaMeasurementStatus.AdcOverload) != 0;
+                    var isReading = (measurement.Status.Value & VsaApi.VsaMeasurementStatus.Reading) != 0;
+                    var isWaitingForTrigger = (measurement.Status.Value & VsaApi.VsaMeasurementStatus.WaitingForTrigger) != 0;
+                    var isAdcOverload = (measurement.Status.Value & VsaApi.VsaMeasurementStatus.AdcOverload) != 0;
 
                     if (isReading)
                     {
@@ -84,7 +84,7 @@ namespace SignalStudio
                     }
                 }
 
-                measurementSucessful = (measurement.Status.Value & Vsa.VsaMeasurementStatus.Done) != 0;
+                measurementSucessful = (measurement.Status.Value & VsaApi.VsaMeasurementStatus.Done) != 0;
 
                 if (attempts > 2)
                 {

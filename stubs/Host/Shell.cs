@@ -21,6 +21,7 @@ namespace SignalStudio.Host
 
             var types = Directory.GetFiles(directory, "SignalStudio.*.dll")
                 .SelectMany(LoadableTypes)
+                .Where(Loads)
                 .ToArray();
             var container = new CompositionContainer(new TypeCatalog(types));
             this.Manager = container.GetExportedValue<ApplicationManager>();
@@ -81,7 +82,26 @@ namespace SignalStudio.Host
             return sequence == null || value is string ? Convert.ToString(value) : string.Join(", ", sequence.Cast<object>());
         }
 
-        // Mono has no WPF: a type that derives from a WPF class cannot load, so only the types that load are composed.
+        // Mono has no WPF: a type that derives from a WPF class, or has members of WPF types, cannot load, so only the types that load are composed.
+        private static bool Loads(Type type)
+        {
+            try
+            {
+                const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+                type.GetCustomAttributes(false);
+                foreach (var member in type.GetFields(all).Cast<MemberInfo>().Concat(type.GetProperties(all)).Concat(type.GetMethods(all)).Concat(type.GetConstructors(all)))
+                {
+                    member.GetCustomAttributes(false);
+                }
+
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         private static Type[] LoadableTypes(string path)
         {
             try

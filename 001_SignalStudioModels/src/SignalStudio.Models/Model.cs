@@ -13,6 +13,11 @@ namespace SignalStudio
 {
     public static class Extensions
     {
+        public static MemberInfo GetMemberInfo(this System.Linq.Expressions.Expression expression)
+        {
+            return ModelBase.GetMemberInfo(expression);
+        }
+
         public static Interceptor Interceptor(this IEnumerable<Setting> settings)
         {
             if (settings == null)

@@ -48,9 +48,14 @@ namespace SignalStudio
 
         public T DefaultValue { get; set; }
 
+        /// <summary>
+        /// Gets or sets whether the value never counts as the default one.
+        /// </summary>
+        public bool IgnoreDefault { get; set; }
+
         public override bool IsDefaultValue()
         {
-            if (IsLeaf == false)
+            if (IsLeaf == false || IgnoreDefault)
             {
                 return false;
             }

@@ -12,7 +12,6 @@ using SignalStudio.Hardware;
 using SignalStudio.PATest.Engine;
 using SignalStudio.PATest.Models;
 using SignalStudio.Framework;
-using Action = Caliburn.Micro.Action;
 using System.ComponentModel;
 using Microsoft.Win32;
 

@@ -81,9 +81,9 @@ namespace SignalStudio.PATest.Models
                 waveform.RelativePower = header.MultiChannelGen_RelativePower;
                 waveform.RuntimeScaling = header.Platform_RuntimeScaling;
 
-                waveform.MarkerRoutingAlcHold = (SignalStudio.Models.MarkerRouting)header.Platform_AlcHoldRouting;
-                waveform.MarkerRoutingPulse = (SignalStudio.Models.MarkerRouting)header.Platform_PulseRouting;
-                waveform.MarkerRoutingAlternateAmplitude = (SignalStudio.Models.MarkerRouting)header.Platform_AltPowerRouting;
+                waveform.MarkerRoutingAlcHold = (MarkerRouting)header.Platform_AlcHoldRouting;
+                waveform.MarkerRoutingPulse = (MarkerRouting)header.Platform_PulseRouting;
+                waveform.MarkerRoutingAlternateAmplitude = (MarkerRouting)header.Platform_AltPowerRouting;
 
                 waveform.Marker1Polarity = (Polarity)(header.Platform_MarkerPolarity & 0x01);
                 waveform.Marker2Polarity = (Polarity)((header.Platform_MarkerPolarity & 0x02) >> 1);
@@ -116,7 +116,7 @@ namespace SignalStudio.PATest.Models
             var player = new SignalStudio.PATest.Engine.WaveformPlayer(app, waveform);
             player.Process(waveform.Feature);
             waveform.WaveformName = propertyName;
-            waveform.UpdateExportService(app.Get<SignalStudio.Models.ExportServiceBase>());
+            waveform.UpdateExportService(app.Get<ExportServiceBase>());
             waveform.ExportToTempFile(propertyName);
             var dataHandle = DataHandleActivator.CreateFromWaveformFile(waveform.OutputFileName) as DataHandle;
             dict[propertyName] = dataHandle; //cached

@@ -42,7 +42,7 @@ namespace SignalStudio.PATest.Models
 
         public EnumSetting<EnvelopeSource> EnvelopeSourceSetting = new EnumSetting<EnvelopeSource>("EnvelopeSource")
                 {
-                    Text = "Envelope Source",
+                    DisplayName = "Envelope Source",
                     DisplayIndex = 10,
                     Category = catBasic,
                     Value = EnvelopeSource.Predistorted
@@ -50,7 +50,7 @@ namespace SignalStudio.PATest.Models
 
         public EnumSetting<TriggerMaster> TriggerMasterSetting = new EnumSetting<TriggerMaster>("TriggerMaster")
                 {
-                    Text = "Trigger Master",
+                    DisplayName = "Trigger Master",
                     DisplayIndex = 30,
                     Category = catBasic,
                     Value = TriggerMaster.EnvelopeSignalGenerator
@@ -58,7 +58,7 @@ namespace SignalStudio.PATest.Models
 
         public EnumSetting<AlignmentCriteria> AlignmentCriteriaSetting = new EnumSetting<AlignmentCriteria>("AlignmentCriteria")
                 {
-                    Text = "Alignment Criteria",
+                    DisplayName = "Alignment Criteria",
                     DisplayIndex = 20,
                     Category = catBasic,
                     Value = AlignmentCriteria.ACP,
@@ -67,7 +67,7 @@ namespace SignalStudio.PATest.Models
 
         public StringSetting FileNameSetting = new StringSetting("FileName")
                 {
-                    Text = "Envelope File Name",
+                    DisplayName = "Envelope File Name",
                     DisplayIndex = 20,
                     Category = catBasic,
                     Value = "Untitled",
@@ -76,7 +76,7 @@ namespace SignalStudio.PATest.Models
 
         public EnumSetting<EnvelopeFileTypeEnum> EnvelopeFileTypeSetting = new EnumSetting<EnvelopeFileTypeEnum>("EnvelopeFileType")
         {
-            Text = "Envelope File Type",
+            DisplayName = "Envelope File Type",
             DisplayIndex = 15,
             Category = catBasic,
             Value = EnvelopeFileTypeEnum.BigEndian16bit
@@ -84,17 +84,17 @@ namespace SignalStudio.PATest.Models
 
         public Int32Setting OversamplingRatioSetting = new Int32Setting("OversamplingRatio")
                 {
-                    Text = "OSR for Envelope",
+                    DisplayName = "OSR for Envelope",
                     DisplayIndex = 40,
                     Category = catBasic,
                     Value = 3,
-                    LowerBound = 1,
-                    UpperBound = 32
+                    Min = 1,
+                    Max = 32
                 };
 
         public EnumSetting<ConversionInputType> ConversionInputTypeSetting = new EnumSetting<ConversionInputType>("ConversionInputType")
                 {
-                    Text = "Conversion Input Type",
+                    DisplayName = "Conversion Input Type",
                     DisplayIndex = 50,
                     Category = catBasic,
                     Value = ConversionInputType.NormalizedIQAmplitude
@@ -102,12 +102,12 @@ namespace SignalStudio.PATest.Models
 
         public DoubleSetting OverrideAbsoluteRFAmplitudeSetting = new DoubleSetting("OverrideAbsoluteRFAmplitude")
                 {
-                    Text = "Override Absolute RF Amplitude",
+                    DisplayName = "Override Absolute RF Amplitude",
                     DisplayIndex = 50,
                     Category = catBasic,
                     Value = -10,
-                    LowerBound = -144,
-                    UpperBound = 30,
+                    Min = -144,
+                    Max = 30,
                     Converter = new DBm()
                 };
 
@@ -119,20 +119,20 @@ namespace SignalStudio.PATest.Models
         public Int32Setting SelectedShapingIndexSetting = new Int32Setting("SelectedShapingIndex")
                 {
                     Value = 0,
-                    LowerBound = -1,
-                    UpperBound = 1000,
+                    Min = -1,
+                    Max = 1000,
                     Visible = false
                 };
 
         public DoubleSetting DelaySetting = new DoubleSetting("Delay")
                 {
-                    Text = "Delay",
+                    DisplayName = "Delay",
                     DisplayIndex = 20,
                     Category = catTimeAlignment,
                     Value = 0,
-                    LowerBound = -20,
-                    UpperBound = 20,
-                    StepSize = 1e-12,
+                    Min = -20,
+                    Max = 20,
+                    Step = 1e-12,
                     Converter = new ShortTime(),
                     Visible = false
                 }
@@ -156,20 +156,20 @@ namespace SignalStudio.PATest.Models
 
         public DoubleSetting DelayStepSetting = new DoubleSetting("DelayStep")
                 {
-                    Text = "Delay Step",
+                    DisplayName = "Delay Step",
                     DisplayIndex = 30,
                     Category = catTimeAlignment,
                     Value = 1e-9,
-                    LowerBound = 1e-9,
-                    UpperBound = 1e-7,
-                    StepSize = 1e-12,
+                    Min = 1e-9,
+                    Max = 1e-7,
+                    Step = 1e-12,
                     Converter = new ShortTime(),
                     Visible = false
                 };
 
         public BoolSetting EnvelopeVoltageAdaptionEnabledSetting = new BoolSetting("EnvelopeVoltageAdaptionEnabled")
         {
-            Text = "Envelope Voltage Adaption",
+            DisplayName = "Envelope Voltage Adaption",
             DisplayIndex = 90,
             Category = catBasic,
             Value = false,

@@ -68,6 +68,20 @@ namespace SignalStudio
         }
 
 
+        /// <summary>
+        /// Mean square of the values from start on.
+        /// </summary>
+        public static double Power(this IList<float> array, int start, int length)
+        {
+            double power = 0;
+            for (int i = start; i < start + length; i++)
+            {
+                power += array[i] * array[i];
+            }
+
+            return power / length;
+        }
+
         public static double Power(this IList<ComplexF> array)
         {
             return Power(array, 0, array.Count, true);

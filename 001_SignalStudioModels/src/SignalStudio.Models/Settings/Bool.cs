@@ -15,6 +15,12 @@ namespace SignalStudio
                 ParameterBits.Coupling;
         }
 
+        public BoolSetting(string name, bool defaultValue)
+            : this(name)
+        {
+            this.Init(defaultValue);
+        }
+
         public override bool ValueEquals(bool value)
         {
             return this.m_value == value;

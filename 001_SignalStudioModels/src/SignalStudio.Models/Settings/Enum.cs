@@ -15,6 +15,12 @@ namespace SignalStudio
                 ParameterBits.Coupling;
         }
 
+        public EnumSetting(string name, T defaultValue)
+            : this(name)
+        {
+            this.Init(defaultValue);
+        }
+
         public new EnumSetting<T> ValidValues(params T[] values)
         {
             base.ValidValues = values;

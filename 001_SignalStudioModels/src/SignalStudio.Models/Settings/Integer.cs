@@ -12,6 +12,12 @@ namespace SignalStudio
             this.Step = 0;
         }
 
+        public Int32Setting(string name, int defaultValue, int minimum, int maximum, int resolution)
+            : this(name)
+        {
+            this.Init<Int32Setting, int>(defaultValue, minimum, maximum, resolution);
+        }
+
         public new Int32Setting ValidValues(params int[] values)
         {
             base.ValidValues = values;

@@ -83,6 +83,12 @@ namespace SignalStudio
             this.Step = 0;
         }
 
+        public DoubleSetting(string name, double defaultValue)
+            : this(name)
+        {
+            this.Init<DoubleSetting, double>(defaultValue);
+        }
+
         public override double ValidateValue(double value)
         {
             if (this.Validator != null)

@@ -147,6 +147,21 @@ namespace SignalStudio
         }
 
         /// <summary>
+        /// Keeps two switches from being on together: when the changed one is on, the other goes off.
+        /// </summary>
+        public static void Exclude(this Setting currentSetting, BoolSetting first, BoolSetting second)
+        {
+            if (currentSetting == first && first.Value)
+            {
+                second.Value = false;
+            }
+            else if (currentSetting == second && second.Value)
+            {
+                first.Value = false;
+            }
+        }
+
+        /// <summary>
         /// Keeps two settings that stand for one value equal: when one of them is the changed setting, the other takes its value.
         /// </summary>
         public static void SameValue(this Setting currentSetting, Setting first, Setting second)

@@ -30,6 +30,12 @@ namespace SignalStudio
             this.MaxLength = 256;
         }
 
+        public StringSetting(string name, string defaultValue)
+            : this(name)
+        {
+            this.Init(defaultValue);
+        }
+
         public override string ValidateValue(string value)
         {
             if (this.Validator != null)

@@ -676,4 +676,14 @@ namespace SignalStudio.Engine {
             return convResult;
         }
     }
+
+    public static class DspExtensions {
+        public static ComplexF[] Interpolate(this ComplexF[] waveform, int osr) {
+            return DspMethods.Interpolate(waveform, osr);
+        }
+
+        public static ComplexF[] Interpolate(this ComplexF[] waveform, float osr) {
+            return DspMethods.Interpolate(waveform, osr);
+        }
+    }
 }

@@ -93,10 +93,10 @@ namespace SignalStudio.PATest.Engine
             }
             else
             {
-                string featureText = app.CreateFeatureText();
+                string featureText = PATestFeatureMethods.CreateFeatureText(app);
 
                 if (featureText.Length >= 256)
-                { throw new SignalStudio.Hardware.InvalidLicenseException("Waveform has too long license info."); }
+                { throw new InvalidLicenseException("Waveform has too long license info."); }
 
                 Process(featureText);
 
@@ -150,10 +150,10 @@ namespace SignalStudio.PATest.Engine
             }
             else
             {
-                string featureText = app.CreateFeatureText();
+                string featureText = PATestFeatureMethods.CreateFeatureText(app);
 
                 if (featureText.Length >= 256)
-                { throw new SignalStudio.Hardware.InvalidLicenseException("Waveform has too long license info."); }
+                { throw new InvalidLicenseException("Waveform has too long license info."); }
 
                 Process(featureText);
 

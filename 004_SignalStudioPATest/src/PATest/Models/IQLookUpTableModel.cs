@@ -61,7 +61,7 @@ namespace SignalStudio.PATest.Models
                 // Figure out if this is a csv string: 
                 // count how many commas in the first section before ';' or '\n'
                 var countComma = 0;
-                for (var i = 0; i < indexOfName; ++i)
+                for (var i = 0; i < value.Length && value[i] != ';' && value[i] != '\n' && value[i] != '\r'; ++i)
                 {
                     if (value[i] != ',') continue;
                     ++countComma;

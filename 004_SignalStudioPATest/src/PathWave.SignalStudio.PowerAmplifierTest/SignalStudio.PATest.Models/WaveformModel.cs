@@ -802,7 +802,7 @@ namespace SignalStudio.PATest.Models
                 }
             }
 
-            var localSettings = NullChecks.Return(Owner as PATestApplication, x => x.Get<LocalSettings>() as PATestLocalSettings);
+            var localSettings = NullChecks.Return(Owner as PATestApplication, x => x.Get<LocalSettings>() as PATestLocalSettings, null);
 
             if (currentSetting == FileTypeSetting || currentSetting == WaveformTypeSetting)
             {

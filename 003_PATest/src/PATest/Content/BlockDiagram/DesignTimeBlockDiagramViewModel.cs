@@ -1,11 +1,9 @@
 using System.Windows;
 using Caliburn.Micro;
 using SignalStudio.Hardware.Capture;
-using SignalStudio.Hardware.CaptureRF;
 using SignalStudio.Hardware.EnvelopePlayback;
 using SignalStudio.Hardware.Playback;
 using SignalStudio.PATest.Models;
-using SignalStudio.Models.EnvelopePlaybackModel;
 
 namespace SignalStudio.PATest.Content.BlockDiagram
 {

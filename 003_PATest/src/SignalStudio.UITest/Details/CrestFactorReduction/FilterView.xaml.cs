@@ -6,7 +6,6 @@ using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.Charts;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
 using System.Diagnostics;
-using Microsoft.Research.DynamicDataDisplay.Navigation;
 
 namespace SignalStudio.PATest.Details.CrestFactorReduction
 {

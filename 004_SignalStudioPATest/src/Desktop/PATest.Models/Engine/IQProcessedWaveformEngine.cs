@@ -436,7 +436,7 @@ namespace SignalStudio.PATest.Engine
 
         private void ReadUserDefinedWaveform(string fileName, double sampleRate)
         {
-            SignalStudio.Engine.IQFile file = null;
+            IQFile file = null;
             if (this.m_fileType == FileTypeEnum.Text)
             {
                 if(fileName.IndexOf(",") < 0)

@@ -9,7 +9,6 @@ using SignalStudio.Hardware.Playback;
 using SignalStudio.PATest.Engine;
 using SignalStudio.PATest.Measurement.ACP;
 using SignalStudio.PATest.Models;
-using SignalStudio.PATest.Models.Engine;
 
 namespace SignalStudio.PATest.Engine
 {

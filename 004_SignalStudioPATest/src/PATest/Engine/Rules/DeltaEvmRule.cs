@@ -1,4 +1,6 @@
 using System;
+using SignalStudio.Hardware.Capture;
+using SignalStudio.Hardware.Playback;
 using SignalStudio.PATest.Models;
 
 namespace SignalStudio.PATest.Engine

@@ -1,4 +1,7 @@
 using System;
+using SignalStudio.Hardware.Capture;
+using SignalStudio.Hardware.Playback;
+using SignalStudio.PATest.Measurement.ACP;
 using SignalStudio.PATest.Models;
 using System.Linq;
 using System.Threading;

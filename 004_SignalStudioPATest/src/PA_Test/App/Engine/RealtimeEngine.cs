@@ -19,7 +19,7 @@ namespace SignalStudio.PATest.Engine
 
         public override void Initialize()
         {
-            if (this.App.ConfigurationModel.Mode == ApplicationMode.File)
+            if (this.App.ConfigurationModel.Mode == Mode.File)
             {
                 throw new System.InvalidOperationException();
             }

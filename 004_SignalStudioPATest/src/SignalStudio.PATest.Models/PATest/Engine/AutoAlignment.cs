@@ -46,8 +46,8 @@ namespace SignalStudio.PATest.Engine
             Rule.SetAverage(false);
             double[] searchSpace = GetSearchSpace(app.EnvelopeTrackingModel.Delay, PreknownDelay(app), nPoint, gridStep);
             double delay = SweepAndFind(searchSpace);
-            if (app.CaptureManager.CurrentModel.TriggerSource != SignalStudio.Hardware.Capture.SATriggerSource.SoftTrigger
-                && app.CaptureManager.CurrentModel.TriggerSource != SignalStudio.Hardware.Capture.SATriggerSource.AutoTrigger)
+            if (app.CaptureManager.CurrentModel.TriggerSource != SATriggerSource.SoftTrigger
+                && app.CaptureManager.CurrentModel.TriggerSource != SATriggerSource.AutoTrigger)
             {
                 Rule.SetAverage(true);
             }

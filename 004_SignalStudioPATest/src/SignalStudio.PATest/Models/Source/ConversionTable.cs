@@ -12,6 +12,11 @@ namespace SignalStudio.PATest.Models
         AbsoluteRFOutputVoltage = 1,
         [Description("Override Absolute RF")]
         OverrideAbsoluteRF = 2,
+        Normalized = NormalizedIQAmplitude,
+        NormalizedEnvelope = NormalizedIQAmplitude,
+        NormalizedToPaPlusLoss = NormalizedIQAmplitude,
+        AbsoluteRfInput = AbsoluteRFOutputVoltage,
+        Pout = AbsoluteRFOutputVoltage,
     }
     [TypeConverterAttribute(typeof(EnumDescConverter))]
     public enum FileTypeEnum
@@ -25,7 +30,9 @@ namespace SignalStudio.PATest.Models
         [Description("64-bit Float")]
         Double = 3,
         [Description("32-bit Float")]
-        Single = 4
+        Single = 4,
+        [Description("CSV / Text")]
+        Text = CsvOrText
     }
     public enum InstrumentStateRegister
     {

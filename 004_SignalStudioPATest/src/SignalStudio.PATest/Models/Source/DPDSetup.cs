@@ -26,7 +26,17 @@ namespace SignalStudio.PATest.Models
         [Description("User-defined Executable")]
         UserDefined = 3,
         [Description("User-defined MATLAB Script")]
-        MathScript = 4
+        MathScript = 4,
+        [Description("Memory Polynomial")]
+        MemPoly = MemoryPolynomial,
+        [Description("Memory Polynomial")]
+        Memory = MemoryPolynomial,
+        [Description("Look-up Table")]
+        IQLut = Lut,
+        [Description("User-defined Executable")]
+        UserDefinedCurves = UserDefined,
+        [Description("User-defined MATLAB Script")]
+        Matlab = MathScript
     }
 
     public enum AlignmentCriteria
@@ -34,7 +44,13 @@ namespace SignalStudio.PATest.Models
         [Description("AM-AM")]
         AMAM = 0,
         [Description("ACP")]
-        ACP = 1
+        ACP = 1,
+        DeltaEvmamAm = AMAM,
+        ErrorVectorMagnitude = AMAM,
+        [Description("Minimum Power")]
+        MinPower = 2,
+        [Description("Maximum RF")]
+        MaxRF = 3
     }
 
     public enum MeasurementDisplayOption

@@ -9,7 +9,19 @@ namespace SignalStudio.PATest.Models
         [Description("Extract and Apply")]
         ExtractAndApply = 0,
         [Description("Apply Only")]
-        ApplyOnly = 1
+        ApplyOnly = 1,
+        [Description("Extract and Apply")]
+        Extract = ExtractAndApply,
+        [Description("Extract and Apply")]
+        Natural = ExtractAndApply,
+        [Description("Extract and Apply")]
+        Run = ExtractAndApply,
+        [Description("Apply Only")]
+        Hardware = ApplyOnly,
+        [Description("Apply Only")]
+        Simulate = ApplyOnly,
+        [Description("Apply Only")]
+        AmAmAmPmToDPD = ApplyOnly
     }
     public enum ModelIdentificationAlgorithmEnum
     {

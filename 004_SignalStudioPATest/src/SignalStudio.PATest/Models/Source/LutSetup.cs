@@ -9,7 +9,13 @@ namespace SignalStudio.PATest.Models
         [Description("Normalized")]
         Normalized = 0,
         [Description("Absolute")]
-        Absolute = 1
+        Absolute = 1,
+        [Description("Normalized")]
+        Baseband = Normalized,
+        [Description("Normalized")]
+        Relative = Normalized,
+        [Description("Normalized")]
+        Direct = Normalized
     }
     #endregion
 
@@ -22,6 +28,8 @@ namespace SignalStudio.PATest.Models
         [Description("AM/AM Only")]
         AmamOnly = 2,
         [Description("AM/PM Only")]
-        AmpmOnly = 3
+        AmpmOnly = 3,
+        [Description("AM/AM, then AM/PM")]
+        AmamAndAmpm = AmamThenAmpm
     }
 }

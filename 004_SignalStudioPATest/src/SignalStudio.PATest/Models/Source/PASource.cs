@@ -25,6 +25,7 @@ namespace SignalStudio.PATest.Models
         Realtime = 1,
         [Description("Analysis")]
         Analysis = 2,
+        File = Analysis,
         Normal = Arb,
         Baseband = Arb
     }

@@ -9,7 +9,12 @@ namespace SignalStudio.PATest.Models
         [Description("Big Endian 16 bits")]
         BigEndian16bit = 0,
         [Description("MATLAB")]
-        Matlab = 1
+        Matlab = 1,
+        Binary = BigEndian16bit,
+        BinFile = BigEndian16bit,
+        SignedInt16 = BigEndian16bit,
+        [Description("Little Endian 16 bits")]
+        LittleEndian = 2
     }
     #endregion
 
@@ -20,6 +25,7 @@ namespace SignalStudio.PATest.Models
         [Description("From Predistorted Signal")]
         Predistorted = 1,
         [Description("User Defined")]
-        UserDefined = 2
+        UserDefined = 2,
+        Unpredistorted = NonPredistorted
     }
 }

@@ -9,7 +9,11 @@ namespace SignalStudio.PATest.Models
         [Description("Envelope Signal Generator")]
         EnvelopeSignalGenerator = 0,
         [Description("RF Signal Generator")]
-        SignalGenerator = 1
+        SignalGenerator = 1,
+        BasebandGenerator = SignalGenerator,
+        SignalGenerator1 = SignalGenerator,
+        [Description("Signal Analyzer")]
+        SignalAnalyzer = 2
     }
     public enum WlanGuardInterval
     {

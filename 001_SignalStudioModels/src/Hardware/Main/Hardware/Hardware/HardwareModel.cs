@@ -14,16 +14,16 @@ namespace SignalStudio.Hardware
     {
         // Model Setting must Reset before use these setting name in uI.
         public StringSetting NameSetting = new StringSetting("Name")
-                                            .Resettable();
+                                            .Resettable(false);
 
         public StringSetting DisplayNameSetting = new StringSetting("DisplayName")
                                             .ReadOnly()
-                                            .Resettable()
+                                            .Resettable(false)
                                             .Copyable();
 
         public Int32Setting SequenceSetting = new Int32Setting("Sequence")
                                             .ReadOnly()
-                                            .Resettable()
+                                            .Resettable(false)
                                             .Copyable();
 
         public Int32Setting NumberOfChannelsSetting = new Int32Setting("NumberOfChannels")

@@ -22,6 +22,14 @@ namespace SignalStudio
         }
 
         /// <summary>
+        /// Reads the bytes of the file the string names.
+        /// </summary>
+        public static byte[] ReadBytes(this string path)
+        {
+            return Tools.ReadBytes(path);
+        }
+
+        /// <summary>
         /// Convert string to boolean.
         /// </summary>
         /// <param name="input"></param>

@@ -1,4 +1,5 @@
 using System.ComponentModel.Composition;
+using Caliburn.Micro;
 using SignalStudio.Controls;
 using SignalStudio.MultiBandPATest.Models;
 

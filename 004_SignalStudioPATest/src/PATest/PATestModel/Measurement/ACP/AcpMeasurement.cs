@@ -105,6 +105,11 @@ namespace SignalStudio.PATest.Measurement.ACP
             return true;
         }
 
+        public override void Run(Connection connection = null)
+        {
+            MeasurementAcp(connection, ref m_Application.MeasurementManager.NoneDpdMeasureResult.AcpResult, true);
+        }
+
         public bool MeasurementAcp(Connection connection, ref AcpMeasurmentResult result, bool doAutoRange)
         {
 
@@ -460,7 +465,7 @@ namespace SignalStudio.PATest.Measurement.ACP
         {
             var result = new AcpMeasurmentResult();
 
-            if (acpModel.SignalAnalyzerState == EnumSignalAnalyzerState.UserDefined)
+            if (acpModel.SignalAnalyzerState == InstrumentStateRegister.None)
             {
                 AcpMeasurmentSetting acpMeasurmentSetting = acpModel?.AcpSettings;
                 if (acpMeasurmentSetting == null || acpMeasurmentSetting == null)

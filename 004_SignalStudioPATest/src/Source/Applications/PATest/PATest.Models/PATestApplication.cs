@@ -79,7 +79,7 @@ namespace SignalStudio.PATest.Models
 
         [ImportingConstructor]
         public PATestApplication(PlaybackManager playbackManager, EnvelopePlaybackManager envelopePlaybackManager,
-            CaptureManager captureManager, PAEAnalyzerManager paeAnalyzerManager,InstrumentService instrumentService=null)
+            CaptureManager captureManager, PAEAnalyzerManager paeAnalyzerManager,[Import(AllowDefault = true)] InstrumentService instrumentService=null)
         {
             if (playbackManager != null)
             {
@@ -2258,7 +2258,7 @@ namespace SignalStudio.PATest.Models
 
         public void UpdateMeasureResult()
         {
-            Get<Invoke>()
+            this.Get<Invoke>()
                 .Do(x =>
                 x.OnUIThreadAsync(() =>
                 MeasurementManager.ReportMeasureResult()));
@@ -2653,7 +2653,7 @@ namespace SignalStudio.PATest.Models
 
                 waveform.IsSecure = true;
 
-                waveform.UpdateExportService(Get<ExportServiceBase>());
+                waveform.UpdateExportService(this.Get<ExportServiceBase>());
                 waveform.Export(fileName);
             }
         }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SignalStudio.Engine.Numerics;
+using static SignalStudio.Engine.Numerics;
 using DotNumerics.LinearAlgebra.CSLapack;
 using SignalStudio;
 using SignalStudio.PATest.Measurement;
@@ -59,8 +59,8 @@ namespace SignalStudio.PATest.Engine
             if (amamlut == null || ampmlut == null)
             {
                 NewDPD = true;
-                amamlut = new SignalStudio.PATest.Models.ModelCollection<AmamMapping>();
-                ampmlut = new SignalStudio.PATest.Models.ModelCollection<SignalStudio.PATest.Models.AmpmMapping>();
+                amamlut = new ModelCollection<AmamMapping>();
+                ampmlut = new ModelCollection<SignalStudio.PATest.Models.AmpmMapping>();
                 for (int i = 0; i < lutSize; i++)
                 {
                     amamlut.Add(new AmamMapping());

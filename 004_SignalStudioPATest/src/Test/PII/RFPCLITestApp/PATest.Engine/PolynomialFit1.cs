@@ -1,6 +1,6 @@
 using System;
 using DotNumerics.LinearAlgebra.CSLapack;
-using SignalStudio.Engine.Numerics;
+using static SignalStudio.Engine.Numerics;
 
 namespace SignalStudio.PATest.Engine
 {

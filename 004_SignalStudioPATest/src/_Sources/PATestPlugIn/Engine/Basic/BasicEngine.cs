@@ -501,13 +501,13 @@ namespace SignalStudio.PATest.Engine
                 this.DpdDownloader.Waveform.WaveformName = "DPD";
             }
 
-            iqDownloader.Waveform.Feature = this.App.CreateFeatureText2(
+            iqDownloader.Waveform.Feature = PATestFeatureMethods.CreateFeatureText2(this.App, 
                 this.WaveformReader.Output.Feature, this.App.PlaybackManager.CurrentModel.GetExtOptions());
 
             if (App.EnvelopeTrackingModel.Enabled)
             {
                 var x = iqDownloader;
-                if (DpdDownloader == iqDownloader && App.EnvelopeTrackingModel.EnvelopeSource == EnvelopeSourceType.EvmIQOut)
+                if (DpdDownloader == iqDownloader && App.EnvelopeTrackingModel.EnvelopeSource == EnvelopeSource.NonPredistorted)
                 {
                     x = ReferenceDownloader;
                 }

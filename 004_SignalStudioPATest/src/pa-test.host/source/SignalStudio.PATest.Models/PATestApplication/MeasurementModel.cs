@@ -850,7 +850,7 @@ namespace SignalStudio.PATest.Models
                 }
                 int lenw = xData.Length;
 
-                Engine.Numerics.PolyDataFit(out polys, order, xData, yData, lenw);
+                SignalStudio.Engine.Numerics.PolyDataFit(out polys, order, xData, yData, lenw);
 
                 flag = true;
             }

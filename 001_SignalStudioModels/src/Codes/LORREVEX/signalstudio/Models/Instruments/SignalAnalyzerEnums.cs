@@ -33,7 +33,9 @@ namespace SignalStudio
         TriggerSourceVideoPowerLevel400Mv,
         TriggerSourceExternal,
         TriggerSourceExternal2,
-        TriggerSourceTriggerPort
+        TriggerSourceTriggerPort,
+        SoftTrigger,
+        AutoTrigger
     }
 
     /// <summary>

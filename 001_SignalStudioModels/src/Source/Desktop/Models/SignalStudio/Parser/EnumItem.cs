@@ -150,7 +150,7 @@ namespace SignalStudio
           names[i] = fields[i].Name;
         }
         NameValue = Enumerable.Range(0, names.Length).ToDictionary(i => names[i], i => int32Values[i]);
-        ValueName = Enumerable.Range(0, int32Values.Length).ToDictionary(i => int32Values[i], i => names[i]);
+        ValueName = Enumerable.Range(0, int32Values.Length).GroupBy(i => int32Values[i]).ToDictionary(g => g.Key, g => names[g.First()]);
       }
     }
 

@@ -587,7 +587,7 @@ namespace SignalStudio
                 return;
             }
 
-            directory = directory.Replace("/", "\\");
+            directory = directory.Replace('/', Path.DirectorySeparatorChar);
             if (directory == "\\" || directory.EndsWith(":", StringComparison.Ordinal))
             {
                 return;
@@ -948,7 +948,7 @@ namespace SignalStudio
                 return;
             }
 
-            path = path.Replace("/", "\\");
+            path = path.Replace('/', Path.DirectorySeparatorChar);
             try
             {
                 if (File.Exists(path))
@@ -986,7 +986,7 @@ namespace SignalStudio
                 return;
             }
 
-            path = path.Replace("/", "\\");
+            path = path.Replace('/', Path.DirectorySeparatorChar);
             if (File.Exists(path))
             {
                 RemoveReadOnly(new FileInfo(path));

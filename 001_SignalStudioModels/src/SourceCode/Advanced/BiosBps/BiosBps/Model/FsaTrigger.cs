@@ -57,7 +57,17 @@ namespace SignalStudio
         /// <summary>Arbitrary waveform.</summary>
         Arb,
         /// <summary>Constant high or low.</summary>
-        DC
+        DC,
+        /// <summary>Arbitrary waveform, by its long SCPI name.</summary>
+        Arbitrary,
+        /// <summary>Arbitrary waveform.</summary>
+        ArbWaveForm,
+        /// <summary>User waveform.</summary>
+        User,
+        /// <summary>A built-in function.</summary>
+        Func,
+        /// <summary>Amplitude waveform.</summary>
+        Amplitude
     }
 
     /// <summary>

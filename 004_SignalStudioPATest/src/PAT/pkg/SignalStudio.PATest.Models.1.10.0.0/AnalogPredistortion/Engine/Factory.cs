@@ -7,7 +7,6 @@ using SignalStudio.Hardware.Capture;
 using SignalStudio.Hardware.EnvelopePlayback;
 using SignalStudio.Hardware.Playback;
 using SignalStudio.PATest.Models;
-using SignalStudio.Server.PATest;
 
 namespace SignalStudio.PATest.Engine
 {
@@ -41,7 +40,7 @@ namespace SignalStudio.PATest.Engine
 			}
 			else if (app.WaveformModel.WaveformType == WaveformType.InstrumentWaveform)
 			{
-				if (app.WaveformModel.WaveformLocation == WaveformLocationEnum.Host)
+				if (app.WaveformModel.WaveformLocation == WaveformLocation.PC)
 				{
 					reader = new SignalStudioFileReader(app.WaveformModel.FileName);
 				}

@@ -5,8 +5,6 @@ using SignalStudio.Hardware;
 using SignalStudio.Hardware.Playback;
 using ModeEnum = SignalStudio.PATest.Models.Mode;
 using SignalStudio.PATest.Models;
-using SignalStudio.Server.PATest;
-using SignalStudio.Server.SweepRunner;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

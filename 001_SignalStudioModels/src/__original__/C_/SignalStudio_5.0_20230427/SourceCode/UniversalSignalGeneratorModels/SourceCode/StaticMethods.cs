@@ -373,7 +373,7 @@ namespace SignalStudio
                 return;
             }
 
-            path = path.Replace("/", "\\");
+            path = path.Replace('/', Path.DirectorySeparatorChar);
             try
             {
                 if (File.Exists(path))
@@ -410,7 +410,7 @@ namespace SignalStudio
                 return;
             }
 
-            path = path.Replace("/", "\\");
+            path = path.Replace('/', Path.DirectorySeparatorChar);
             if (File.Exists(path))
             {
                 RemoveReadOnly(new FileInfo(path));
@@ -505,7 +505,7 @@ namespace SignalStudio
                 return;
             }
 
-            directory = directory.Replace("/", "\\");
+            directory = directory.Replace('/', Path.DirectorySeparatorChar);
             if (directory == "\\" || directory.EndsWith(":", StringComparison.Ordinal))
             {
                 return;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Caliburn.Micro;
-using Microsoft.Research.DynamicDataDisplay.Filters;
 using Microsoft.Research.DynamicDataDisplay.ViewportRestrictions;
 using Newtonsoft.Json.Linq;
 using System.Windows.Media;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using Caliburn.Micro;
 using System.ComponentModel.Composition;
-using SignalStudio.Controls.Xaml;
 using SignalStudio.PATest.Models;
 using SignalStudio.PATest.Bottom;
 using SignalStudio.PATest.Details;
@@ -22,7 +21,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Documents;
 using SignalStudio.Hardware;
-using SignalStudio.Controls.Graph.DockingManager.DockableContent;
 using SignalStudio.Hardware.MultiChannelAnalyzer;
 
 namespace SignalStudio.PATest.Content.BlockDiagram

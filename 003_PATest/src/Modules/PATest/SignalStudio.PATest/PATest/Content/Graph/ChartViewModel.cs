@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel.Composition;
 using System.ComponentModel;
-using SignalStudio.Controls.Graph.DockingManager.DockableContent;
 using Caliburn.Micro;
 using SignalStudio.PATest.Models;
 using SignalStudio.PATest.Content.Graph.Traces;

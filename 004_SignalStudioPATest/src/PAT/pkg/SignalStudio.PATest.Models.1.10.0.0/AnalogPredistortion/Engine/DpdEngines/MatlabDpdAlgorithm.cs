@@ -4,7 +4,6 @@ using SignalStudio.Engine;
 using SignalStudio.Hardware;
 using SignalStudio.Hardware.Playback;
 using SignalStudio.PATest.Models;
-using SignalStudio.Server.PATest;
 using MatlabServiceBase = SignalStudio.MatlabServiceBase;
 
 
