@@ -21,8 +21,16 @@ namespace SignalStudio.Host
 
             var types = Directory.GetFiles(directory, "SignalStudio.*.dll")
                 .SelectMany(LoadableTypes)
-                .Where(Loads)
                 .ToArray();
+
+            // A type whose fields are of a type that fails to load fails in turn: filter until none fails.
+            int count;
+            do
+            {
+                count = types.Length;
+                types = types.Where(Loads).ToArray();
+            }
+            while (types.Length != count);
             var container = new CompositionContainer(new TypeCatalog(types));
             this.Manager = container.GetExportedValue<ApplicationManager>();
             this.Log = new ConsoleLog();
@@ -78,8 +86,13 @@ namespace SignalStudio.Host
 
         private static string Format(object value)
         {
-            var sequence = value as System.Collections.IEnumerable;
-            return sequence == null || value is string ? Convert.ToString(value) : string.Join(", ", sequence.Cast<object>());
+            var array = value as Array;
+            if (array == null)
+            {
+                return Convert.ToString(value);
+            }
+
+            return array.GetType().GetElementType().IsPrimitive ? string.Join(", ", array.Cast<object>()) : array.Length + " values";
         }
 
         // Mono has no WPF: a type that derives from a WPF class, or has members of WPF types, cannot load, so only the types that load are composed.
@@ -92,6 +105,12 @@ namespace SignalStudio.Host
                 foreach (var member in type.GetFields(all).Cast<MemberInfo>().Concat(type.GetProperties(all)).Concat(type.GetMethods(all)).Concat(type.GetConstructors(all)))
                 {
                     member.GetCustomAttributes(false);
+                }
+
+                // Mono fails on a field of a type that does not load only when the field's type is read.
+                foreach (var field in type.GetFields(all))
+                {
+                    field.FieldType.GetFields(all);
                 }
 
                 return true;

@@ -189,6 +189,11 @@ namespace InstrumentSimulator
             return files.TryGetValue(FileKey(name), out data) ? data : null;
         }
 
+        public void Store(string name, byte[] data)
+        {
+            lock (Sync) files[FileKey(name)] = data;
+        }
+
         long Used() { return files.Values.Sum(x => (long)x.Length); }
 
         // "used,free,"NAME,TYPE,SIZE",..." of the files under a memory name (WFM1, MKR1, a folder) or of all files

@@ -21,6 +21,7 @@ namespace InstrumentSimulator
         static int Main(string[] args)
         {
             var ports = new Dictionary<string, string> { { "sg", "5025" }, { "awg", "5026" }, { "sa", "5027" }, { "scope", "5028" } };
+            int ftp = 0;
             var pa = new Amplifier();
             for (int i = 0; i < args.Length; i++)
             {
@@ -29,8 +30,9 @@ namespace InstrumentSimulator
                 if (name == "help" || name == "h" || i + 1 >= args.Length)
                 {
                     Console.WriteLine("InstrumentSimulator [--sg 5025[,5029...]] [--awg 5026] [--sa 5027] [--scope 5028] (port 0: none)");
-                    Console.WriteLine("    [--gain 20] [--psat 30] [--smooth 2] [--ampm 10] [--noise -150] [--log]");
+                    Console.WriteLine("    [--gain 20] [--psat 30] [--smooth 2] [--ampm 10] [--noise -150] [--ftp 21] [--log]");
                     Console.WriteLine("  amplifier between generators and analyzer: gain dB, saturated output dBm, Rapp smoothness, AM/PM at saturation in degrees, analyzer noise dBm/Hz");
+                    Console.WriteLine("  --ftp: the first generator's FTP server for secure waveform downloads (LAN generators are reached on port 21)");
                     return name == "help" || name == "h" ? 0 : 2;
                 }
                 var value = args[++i];
@@ -43,6 +45,7 @@ namespace InstrumentSimulator
                     case "smooth": pa.Smoothness = v; break;
                     case "ampm": pa.AmPmDeg = v; break;
                     case "noise": pa.NoiseDbmPerHz = v; break;
+                    case "ftp": ftp = (int)v; break;
                     default: Console.Error.WriteLine("unknown option --" + name); return 2;
                 }
             }
@@ -62,6 +65,11 @@ namespace InstrumentSimulator
                     new Thread(() => Accept(listener, instrument)) { IsBackground = true }.Start();
                     Console.WriteLine("{0,-6} {1,-40} TCPIP0::127.0.0.1::{2}::SOCKET", kind, instrument.Identity, port);
                 }
+            }
+            if (ftp > 0 && bench.Generators.Count > 0)
+            {
+                FtpServer.Start(ftp, bench.Generators[0]);
+                Console.WriteLine("{0,-6} {1,-40} ftp://127.0.0.1:{2}/", "ftp", bench.Generators[0].Identity, ftp);
             }
             Console.WriteLine("ready");
             Thread.Sleep(Timeout.Infinite);

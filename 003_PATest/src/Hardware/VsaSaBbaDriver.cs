@@ -221,8 +221,8 @@ namespace SignalStudio
                 app.Measurements["PowerSupply"].Frequency.IsPointsAuto = true;
                 app.Measurements["PowerSupply"].Frequency.Span = vsaMeasuerments[0].BandWidth;
                 app.Measurements["PowerSupply"].Time.Length = vsaMeasuerments[0].CaptureTimeLength;
-                app.Measurements["PowerSupply"].Input.Analog.Channels[0].Impedance = vsaMeasuerments[0].Channels[0].inputImpedance == InputImpedanceEnum.OpenCircuit ? 1000000 : 50;
-                app.Measurements["PowerSupply"].Input.Analog.Channels[1].Impedance = vsaMeasuerments[0].Channels[1].inputImpedance == InputImpedanceEnum.OpenCircuit ? 1000000 : 50;
+                app.Measurements["PowerSupply"].Input.Analog.Channels[0].Impedance = vsaMeasuerments[0].Channels[0].inputImpedance == InputImpedanceEnum._1_MOhms ? 1000000 : 50;
+                app.Measurements["PowerSupply"].Input.Analog.Channels[1].Impedance = vsaMeasuerments[0].Channels[1].inputImpedance == InputImpedanceEnum._1_MOhms ? 1000000 : 50;
                 foreach (var channel in app.Measurements["PowerSupply"].Input.Analog.Channels)
                 {
                     channel.Coupling = AnalogChannelCoupling.Dc;
@@ -279,7 +279,7 @@ namespace SignalStudio
                 app.Measurements["PowerSupply"].Frequency.IsPointsAuto = true;
                 app.Measurements["PowerSupply"].Frequency.Span = vsaMeasuerments[0].BandWidth;
                 app.Measurements["PowerSupply"].Time.Length = vsaMeasuerments[0].CaptureTimeLength;
-                app.Measurements["PowerSupply"].Input.Analog.Channels[0].Impedance = vsaMeasuerments[0].Channels[0].inputImpedance == InputImpedanceEnum.OpenCircuit ? 1000000 : 50;
+                app.Measurements["PowerSupply"].Input.Analog.Channels[0].Impedance = vsaMeasuerments[0].Channels[0].inputImpedance == InputImpedanceEnum._1_MOhms ? 1000000 : 50;
                 app.Measurements["PowerSupply"].Input.Analog.Channels[0].Coupling = AnalogChannelCoupling.Dc;
                 app.Measurements["PowerSupply"].Input.Analog.Channels[0].Connection = AnalogChannelConnection.Normal;
                 app.Measurements["PowerSupply"].Input.Analog.Channels[0].RefImpedanceIsConnection = false;

@@ -14,17 +14,17 @@ namespace SignalStudio.PAE
         {
             PAEAnalyzer1AddressSetting = new StringSetting(nameof(PAEAnalyzer1Address)).Resettable().Init(string.Empty).Text("PAEAnalyzer1 Address", "1. Configuration").Converter(new AddressConverter()).Editor(new AddressEditor()).DisplayIndex(1);
 
-            PowerSupplyVoltageMeasurementChannelSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.ScopeChannelEnum>(nameof(PowerSupplyVoltageMeasurementChannel)).Text("Vcc Measurement Channel", catBasic).Init(Hardware.MultiChannelAnalyzer.ScopeChannelEnum.Ch1).DisplayIndex(10);
+            PowerSupplyVoltageMeasurementChannelSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.ScopeChannelEnum>(nameof(PowerSupplyVoltageMeasurementChannel)).Text("Vcc Measurement Channel", catBasic).Init(Hardware.MultiChannelAnalyzer.ScopeChannelEnum.Channel1).DisplayIndex(10);
 
-            PowerSupplyVoltageMeasurementImpedanceSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.InputImpedanceEnum>(nameof(PowerSupplyVoltageMeasurementImpedance)).Text("Vcc Measurement Channel Impedance", catBasic).Init(Hardware.MultiChannelAnalyzer.InputImpedanceEnum.OneMegaOhm).DisplayIndex(20);
+            PowerSupplyVoltageMeasurementImpedanceSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.InputImpedanceEnum>(nameof(PowerSupplyVoltageMeasurementImpedance)).Text("Vcc Measurement Channel Impedance", catBasic).Init(Hardware.MultiChannelAnalyzer.InputImpedanceEnum._1_MOhms).DisplayIndex(20);
 
-            PowerSupplyCurrentMeasurementChannelSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.ScopeChannelEnum>(nameof(PowerSupplyCurrentMeasurementChannel)).Text("IccMeasurementChannel", catBasic).Init(Hardware.MultiChannelAnalyzer.ScopeChannelEnum.Ch2).DisplayIndex(30);
+            PowerSupplyCurrentMeasurementChannelSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.ScopeChannelEnum>(nameof(PowerSupplyCurrentMeasurementChannel)).Text("IccMeasurementChannel", catBasic).Init(Hardware.MultiChannelAnalyzer.ScopeChannelEnum.Channel2).DisplayIndex(30);
 
-            PowerSupplyCurrentMeasurementImpedanceSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.InputImpedanceEnum>(nameof(PowerSupplyCurrentMeasurementImpedance)).Text("Icc Measurement Channel Impedance", catBasic).Init(Hardware.MultiChannelAnalyzer.InputImpedanceEnum.OneMegaOhm).DisplayIndex(40);
+            PowerSupplyCurrentMeasurementImpedanceSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.InputImpedanceEnum>(nameof(PowerSupplyCurrentMeasurementImpedance)).Text("Icc Measurement Channel Impedance", catBasic).Init(Hardware.MultiChannelAnalyzer.InputImpedanceEnum._1_MOhms).DisplayIndex(40);
 
-            RFMeasurementChannelSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.ScopeChannelEnum>(nameof(RFMeasurementChannel)).Text("RFMeasurementChannel",catBasic).Init(Hardware.MultiChannelAnalyzer.ScopeChannelEnum.Ch3).DisplayIndex(50);
+            RFMeasurementChannelSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.ScopeChannelEnum>(nameof(RFMeasurementChannel)).Text("RFMeasurementChannel",catBasic).Init(Hardware.MultiChannelAnalyzer.ScopeChannelEnum.Channel3).DisplayIndex(50);
 
-            RFMeasurementImpedanceSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.InputImpedanceEnum>(nameof(RFMeasurementImpedance)).Text("RF Measurement Impedance", catBasic).Init(Hardware.MultiChannelAnalyzer.InputImpedanceEnum.FiftyOhm).DisplayIndex(60).ReadOnly();
+            RFMeasurementImpedanceSetting = new EnumSetting<Hardware.MultiChannelAnalyzer.InputImpedanceEnum>(nameof(RFMeasurementImpedance)).Text("RF Measurement Impedance", catBasic).Init(Hardware.MultiChannelAnalyzer.InputImpedanceEnum._50_Ohms).DisplayIndex(60).ReadOnly();
 
             FrequencySetting = new DoubleSetting(nameof(Frequency)).Text("Frequency Center", catBasic).Converter(new Frequency<Digit.D0>()).Init(1.0e9, -80.0e9, 80.0e9).DisplayIndex(70);
 
@@ -35,7 +35,7 @@ namespace SignalStudio.PAE
                     SATriggerSource.External2, SATriggerSource.IqHs, SATriggerSource.IFNotch, SATriggerSource.Video, SATriggerSource.RFBurst);
             TriggerDelaySetting = new DoubleSetting(nameof(TriggerDelay)).Text("Trigger Delay", catBasic).Converter(new ShortTime()).Init(0.0, -0.15, 0.100).DisplayIndex(100);
             CaptureLengthSetting = new Int64Setting(nameof(CaptureLength)).Text("Capture Sample Length", catBasic).Converter(new Samples()).Init(50000, 1000, Int64.MaxValue, 2).DisplayIndex(110);
-            CaptureTimeLengthSetting = new DoubleSetting(nameof(CaptureTimeLength)).Text("Capture Time Length", catBasic).Converter(new ShortTime()).Init(0.1e-3, 0.1e-3, 0.5e-3).Visible().DisplayIndex(130);
+            CaptureTimeLengthSetting = new DoubleSetting(nameof(CaptureTimeLength)).Text("Capture Time Length", catBasic).Converter(new ShortTime()).Init(0.1e-3, 0.1e-3, 0.5e-3).Visible(true).DisplayIndex(130);
             PowerSupplySignalMeasurementBandwidthSetting = new DoubleSetting(nameof(PowerSupplySignalMeasurementBandwidth)).Text("Power Supply Signal Measurement Bandwidth", catBasic).Init(50.0e3, 10.0e3, 100e9).Visible(false).DisplayIndex(131);
             RFSignalMeasurementBandwidthSetting = new DoubleSetting(nameof(RFSignalMeasurementBandwidth)).Text("RF Signal Measurement Bandwidth", catBasic).Init(50.0e3, 10.0e3, 100e9).Visible(false).DisplayIndex(132);
 

@@ -72,15 +72,15 @@ namespace SignalStudio.PAE
                 Converter(new AddressConverter()).Editor(new AddressEditor()).DisplayIndex(2);
             NewIdentitySetting = new StringSetting("NewIdentity").Init(string.Empty).Text("Instrument", "1. Configuration").Gray(true).DisplayIndex(20);
 
-            PowerSupplyVoltageMeasurementChannelSetting = new EnumSetting<ScopeChannelEnum>("PowerSupplyVoltageMeasurementChannel").Init<ScopeChannelEnum>(ScopeChannelEnum.Channel0).
+            PowerSupplyVoltageMeasurementChannelSetting = new EnumSetting<ScopeChannelEnum>("PowerSupplyVoltageMeasurementChannel").Init<ScopeChannelEnum>(ScopeChannelEnum.Channel1).
                 Text("Measurement Channel 1", catScope).DisplayIndex(10);
             PowerSupplyVoltageMeasurementImpedanceSetting = new EnumSetting<InputImpedanceEnum>("PowerSupplyVoltageMeasurementImpedance").
-                Init<InputImpedanceEnum>(InputImpedanceEnum.OneMeg).Text("Measurement Channel 1 Impedance", catScope).DisplayIndex(20);
+                Init<InputImpedanceEnum>(InputImpedanceEnum._1_MOhms).Text("Measurement Channel 1 Impedance", catScope).DisplayIndex(20);
 
-            PowerSupplyCurrentMeasurementChannelSetting = new EnumSetting<ScopeChannelEnum>("PowerSupplyCurrentMeasurementChannel").Init<ScopeChannelEnum>(ScopeChannelEnum.Channel1).
+            PowerSupplyCurrentMeasurementChannelSetting = new EnumSetting<ScopeChannelEnum>("PowerSupplyCurrentMeasurementChannel").Init<ScopeChannelEnum>(ScopeChannelEnum.Channel2).
                 Text("Measurement Channel 2", catScope).DisplayIndex(30);
             PowerSupplyCurrentMeasurementImpedanceSetting = new EnumSetting<InputImpedanceEnum>("PowerSupplyCurrentMeasurementImpedance").
-                Init<InputImpedanceEnum>(InputImpedanceEnum.OneMeg).Text("Measurement Channel 2 Impedance", catScope).DisplayIndex(40);
+                Init<InputImpedanceEnum>(InputImpedanceEnum._1_MOhms).Text("Measurement Channel 2 Impedance", catScope).DisplayIndex(40);
 
 
 
@@ -191,7 +191,7 @@ namespace SignalStudio.PAE
             channelList = new List<MeasurementChannel>();
             measuredChannel = new MeasurementChannel();
             measuredChannel.channelNumber = 0;//always channel 0 in port1
-            measuredChannel.inputImpedance = InputImpedanceEnum.Fifty;
+            measuredChannel.inputImpedance = InputImpedanceEnum._50_Ohms;
             channelList.Add(measuredChannel);
 
             measurement.Channels = channelList;
@@ -251,7 +251,7 @@ namespace SignalStudio.PAE
             channelList = new List<MeasurementChannel>();
             measuredChannel = new MeasurementChannel();
             measuredChannel.channelNumber = 0;//always channel 0 in port1
-            measuredChannel.inputImpedance = InputImpedanceEnum.Fifty;
+            measuredChannel.inputImpedance = InputImpedanceEnum._50_Ohms;
             channelList.Add(measuredChannel);
 
             measurement.Channels = channelList;

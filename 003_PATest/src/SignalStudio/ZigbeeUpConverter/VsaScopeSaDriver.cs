@@ -285,7 +285,7 @@ namespace SignalStudio
                 app.Measurements["PowerSupply1"].Frequency.IsPointsAuto = true;
                 app.Measurements["PowerSupply1"].Frequency.Span = vsaMeasuerments[0].BandWidth;
                 app.Measurements["PowerSupply1"].Time.Length = vsaMeasuerments[0].CaptureTimeLength;
-                (app.Measurements["PowerSupply1"].Input.Analog.Channels[0]).Impedance = (vsaMeasuerments[0].Channels[0].inputImpedance == InputImpedanceEnum.HighZ) ? 1e6 : 50;
+                (app.Measurements["PowerSupply1"].Input.Analog.Channels[0]).Impedance = (vsaMeasuerments[0].Channels[0].inputImpedance == InputImpedanceEnum._1_MOhms) ? 1e6 : 50;
                 foreach (var channel in app.Measurements["PowerSupply1"].Input.Analog.Channels)
                 {
                     channel.Coupling = AnalogChannelCoupling.DC;
@@ -310,7 +310,7 @@ namespace SignalStudio
                 app.Measurements["PowerSupply2"].Frequency.IsPointsAuto = true;
                 app.Measurements["PowerSupply2"].Frequency.Span = vsaMeasuerments[1].BandWidth;
                 app.Measurements["PowerSupply2"].Time.Length = vsaMeasuerments[1].CaptureTimeLength;
-                (app.Measurements["PowerSupply2"].Input.Analog.Channels[0]).Impedance = (vsaMeasuerments[1].Channels[0].inputImpedance == InputImpedanceEnum.HighZ) ? 1e6 : 50;
+                (app.Measurements["PowerSupply2"].Input.Analog.Channels[0]).Impedance = (vsaMeasuerments[1].Channels[0].inputImpedance == InputImpedanceEnum._1_MOhms) ? 1e6 : 50;
                 foreach (var channel in app.Measurements["PowerSupply2"].Input.Analog.Channels)
                 {
                     channel.Coupling = AnalogChannelCoupling.DC;

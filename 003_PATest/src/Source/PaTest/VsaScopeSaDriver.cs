@@ -257,8 +257,8 @@ namespace SignalStudio
                 app.Measurements["PowerSupply"].Frequency.IsPointsAuto = true;
                 app.Measurements["PowerSupply"].Frequency.Span = vsaMeasuerments[0].BandWidth;
                 app.Measurements["PowerSupply"].Time.Length = vsaMeasuerments[0].CaptureTimeLength;
-                app.Measurements["PowerSupply"].Input.Analog.Channels[0].Impedance = vsaMeasuerments[0].Channels[0].inputImpedance == Hardware.MultiChannelAnalyzer.InputImpedanceEnum.MegaOhms ? 1e6 : 50;
-                app.Measurements["PowerSupply"].Input.Analog.Channels[1].Impedance = vsaMeasuerments[0].Channels[1].inputImpedance == Hardware.MultiChannelAnalyzer.InputImpedanceEnum.MegaOhms ? 1e6 : 50;
+                app.Measurements["PowerSupply"].Input.Analog.Channels[0].Impedance = vsaMeasuerments[0].Channels[0].inputImpedance == Hardware.MultiChannelAnalyzer.InputImpedanceEnum._1_MOhms ? 1e6 : 50;
+                app.Measurements["PowerSupply"].Input.Analog.Channels[1].Impedance = vsaMeasuerments[0].Channels[1].inputImpedance == Hardware.MultiChannelAnalyzer.InputImpedanceEnum._1_MOhms ? 1e6 : 50;
 
                 foreach (AnalogChannel analog in app.Measurements["PowerSupply"].Input.Analog.Channels)
                 {

@@ -132,13 +132,13 @@ namespace SignalStudio.PATest.Details.Processing
             Complex[] outData;
             if (StartsWithT1Enabled)
             {
-                outData = Function.Concat<Complex>(emptyData1, waveformData, emptyData2, emptyData3);
+                outData = Function.Concat(emptyData1, waveformData, emptyData2, emptyData3);
                 MarkerPattern = string.Format("1,{0}", (emptyData1.Length + waveformData.Length) + emptyData2.Length);
                 WaveformStart = string.Format("{0},{1}", emptyData1.Length + 1, emptyData1.Length + 100);
             }
             else
             {
-                outData = Function.Concat<Complex>(waveformData, emptyData2, emptyData3, emptyData1);
+                outData = Function.Concat(waveformData, emptyData2, emptyData3, emptyData1);
                 MarkerPattern = string.Format("1,{0};{1},{2}", waveformData.Length + emptyData2.Length, waveformData.Length + emptyData2.Length + emptyData3.Length, outData.Length);
                 WaveformStart = string.Format("{0},{1}", 1, 100);
             }

@@ -47,12 +47,12 @@ namespace SignalStudio.PATest.Details.Processing
         {
             this.ProcessingModel.GenerateBurst();
             PATestApplication.WaveformModel.Marker1Bits = this.ProcessingModel.WaveformStart;
-            PATestApplication.WaveformModel.Marker1Mapping = Engine.Schema.MarkerMappingEnum.WaveformLength;
+            PATestApplication.WaveformModel.Marker1Mapping = MarkerMappingEnum.WaveformLength;
 
             if (this.ProcessingModel.MarkerIndex == 2)
             {
                 PATestApplication.WaveformModel.Marker2Bits = this.ProcessingModel.MarkerPattern;
-                PATestApplication.WaveformModel.Marker2Mapping = Engine.Schema.MarkerMappingEnum.WaveformLength;
+                PATestApplication.WaveformModel.Marker2Mapping = MarkerMappingEnum.WaveformLength;
             }
         }
     }

@@ -77,7 +77,7 @@ namespace SignalStudio.HardWare
 
         public Vsa_Scope_PAEAnalyzerModel()
         {
-            PAEModelSetting = CreateModelSetting(x => x.PAEModel, new Vsa_Scope_PAEModel());
+            PAEModelSetting = CreateModelSetting((Vsa_Scope_PAEAnalyzerModel x) => x.PAEModel).Init(new Vsa_Scope_PAEModel());
             DisplayName = "89600 VSA+Scope";
             this.Name = "89600 VSA+Scope";
             Sequence = 2;

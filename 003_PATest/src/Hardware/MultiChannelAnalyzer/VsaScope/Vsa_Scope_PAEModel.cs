@@ -135,23 +135,23 @@ namespace SignalStudio.PAE
                 .DisplayIndex(20);
 
             MeasurementChannel1Setting = new EnumSetting<BBAChannelEnum>("MeasurementChannel1")
-                .Init(BBAChannelEnum.Channel1)
+                .Init(BBAChannelEnum.ChannelI)
                 .Text("Measurement Channel 1", catBasic, "")
                 .ReadOnly(true)
                 .DisplayIndex(10)
                 ;
             MeasurementChannel1ImpedanceSetting = new EnumSetting<InputImpedanceEnum>("MeasurementChannel1Impedance")
-                .Init(InputImpedanceEnum.Fifty)
+                .Init(InputImpedanceEnum._50_Ohms)
                 .Text("Measurement Channel 1 Impedance", catBasic, "")
                 .DisplayIndex(20)
                 ;
             MeasurementChannel2Setting = new EnumSetting<BBAChannelEnum>("MeasurementChannel2")
-               .Init(BBAChannelEnum.Channel2)
+               .Init(BBAChannelEnum.ChannelQ)
                .Text("Measurement Channel 2", catBasic, "")
                .DisplayIndex(30)
                ;
             MeasurementChannel2ImpedanceSetting = new EnumSetting<InputImpedanceEnum>("MeasurementChannel2Impedance")
-                .Init(InputImpedanceEnum.Fifty)
+                .Init(InputImpedanceEnum._50_Ohms)
                 .Text("Measurement Channel 2 Impedance", catBasic, "")
                 .DisplayIndex(40)
                 ;
@@ -241,8 +241,8 @@ namespace SignalStudio.PAE
              PowerSupplySignalMeasurementBandwidth = SampleRate/1.28;
              RFSignalMeasurementBandwidth = SampleRate/1.28;
 
-             MeasurementChannel2Setting.ValidValues(BBAChannelEnum.Channel2
-                , BBAChannelEnum.Channel3
+             MeasurementChannel2Setting.ValidValues(BBAChannelEnum.ChannelQ
+                , BBAChannelEnum.ChannelI_Bar
                  );
         }
 
@@ -297,7 +297,7 @@ namespace SignalStudio.PAE
 
            measurementChannel = new MeasurementChannel();
            measurementChannel.channelNumber =0;
-           measurementChannel.inputImpedance = InputImpedanceEnum.Fifty;
+           measurementChannel.inputImpedance = InputImpedanceEnum._50_Ohms;
 
            measurementChannels.Add(measurementChannel);
 
@@ -354,7 +354,7 @@ namespace SignalStudio.PAE
 
             measurementChannel = new MeasurementChannel();
             measurementChannel.channelNumber = 0;
-            measurementChannel.inputImpedance = InputImpedanceEnum.Fifty;
+            measurementChannel.inputImpedance = InputImpedanceEnum._50_Ohms;
 
             measurementChannels.Add(measurementChannel);
 

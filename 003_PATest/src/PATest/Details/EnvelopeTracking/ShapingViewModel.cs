@@ -86,7 +86,7 @@ namespace SignalStudio.PATest.Details.EnvelopeTracking
                 return;
             }
 
-            this.EnvelopeTrackingModel.AddShaping(ShapingType.UserDefined);
+            this.EnvelopeTrackingModel.AddShaping(ShapingType.Table);
             if (this.Items.Count == 0)
             {
                 return;

@@ -7,13 +7,13 @@ namespace SignalStudio.PATest.Details.Home
     [Export]
     public class HomeViewModel : Screen
     {
-        public Controls.PropertyGridViewModel PropertyGridViewModel { get; private set; }
+        public SignalStudio.Controls.PropertyGridViewModel PropertyGridViewModel { get; private set; }
 
         [ImportingConstructor]
         public HomeViewModel(PATestApplication app)
         {
             DisplayName = "Home";
-            this.PropertyGridViewModel = new Controls.PropertyGridViewModel(app.ConfigurationModel.SortedSettings());
+            this.PropertyGridViewModel = new SignalStudio.Controls.PropertyGridViewModel(app.ConfigurationModel.SortedSettings());
         }
 
         protected override void OnActivate()

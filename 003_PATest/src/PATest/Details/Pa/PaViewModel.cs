@@ -7,12 +7,12 @@ namespace SignalStudio.PATest.Details.PA
     public class PAViewModel : Screen
     {
         public PAModel PAModel { get; private set; }
-        public Controls.PropertyGridViewModel PropertyGridViewModel { get; set; }
+        public SignalStudio.Controls.PropertyGridViewModel PropertyGridViewModel { get; set; }
 
         public PAViewModel(PAModel model)
         {
             this.PAModel = model;
-            this.PropertyGridViewModel = new Controls.PropertyGridViewModel(model.SortedSettings());
+            this.PropertyGridViewModel = new SignalStudio.Controls.PropertyGridViewModel(model.SortedSettings());
         }
 
         protected override void OnActivate()

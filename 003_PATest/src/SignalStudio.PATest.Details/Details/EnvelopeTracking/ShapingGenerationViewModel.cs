@@ -163,7 +163,7 @@ namespace SignalStudio.PATest.Details.EnvelopeTracking
 
             var app = this.PATestApplication;
             var tracking = app.EnvelopeTrackingModel;
-            int index = tracking.AddShaping(ShapingType.UserDefined);
+            int index = tracking.AddShaping(ShapingType.Formular);
             if (index < 0 || index >= tracking.Shapings.Count)
             {
                 return;

@@ -86,13 +86,13 @@ namespace SignalStudio.PATest.Details.EnvelopeTracking
                 return;
             }
 
-            if (this.EnvelopeTrackingModel.EnvelopeSource == EnvelopeSource.Shaping)
+            if (this.EnvelopeTrackingModel.EnvelopeSource == EnvelopeSource.UserDefined)
             {
                 this.App.Log.WriteLine("Cannot export a user-defined envelope waveform.");
                 return;
             }
 
-            if (this.EnvelopeTrackingModel.EnvelopeSource == EnvelopeSource.Measured &&
+            if (this.EnvelopeTrackingModel.EnvelopeSource == EnvelopeSource.Predistorted &&
                 this.App.ApplyNeeded == true)
             {
                 this.App.Log.Warning("Envelope data is not available, run application and try again.");

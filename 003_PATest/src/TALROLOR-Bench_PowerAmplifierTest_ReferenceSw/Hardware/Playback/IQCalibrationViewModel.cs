@@ -137,21 +137,21 @@ namespace SignalStudio.Hardware.Playback
 
         public override void Couple(Setting currentSetting)
         {
-            LteDirectionSetting.Visible = (WaveformFormat == WaveformFormat.LTE);
-            LtePresetRadioStdSetting.Visible = (WaveformFormat == WaveformFormat.LTE);
+            LteDirectionSetting.Visible = (WaveformFormat == WaveformFormat.LteFdd);
+            LtePresetRadioStdSetting.Visible = (WaveformFormat == WaveformFormat.LteFdd);
 
-            WlanGuardIntervalSetting.Visible = (WaveformFormat == WaveformFormat.WLAN);
-            WlanRadioStdSetting.Visible = (WaveformFormat == WaveformFormat.WLAN);
+            WlanGuardIntervalSetting.Visible = (WaveformFormat == WaveformFormat.Wlan);
+            WlanRadioStdSetting.Visible = (WaveformFormat == WaveformFormat.Wlan);
         }
 
         public IQCalibrationModel()
         {
-            this.WaveformFormatSetting = new EnumSetting<WaveformFormat>(nameof(WaveformFormat)).Text("Format", catEvm, "").Init(WaveformFormat.WLAN).ValidValues(WaveformFormat.WLAN, WaveformFormat.LTE);
+            this.WaveformFormatSetting = new EnumSetting<WaveformFormat>(nameof(WaveformFormat)).Text("Format", catEvm, "").Init(WaveformFormat.Wlan).ValidValues(WaveformFormat.Wlan, WaveformFormat.LteFdd);
             this.LteDirectionSetting = new EnumSetting<LteDirection>(nameof(LteDirection)).Text("Direction", catEvm, "").Init(LteDirection.Downlink);
-            this.LtePresetRadioStdSetting = new EnumSetting<LtePresetRadioStd>(nameof(LtePresetRadioStd)).Text("Preset Radio Std", catEvm, "").Init(LtePresetRadioStd.EutraAclrTest5MHz);
-            this.WlanRadioStdSetting = new EnumSetting<WlanRadioStd>(nameof(WlanRadioStd)).Text("Radio Std", catEvm, "").Init(WlanRadioStd.Ieee80211Ac);
-            this.WlanGuardIntervalSetting = new EnumSetting<WlanGuardInterval>(nameof(WlanGuardInterval)).Text("Guard Interval", catEvm, "").Init(WlanGuardInterval.Short);
-            this.WlanEqualizerTrainingSetting = new EnumSetting<WlanEqualizerTraining>(nameof(WlanEqualizerTraining)) { Visible = false }.Text("Equalizer Training", catEvm, "").Init(WlanEqualizerTraining.Long);
+            this.LtePresetRadioStdSetting = new EnumSetting<LtePresetRadioStd>(nameof(LtePresetRadioStd)).Text("Preset Radio Std", catEvm, "").Init(LtePresetRadioStd.Bandwidth5M);
+            this.WlanRadioStdSetting = new EnumSetting<WlanRadioStd>(nameof(WlanRadioStd)).Text("Radio Std", catEvm, "").Init(WlanRadioStd.WLAN_AC_20MHz);
+            this.WlanGuardIntervalSetting = new EnumSetting<WlanGuardInterval>(nameof(WlanGuardInterval)).Text("Guard Interval", catEvm, "").Init(WlanGuardInterval.GuardInterval_1_8);
+            this.WlanEqualizerTrainingSetting = new EnumSetting<WlanEqualizerTraining>(nameof(WlanEqualizerTraining)) { Visible = false }.Text("Equalizer Training", catEvm, "").Init(WlanEqualizerTraining.PreambleOnly);
         }
     }
 }

@@ -56,7 +56,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     Path = new PropertyPath("Curve_NoneDpdVisible"),
                     Mode = BindingMode.OneWay,
                     UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged,
-                    Converter = new Converters.VisibilityConverter()
+                    Converter = new BooleanToVisibilityConverter()
                 };
                 BindingOperations.SetBinding(NoneLine, UIElement.VisibilityProperty, noneDpdVisibilityBinding);
                 
@@ -66,7 +66,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     Path = new PropertyPath("Curve_FinalDpdVisible"),
                     Mode = BindingMode.OneWay,
                     UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged,
-                    Converter = new Converters.VisibilityConverter()
+                    Converter = new BooleanToVisibilityConverter()
                 };
                 BindingOperations.SetBinding(FinalLine, UIElement.VisibilityProperty, finalDpdVisibilityBinding);
                 

@@ -85,11 +85,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if (PATestApp.MeasurementModel.WaveformFormat == WaveformFormat.rmsEvmAvg_dB)
-                {
-                    return "RMS EVM Avg(dB)";
-                }
-                else if (PATestApp.MeasurementModel.WaveformFormat == WaveformFormat.EVM)
+                if (PATestApp.MeasurementModel.WaveformFormat != WaveformFormat.Raw)
                 {
                     return "EVM(%)";
                 }
@@ -156,7 +152,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                                 // Stream y
                                 yTrace.Data = Enumerable.Range(0, data.Count()).Select(j => (float)data.ElementAt(j).RMS_EVM_Avg);
 
-                                if (PATestApp.MeasurementModel.WaveformFormat == WaveformFormat.rmsEvmAvg_percent)
+                                if (PATestApp.MeasurementModel.WaveformFormat == WaveformFormat.Raw)
                                 {
                                     float[] rawDEVM = new float[data.Count()];
                                     int i = 0;

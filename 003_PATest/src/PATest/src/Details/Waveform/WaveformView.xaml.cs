@@ -188,7 +188,7 @@ namespace SignalStudio.PATest.Details.Waveform
 
             if (cpxWave != null)
             {
-                TDFDWave td = new TDFDWave();
+                Models.TDFDWave td = new Models.TDFDWave();
                 td.calculateFDCash(cpxWave);
                 td.calculateIQCash(cpxWave);  
                 td.calculatePowerCash(cpxWave);

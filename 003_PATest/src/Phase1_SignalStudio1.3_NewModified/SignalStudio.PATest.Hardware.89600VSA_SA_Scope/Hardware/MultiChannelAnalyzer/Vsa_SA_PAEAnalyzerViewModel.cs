@@ -49,7 +49,7 @@ namespace SignalStudio.HardWare
         public override void UpdateGui()
         {
             if (this.GetView() != null)
-                if (Vsa_BBA_SA_PAEModel.MeasurementChannel2 == BBAChannelEnum.InputB)
+                if (Vsa_BBA_SA_PAEModel.MeasurementChannel2 == BBAChannelEnum.ChannelI_Bar)
                 {
                     (this.GetView() as Vsa_SA_PAEAnalyzerView).DirectV1V2Probe.Visibility = System.Windows.Visibility.Hidden;                  
                     (this.GetView() as Vsa_SA_PAEAnalyzerView).DifferentProbe.Visibility = System.Windows.Visibility.Visible;
@@ -79,8 +79,8 @@ namespace SignalStudio.HardWare
 {
     public class Vsa_Scope_SA_PAEAnalyzerModel : SignalStudio.Hardware.MultiChannelAnalyzer.PAEAnalyzerModel
     {
-        public Setting<SignalStudio.PAE.Vsa_Scope_SA_PAEModel> PAEModelSetting = Model.CreateModelSetting((Vsa_Scope_SA_PAEAnalyzerModel x) => x.PAEModel).Init(new SignalStudio.PAE.Vsa_Scope_SA_PAEModel());
-        public Setting<SignalStudio.Hardware.MultiChannelAnalyzer.ConnectionModel> ConnectionModelSetting = Model.CreateModelSetting((Vsa_Scope_SA_PAEAnalyzerModel x) => x.ConnectionModel).Init(new SignalStudio.Hardware.MultiChannelAnalyzer.ConnectionModel());//必须要初始化。不然的话，PAEAnalyserView界面的属性窗口就不会显示里面的内容
+        public Setting<SignalStudio.PAE.Vsa_Scope_SA_PAEModel> PAEModelSetting = ModelBase.CreateModelSetting((Vsa_Scope_SA_PAEAnalyzerModel x) => x.PAEModel).Init(new SignalStudio.PAE.Vsa_Scope_SA_PAEModel());
+        public Setting<SignalStudio.Hardware.MultiChannelAnalyzer.ConnectionModel> ConnectionModelSetting = ModelBase.CreateModelSetting((Vsa_Scope_SA_PAEAnalyzerModel x) => x.ConnectionModel).Init(new SignalStudio.Hardware.MultiChannelAnalyzer.ConnectionModel());//必须要初始化。不然的话，PAEAnalyserView界面的属性窗口就不会显示里面的内容
 
         public List<SignalStudio.Hardware.MultiChannelAnalyzer.Measurement> VsaMeasurements = new List<SignalStudio.Hardware.MultiChannelAnalyzer.Measurement>();
 
@@ -249,7 +249,7 @@ namespace SignalStudio.HardWare
 
             this.PAEModel.VsaScopeSaDriver.run(measurements);//SaDriver的运行结果
             CompensateLossData(measurements);//衰减补偿
-            this.Results = pAECalculation.Calculate3(measurements, CurrentProblingEnum.VDC_Is);//计算PAE,Results
+            this.Results = pAECalculation.Calculate3(measurements, CurrentProblingEnum.DifferentialConnection);//计算PAE,Results
         }
 
         private void CompensateLossData(List<Measurement> measurements)
@@ -267,8 +267,8 @@ namespace SignalStudio.HardWare
 {
     public class Vsa_Scope_SA_PAEAnalyzerModel2 : SignalStudio.Hardware.MultiChannelAnalyzer.PAEAnalyzerModel
     {
-        public Setting<SignalStudio.PAE.Vsa_Scope_SA_PAEModel> PAEModelSetting = Model.CreateModelSetting((Vsa_Scope_SA_PAEAnalyzerModel x) => x.PAEModel).Init(new SignalStudio.PAE.Vsa_Scope_SA_PAEModel());
-        public Setting<SignalStudio.Hardware.MultiChannelAnalyzer.ConnectionModel> ConnectionModelSetting = Model.CreateModelSetting((Vsa_Scope_SA_PAEAnalyzerModel x) => x.ConnectionModel).Init(new SignalStudio.Hardware.MultiChannelAnalyzer.ConnectionModel());//必须要初始化。不然的话，PAEAnalyserView界面的属性窗口就不会显示里面的内容
+        public Setting<SignalStudio.PAE.Vsa_Scope_SA_PAEModel> PAEModelSetting = ModelBase.CreateModelSetting((Vsa_Scope_SA_PAEAnalyzerModel x) => x.PAEModel).Init(new SignalStudio.PAE.Vsa_Scope_SA_PAEModel());
+        public Setting<SignalStudio.Hardware.MultiChannelAnalyzer.ConnectionModel> ConnectionModelSetting = ModelBase.CreateModelSetting((Vsa_Scope_SA_PAEAnalyzerModel x) => x.ConnectionModel).Init(new SignalStudio.Hardware.MultiChannelAnalyzer.ConnectionModel());//必须要初始化。不然的话，PAEAnalyserView界面的属性窗口就不会显示里面的内容
         private SignalStudio.Engine.ComplexFilter filter;
         public List<SignalStudio.Hardware.MultiChannelAnalyzer.Measurement> VsaMeasurements = new List<SignalStudio.Hardware.MultiChannelAnalyzer.Measurement>();
 

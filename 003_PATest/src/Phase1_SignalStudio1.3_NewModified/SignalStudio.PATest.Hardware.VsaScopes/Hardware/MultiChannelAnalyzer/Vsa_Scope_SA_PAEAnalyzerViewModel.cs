@@ -42,8 +42,8 @@ namespace SignalStudio.HardWare
         {
             if (this.GetView() != null)
             {
-                (this.GetView() as Vsa_Scope_SA_PAEAnalyzerView).DirectV1V2Probe.Visibility = vsa_Scope_SA_PAEAnalyzerModel.ConnectionModel.CurrentProbling == CurrentProblingEnum.V1V2 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
-                (this.GetView() as Vsa_Scope_SA_PAEAnalyzerView).DifferentProbe.Visibility = vsa_Scope_SA_PAEAnalyzerModel.ConnectionModel.CurrentProbling == CurrentProblingEnum.VDC_Is ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+                (this.GetView() as Vsa_Scope_SA_PAEAnalyzerView).DirectV1V2Probe.Visibility = vsa_Scope_SA_PAEAnalyzerModel.ConnectionModel.CurrentProbling == CurrentProblingEnum.DirectV1V2Connection ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+                (this.GetView() as Vsa_Scope_SA_PAEAnalyzerView).DifferentProbe.Visibility = vsa_Scope_SA_PAEAnalyzerModel.ConnectionModel.CurrentProbling == CurrentProblingEnum.DifferentialConnection ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
             }
         }
     }

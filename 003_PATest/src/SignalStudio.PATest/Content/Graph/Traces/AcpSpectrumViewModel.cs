@@ -357,7 +357,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         #region Private Function
         private void UpdateChannelMask()
         {
-            if (MeasurmentModel.SignalAnalyzerState == InstrumentStateRegister.Idle)
+            if (MeasurmentModel.SignalAnalyzerState == InstrumentStateRegister.None)
             {
                 offsetsX = CaculateOffsetMaskX();
             }
@@ -376,7 +376,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             this.carrier_Right.Collection.Clear();
             this.carrier_Top.Collection.Clear();
 
-            if (MeasurmentModel.SignalAnalyzerState == InstrumentStateRegister.Idle)
+            if (MeasurmentModel.SignalAnalyzerState == InstrumentStateRegister.None)
             {
 
                 this.carrier_Left.AppendMany(new SpectrumPoint[] { 
@@ -693,12 +693,12 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         }
         void UpdateTrace(string PropertyName, Boolean updateAll = false)
         {
-            if(MeasurmentModel.Traces == MeasurementDisplayOption.Final_DPD_Traces)
+            if(MeasurmentModel.Traces == MeasurementDisplayOption.WithDpdOnly)
             {
                 NoneDpdVisible = false;
                 FinalDpdVisible = true;
             }
-            else if(MeasurmentModel.Traces == MeasurementDisplayOption.None_DPD_Traces)
+            else if(MeasurmentModel.Traces == MeasurementDisplayOption.WithOutDpdOnly)
             {
                 NoneDpdVisible = true;
                 FinalDpdVisible = false;
@@ -925,7 +925,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if (PATestApp.DigitalPredistortionModel.Enabled && this.FinalAcpResult != null && this.MeasurmentModel.Traces != MeasurementDisplayOption.None_DPD_Traces)
+                if (PATestApp.DigitalPredistortionModel.Enabled && this.FinalAcpResult != null && this.MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return true;
                 }
@@ -937,7 +937,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if (this.NoneAcpResult != null && this.MeasurmentModel.Traces != MeasurementDisplayOption.Final_DPD_Traces)
+                if (this.NoneAcpResult != null && this.MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return true;
                 }
@@ -948,7 +948,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if (PATestApp.DigitalPredistortionModel.Enabled && this.MeasurmentModel.Traces != MeasurementDisplayOption.None_DPD_Traces)
+                if (PATestApp.DigitalPredistortionModel.Enabled && this.MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return true;
                 }
@@ -960,7 +960,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if (this.MeasurmentModel.Traces != MeasurementDisplayOption.Final_DPD_Traces)
+                if (this.MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return true;
                 }
@@ -974,7 +974,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if (this.NoneAcpResult != null && this.MeasurmentModel.Traces != MeasurementDisplayOption.Final_DPD_Traces)
+                if (this.NoneAcpResult != null && this.MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return this.NoneAcpResult.TotalCarrierPower;
                 }
@@ -986,7 +986,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if (this.FinalAcpResult != null && this.MeasurmentModel.Traces != MeasurementDisplayOption.None_DPD_Traces)
+                if (this.FinalAcpResult != null && this.MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return this.FinalAcpResult.TotalCarrierPower;
                 }
@@ -1000,7 +1000,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if (!this.FinalDpdMeasureResult.IsResultsValid || this.FinalAcpResult == null || this.MeasurmentModel.Traces == MeasurementDisplayOption.None_DPD_Traces)
+                if (!this.FinalDpdMeasureResult.IsResultsValid || this.FinalAcpResult == null || this.MeasurmentModel.Traces == MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return double.MinValue;
                 }
@@ -1014,7 +1014,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if (!this.NoneDpdMeasureResult.IsResultsValid || this.NoneAcpResult == null || this.MeasurmentModel.Traces == MeasurementDisplayOption.Final_DPD_Traces)
+                if (!this.NoneDpdMeasureResult.IsResultsValid || this.NoneAcpResult == null || this.MeasurmentModel.Traces == MeasurementDisplayOption.WithDpdOnly)
                 {
                     return double.MinValue;
                 }
@@ -1031,7 +1031,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             {
                 if (this.MeasurmentModel != null)
                 {
-                    if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.Idle)
+                    if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.None)
                     {
                         if (this.NoneAcpResult != null)
                         {
@@ -1790,16 +1790,16 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             {
                 if (offsetStateX[o] == ParameterOnOff.Off)
                 {
-                    if (offsetFreqDefineX[o] == OffsetFreqDefine.OffsetStartToCenter)
+                    if (offsetFreqDefineX[o] == OffsetFreqDefine.CenterToCenter)
                     {
-                        if (offsetSideX[o] == OffsetSide.Right_MHz)
+                        if (offsetSideX[o] == OffsetSide.Pos)
                         {
                             offsetsX[4 * o] = halfPoint + carriersX[o] + offsetBWX[o] / 2;
                             offsetsX[4 * o + 1] = halfPoint + carriersX[o] - offsetBWX[o] / 2;
                             offsetsX[4 * o + 2] = halfPoint - carriersX[o] + offsetBWX[o] / 2;
                             offsetsX[4 * o + 3] = halfPoint - carriersX[o] - offsetBWX[o] / 2;
                         }
-                        else if (offsetSideX[o] == OffsetSide.Left_MHz)
+                        else if (offsetSideX[o] == OffsetSide.Neg)
                         {
                             offsetsX[4 * o] = halfPoint + carriersX[o] + offsetBWX[o] / 2;
                             offsetsX[4 * o + 1] = halfPoint + carriersX[o] - offsetBWX[o] / 2;
@@ -1815,16 +1815,16 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                         }
 
                     }
-                    else if (offsetFreqDefineX[o] == OffsetFreqDefine.OffsetStopToCenter)
+                    else if (offsetFreqDefineX[o] == OffsetFreqDefine.CenterToEdge)
                     {
-                        if (offsetSideX[o] == OffsetSide.Right_MHz)
+                        if (offsetSideX[o] == OffsetSide.Pos)
                         {
                             offsetsX[4 * o] = halfPoint + carriersX[o] + offsetBWX[o];
                             offsetsX[4 * o + 1] = halfPoint + carriersX[o] ;
                             offsetsX[4 * o + 2] = halfPoint - carriersX[o] ;
                             offsetsX[4 * o + 3] = halfPoint - carriersX[o] - offsetBWX[o];
                         }
-                        else if (offsetSideX[o] == OffsetSide.Left_MHz)
+                        else if (offsetSideX[o] == OffsetSide.Neg)
                         {
                             offsetsX[4 * o] = halfPoint + carriersX[o] + offsetBWX[o] ;
                             offsetsX[4 * o + 1] = halfPoint + carriersX[o] ;
@@ -1839,16 +1839,16 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                             offsetsX[4 * o + 3] = halfPoint - carriersX[o] - offsetBWX[o] ;
                         }
                     }
-                    else if (offsetFreqDefineX[o] == OffsetFreqDefine.OffsetStartToChStart)
+                    else if (offsetFreqDefineX[o] == OffsetFreqDefine.EdgeToCenter)
                     {
-                        if (offsetSideX[o] == OffsetSide.Right_MHz)
+                        if (offsetSideX[o] == OffsetSide.Pos)
                         {
                             offsetsX[4 * o] = halfPoint +carriersBW/2 + carriersX[o] + offsetBWX[o] / 2;
                             offsetsX[4 * o + 1] = halfPoint + carriersBW/2 +carriersX[o] - offsetBWX[o] / 2;
                             offsetsX[4 * o + 2] = halfPoint -  carriersBW / 2 - carriersX[o] + offsetBWX[o] / 2;
                             offsetsX[4 * o + 3] = halfPoint -  carriersBW / 2 - carriersX[o] - offsetBWX[o] / 2;
                         }
-                        else if (offsetSideX[o] == OffsetSide.Left_MHz)
+                        else if (offsetSideX[o] == OffsetSide.Neg)
                         {
                             offsetsX[4 * o] = halfPoint + carriersBW / 2 + carriersX[o] + offsetBWX[o] / 2;
                             offsetsX[4 * o + 1] = halfPoint + carriersBW / 2 + carriersX[o] - offsetBWX[o] / 2;
@@ -1863,16 +1863,16 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                             offsetsX[4 * o + 3] = halfPoint - carriersBW / 2 - carriersX[o] - offsetBWX[o] / 2;
                         }
                     }
-                    else if (offsetFreqDefineX[o] == OffsetFreqDefine.OffsetStopToChStop)
+                    else if (offsetFreqDefineX[o] == OffsetFreqDefine.EdgeToEdge)
                     {
-                        if (offsetSideX[o] == OffsetSide.Right_MHz)
+                        if (offsetSideX[o] == OffsetSide.Pos)
                         {
                             offsetsX[4 * o] = halfPoint + carriersBW / 2 + carriersX[o] + offsetBWX[o] ;
                             offsetsX[4 * o + 1] = halfPoint + carriersBW / 2 + carriersX[o];
                             offsetsX[4 * o + 2] = halfPoint - carriersBW / 2 - carriersX[o];
                             offsetsX[4 * o + 3] = halfPoint - carriersBW / 2 - carriersX[o] - offsetBWX[o] ;
                         }
-                        else if (offsetSideX[o] == OffsetSide.Left_MHz)
+                        else if (offsetSideX[o] == OffsetSide.Neg)
                         {
                             offsetsX[4 * o] = halfPoint + carriersBW / 2 + carriersX[o] + offsetBWX[o] ;
                             offsetsX[4 * o + 1] = halfPoint + carriersBW / 2 + carriersX[o];
@@ -2226,7 +2226,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                 {
                     return false;
                 }
-                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.Idle)
+                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.None)
                 {
                     if (this.NoneAcpResult != null)
                     {
@@ -2253,7 +2253,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                 {
                     return false;
                 }
-                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.Idle)
+                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.None)
                 {
                     if (this.NoneAcpResult != null)
                     {
@@ -2280,7 +2280,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                 {
                     return false;
                 }
-                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.Idle)
+                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.None)
                 {
                     if (this.NoneAcpResult != null)
                     {
@@ -2307,7 +2307,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                 {
                     return false;
                 }
-                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.Idle)
+                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.None)
                 {
                     if (this.NoneAcpResult != null)
                     {
@@ -2334,7 +2334,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                 {
                     return false;
                 }
-                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.Idle)
+                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.None)
                 {
                     if (this.NoneAcpResult != null)
                     {
@@ -2361,7 +2361,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                 {
                     return false;
                 }
-                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.Idle)
+                if (MeasurmentModel.SignalAnalyzerState != InstrumentStateRegister.None)
                 {
                     if (this.NoneAcpResult != null)
                     {

@@ -193,7 +193,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     xCurve_NoneDpd.Data = new double[] { };
                     yCurve_NoneDpd.Data = new double[] { };
                 }
-                if ((MeasurmentModel.Traces == MeasurementDisplayOption.Both) || (MeasurmentModel.Traces == MeasurementDisplayOption.DpdDisabled))
+                if ((MeasurmentModel.Traces == MeasurementDisplayOption.ShowBoth) || (MeasurmentModel.Traces == MeasurementDisplayOption.WithOutDpdOnly))
                 {
                     Trace_NoneDpdVisible = vXNoneDpd;
                     Curve_NoneDpdVisible = vCurXNoneDpd;
@@ -269,7 +269,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     xCurve_FinalDpd.Data = new double[] { };
                     yCurve_FinalDpd.Data = new double[] { };
                 }
-                if ((MeasurmentModel.Traces == MeasurementDisplayOption.Both) || (MeasurmentModel.Traces == MeasurementDisplayOption.DpdEnabled))
+                if ((MeasurmentModel.Traces == MeasurementDisplayOption.ShowBoth) || (MeasurmentModel.Traces == MeasurementDisplayOption.WithDpdOnly))
                 {
                     Trace_FinalDpdVisible = vXFinalDpd;
                     Curve_FinalDpdVisible = vCurXFinalDpd;
@@ -332,7 +332,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((Trace_NoneDpdVisible == true) && (NoneDpdMeasureResult != null) && (NoneDpdMeasureResult.AmResult != null) && (NoneDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdEnabled))
+                if ((Trace_NoneDpdVisible == true) && (NoneDpdMeasureResult != null) && (NoneDpdMeasureResult.AmResult != null) && (NoneDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly))
                 {
                     return (((NoneDpdMeasureResult.AmResult.DeltaEvm)*100).ToString("0.00"))+" %";
                 }
@@ -344,7 +344,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((Trace_FinalDpdVisible == true) && (FinalDpdMeasureResult != null) && (FinalDpdMeasureResult.AmResult != null) && (FinalDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdDisabled))
+                if ((Trace_FinalDpdVisible == true) && (FinalDpdMeasureResult != null) && (FinalDpdMeasureResult.AmResult != null) && (FinalDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly))
                 {
                     return (((FinalDpdMeasureResult.AmResult.DeltaEvm)*100).ToString("0.00"))+" %";
                 }
@@ -356,7 +356,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.IsResultsValid == true) && (PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.AmResult != null) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdEnabled))
+                if ((PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.IsResultsValid == true) && (PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.AmResult != null) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly))
                 {
                     return ((PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.AmResult.DeltaEvm)*100).ToString("0.00") + " %";
                 }
@@ -368,7 +368,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.IsResultsValid == true) && (PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.AmResult != null) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdDisabled))
+                if ((PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.IsResultsValid == true) && (PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.AmResult != null) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly))
                 {
                     return ((PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.AmResult.DeltaEvm)*100).ToString("0.00") + " %";
                 }
@@ -380,7 +380,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.CrestFactorReductionModel.Enabled == true) && (PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.IsResultsValid == true) && (PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.AmResult != null) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdEnabled))
+                if ((PATestApp.CrestFactorReductionModel.Enabled == true) && (PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.IsResultsValid == true) && (PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.AmResult != null) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly))
                 {
                     return true;
                 }
@@ -392,7 +392,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == true) && (PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.IsResultsValid == true) && (PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.AmResult != null) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdDisabled))
+                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == true) && (PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.IsResultsValid == true) && (PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.AmResult != null) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly))
                 {
                     return true;
                 }
@@ -404,7 +404,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.CrestFactorReductionModel.Enabled == true) && (Trace_NoneDpdVisible == true) && (NoneDpdMeasureResult != null) && (NoneDpdMeasureResult.AmResult != null) && (NoneDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdEnabled))
+                if ((PATestApp.CrestFactorReductionModel.Enabled == true) && (Trace_NoneDpdVisible == true) && (NoneDpdMeasureResult != null) && (NoneDpdMeasureResult.AmResult != null) && (NoneDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly))
                 {
                     return true;
                 }
@@ -416,7 +416,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == true) && (Trace_FinalDpdVisible == true) && (FinalDpdMeasureResult != null) && (FinalDpdMeasureResult.AmResult != null) && (FinalDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdDisabled))
+                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == true) && (Trace_FinalDpdVisible == true) && (FinalDpdMeasureResult != null) && (FinalDpdMeasureResult.AmResult != null) && (FinalDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly))
                 {
                     return true;
                 }
@@ -428,7 +428,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.CrestFactorReductionModel.Enabled == false) && (Trace_NoneDpdVisible == true) && (NoneDpdMeasureResult != null) && (NoneDpdMeasureResult.AmResult != null) && (NoneDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdEnabled))
+                if ((PATestApp.CrestFactorReductionModel.Enabled == false) && (Trace_NoneDpdVisible == true) && (NoneDpdMeasureResult != null) && (NoneDpdMeasureResult.AmResult != null) && (NoneDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly))
                 {
                     return true;
                 }
@@ -440,7 +440,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == false) && (Trace_FinalDpdVisible == true) && (FinalDpdMeasureResult != null) && (FinalDpdMeasureResult.AmResult != null) && (FinalDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdDisabled))
+                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == false) && (Trace_FinalDpdVisible == true) && (FinalDpdMeasureResult != null) && (FinalDpdMeasureResult.AmResult != null) && (FinalDpdMeasureResult.AmResult.IsResultsValid == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly))
                 {
                     return true;
                 }
@@ -452,7 +452,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.CrestFactorReductionModel.Enabled == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdEnabled))
+                if ((PATestApp.CrestFactorReductionModel.Enabled == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly))
                 {
                     return true;
                 }
@@ -464,7 +464,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdDisabled))
+                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly))
                 {
                     return true;
                 }
@@ -476,7 +476,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.CrestFactorReductionModel.Enabled == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdEnabled))
+                if ((PATestApp.CrestFactorReductionModel.Enabled == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly))
                 {
                     return true;
                 }
@@ -488,7 +488,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdDisabled))
+                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == true) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly))
                 {
                     return true;
                 }
@@ -500,7 +500,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.CrestFactorReductionModel.Enabled == false) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdEnabled))
+                if ((PATestApp.CrestFactorReductionModel.Enabled == false) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly))
                 {
                     return true;
                 }
@@ -512,7 +512,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
         {
             get
             {
-                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == false) && (MeasurmentModel.Traces != MeasurementDisplayOption.DpdDisabled))
+                if ((PATestApp.DigitalPredistortionModel.Enabled == true) && (PATestApp.CrestFactorReductionModel.Enabled == false) && (MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly))
                 {
                     return true;
                 }

@@ -13,7 +13,7 @@ namespace SignalStudio.PATest.Bottom
 			this.InitializeComponent();
 
 			// Insert code required on object creation below this point.
-      this.LogListView.Items.CollectionChanged += (sender, e) =>
+      ((System.Collections.Specialized.INotifyCollectionChanged)this.LogListView.Items).CollectionChanged += (sender, e) =>
       {
         if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
         {

@@ -85,7 +85,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             if (results.Count > 0)
             {
                 var dict1 = GetTraceResults(results, "timeline");
-                var dict2 = GetTraceResults(results, "RFPower");
+                var dict2 = GetTraceResults(results, "RfPower");
 
                 var Timeline = dict1.Value;
                 var RF = dict2.Value;

@@ -272,7 +272,7 @@ namespace SignalStudio.PATest.Content.BlockDiagram
             if (m_view == null)
                 return;
 
-            dict.Where(kvp => kvp.Key != text).ForEach(x => x.Value.Visibility = Visibility.Hidden);
+            dict.Where(kvp => kvp.Key != text).ToList().ForEach(x => x.Value.Visibility = Visibility.Hidden);
 
             UIElement block = null;
             if (text == BlockNames.Waveform)
@@ -350,11 +350,11 @@ namespace SignalStudio.PATest.Content.BlockDiagram
                     }
                     else if (array[0].EndsWith(".csv", StringComparison.OrdinalIgnoreCase) || array[0].EndsWith(".txt", StringComparison.OrdinalIgnoreCase)) // csv
                     {
-                        PATestApplication.WaveformModel.FileType = FileTypeEnum.Csv;
+                        PATestApplication.WaveformModel.FileType = FileTypeEnum.CsvOrText;
                     }
                     else // bin
                     {
-                        PATestApplication.WaveformModel.FileType = FileTypeEnum.Bin;
+                        PATestApplication.WaveformModel.FileType = FileTypeEnum.BigEndian16bit;
                     }
                     PATestApplication.WaveformModel.FileName = array[0];
                 }
@@ -396,15 +396,15 @@ namespace SignalStudio.PATest.Content.BlockDiagram
                 {
                     if (fileName.EndsWith(".env", StringComparison.OrdinalIgnoreCase))
                     {
-                        PATestApplication.EnvelopeTrackingModel.EnvelopeSource = SignalStudio.PATest.Models.EnvelopeSource.File;
+                        PATestApplication.EnvelopeTrackingModel.EnvelopeSource = SignalStudio.PATest.Models.EnvelopeSource.UserDefined;
                         PATestApplication.EnvelopeTrackingModel.FileName = fileName;
                     }
                     else if (fileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (PATestApplication.EnvelopeTrackingModel.EnvelopeSource == SignalStudio.PATest.Models.EnvelopeSource.File)
-                            PATestApplication.EnvelopeTrackingModel.EnvelopeSource = EnvelopeSource.Lookuptable;
+                        if (PATestApplication.EnvelopeTrackingModel.EnvelopeSource == SignalStudio.PATest.Models.EnvelopeSource.UserDefined)
+                            PATestApplication.EnvelopeTrackingModel.EnvelopeSource = EnvelopeSource.Predistorted;
 
-                        var pos = PATestApplication.EnvelopeTrackingModel.AddShaping(ShapingType.TimeDelay);
+                        var pos = PATestApplication.EnvelopeTrackingModel.AddShaping(ShapingType.Table);
                         var text2 = Tools.ReadAllText(fileName);
                         var model = PATestApplication.EnvelopeTrackingModel.Shapings.LastOrDefault();
                         if (model != null)

@@ -33,7 +33,7 @@ namespace SignalStudio.PATest.Content.Graph
     {
       get
       {
-        return EnumHelper.GetAllValuesAndDescriptions<MeasurementDisplayOption>();
+        return Graph.Traces.EnumHelper.GetAllValuesAndDescriptions<MeasurementDisplayOption>();
       }
     }
 

@@ -142,7 +142,7 @@ namespace SignalStudio.HardWare
             this.ConnectionModel.CurrentMultiplierSetting.Visible(false);
             this.ConnectionModel.CurrentOffsetSetting.Visible(false);
 
-            this.ConnectionModel.CurrentProbling = CurrentProblingEnum.Disabled;
+            this.ConnectionModel.CurrentProbling = CurrentProblingEnum.DirectV1V2Connection;
             this.ConnectionModel.CurrentProblingSetting.ReadOnly(true);
         }
 
@@ -197,7 +197,7 @@ namespace SignalStudio.HardWare
 
         public override void Setup(List<Measurement> measurements)
         {
-            if (PAEModel.MeasurementChannel2 == BBAChannelEnum.A)
+            if (PAEModel.MeasurementChannel2 == BBAChannelEnum.ChannelQ)
             {
                 PAEModel.BuildMeasurements(measurements, ConnectionModel);
                 PAEModel.VsaSaBbaDriver.Setup(measurements);
@@ -221,7 +221,7 @@ namespace SignalStudio.HardWare
                 pAECalculation.log = this.log;
                 pAECalculation.ShuntResistor = ConnectionModel.ShuntResistor;
 
-                if (PAEModel.MeasurementChannel2 == BBAChannelEnum.A)
+                if (PAEModel.MeasurementChannel2 == BBAChannelEnum.ChannelQ)
                 {
                     PAEModel.VsaSaBbaDriver.run(measurements);
 
@@ -305,7 +305,7 @@ namespace SignalStudio.HardWare
             double[] syncedData = new double[measurements[1].Channels[0].rawIQData.Length];
 
             //Normalize data
-            syncedData = measurements[1].Channels[0].rawIQData.Normalize();
+            syncedData = StaticMethods.Normalize(measurements[1].Channels[0].rawIQData);
             double linearGain = Math.Sqrt(Math.Pow(10, Math.Abs(Amplitude - LossIn) / 10));
             //Compensate output data
             long index = measurements[1].Channels[0].rawIQData.Length;

@@ -248,7 +248,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     yCurve_NoneDpd.Data = new double[0];
                 }
 
-                if (MeasurmentModel.Traces == MeasurementDisplayOption.Both || MeasurmentModel.Traces == MeasurementDisplayOption.OnlyWithoutDpd)
+                if (MeasurmentModel.Traces == MeasurementDisplayOption.ShowBoth || MeasurmentModel.Traces == MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     Trace_NoneDpdVisible = displayData;
                     Curve_NoneDpdVisible = curveValid;
@@ -322,7 +322,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     yCurve_FinalDpd.Data = new double[0];
                 }
 
-                if ((MeasurmentModel.Traces == MeasurementDisplayOption.Both || MeasurmentModel.Traces == MeasurementDisplayOption.OnlyWithDpd))
+                if ((MeasurmentModel.Traces == MeasurementDisplayOption.ShowBoth || MeasurmentModel.Traces == MeasurementDisplayOption.WithDpdOnly))
                 {
                     Trace_FinalDpdVisible = displayData;
                     Curve_FinalDpdVisible = curveValid;
@@ -440,7 +440,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                 if (PATestApp.CrestFactorReductionModel.Enabled &&
                     PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.IsResultsValid &&
                     PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.AmResult != null &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return true;
                 }
@@ -457,7 +457,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     PATestApp.CrestFactorReductionModel.Enabled &&
                     PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.IsResultsValid &&
                     PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.AmResult != null &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithoutDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return true;
                 }
@@ -474,7 +474,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     Trace_NoneDpdVisible && NoneDpdMeasureResult != null &&
                     NoneDpdMeasureResult.AmResult != null && 
                     NoneDpdMeasureResult.AmResult.IsResultsValid &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return true;
                 }
@@ -492,7 +492,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     Trace_FinalDpdVisible && FinalDpdMeasureResult != null &&
                     FinalDpdMeasureResult.AmResult != null &&
                     FinalDpdMeasureResult.AmResult.IsResultsValid &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithoutDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return true;
                 }
@@ -509,7 +509,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     Trace_NoneDpdVisible && NoneDpdMeasureResult != null &&
                     NoneDpdMeasureResult.AmResult != null &&
                     NoneDpdMeasureResult.AmResult.IsResultsValid &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return true;
                 }
@@ -527,7 +527,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     Trace_FinalDpdVisible && FinalDpdMeasureResult != null &&
                     FinalDpdMeasureResult.AmResult != null &&
                     FinalDpdMeasureResult.AmResult.IsResultsValid &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithoutDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return true;
                 }
@@ -541,7 +541,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             get
             {
                 if (PATestApp.CrestFactorReductionModel.Enabled &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return true;
                 }
@@ -556,7 +556,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             {
                 if (PATestApp.DigitalPredistortionModel.Enabled &&
                     PATestApp.CrestFactorReductionModel.Enabled &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithoutDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return true;
                 }
@@ -570,7 +570,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             get
             {
                 if (PATestApp.CrestFactorReductionModel.Enabled &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return true;
                 }
@@ -585,7 +585,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             {
                 if (PATestApp.DigitalPredistortionModel.Enabled &&
                     PATestApp.CrestFactorReductionModel.Enabled &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithoutDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return true;
                 }
@@ -599,7 +599,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             get
             {
                 if (!PATestApp.CrestFactorReductionModel.Enabled &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return true;
                 }
@@ -614,7 +614,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             {
                 if (PATestApp.DigitalPredistortionModel.Enabled &&
                     !PATestApp.CrestFactorReductionModel.Enabled &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithoutDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return true;
                 }
@@ -647,7 +647,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     NoneDpdMeasureResult != null &&
                     NoneDpdMeasureResult.AmResult != null &&
                     NoneDpdMeasureResult.AmResult.IsResultsValid &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return (NoneDpdMeasureResult.AmResult.DeltaEvm * 100).ToString("0.00") + " %";
                 }
@@ -664,7 +664,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
                     FinalDpdMeasureResult != null &&
                     FinalDpdMeasureResult.AmResult != null &&
                     FinalDpdMeasureResult.AmResult.IsResultsValid &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithoutDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return (FinalDpdMeasureResult.AmResult.DeltaEvm * 100).ToString("0.00") + " %";
                 }
@@ -679,7 +679,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             {
                 if (PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.IsResultsValid &&
                     PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.AmResult != null &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithDpdOnly)
                 {
                     return (PATestApp.MeasurementManager.NoneDpdMeasureResultWithoutCFR.AmResult.DeltaEvm * 100).ToString("0.00") + " %";
                 }
@@ -694,7 +694,7 @@ namespace SignalStudio.PATest.Content.Graph.Traces
             {
                 if (PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.IsResultsValid &&
                     PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.AmResult != null &&
-                    MeasurmentModel.Traces != MeasurementDisplayOption.OnlyWithoutDpd)
+                    MeasurmentModel.Traces != MeasurementDisplayOption.WithOutDpdOnly)
                 {
                     return (PATestApp.MeasurementManager.FinalDpdMeasureResultWithoutCFR.AmResult.DeltaEvm * 100).ToString("0.00") + " %";
                 }

@@ -1,0 +1,110 @@
+// Stand-in for the instrument bench (stubs/InstrumentSimulator): the signal generator's FTP server, through which Signal
+// Studio downloads secure waveforms to a LAN generator (DownloadItem.FtpDownload: ftp://<ip>/bbg1/securewave/<name>).
+// A minimal passive-mode server, only what WebClient's upload sends: USER, PASS, PWD, CWD, TYPE, PASV, STOR, QUIT.
+// A stored waveform package (stubs/AgtWfmPkgLib2) becomes the generator's WFM1:<name> (its I/Q) and MKR1:<name> (its
+// markers), as the generator unpacks a secure waveform; any other file is kept as WFM1:<name> as it came.
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace InstrumentSimulator
+{
+    class FtpServer
+    {
+        readonly Instrument generator;
+
+        FtpServer(Instrument generator) { this.generator = generator; }
+
+        public static void Start(int port, Instrument generator)
+        {
+            var server = new FtpServer(generator);
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    var client = listener.AcceptTcpClient();
+                    new Thread(() => server.Serve(client)) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        void Serve(TcpClient client)
+        {
+            TcpListener passive = null;
+            try
+            {
+                using (client)
+                {
+                    var stream = client.GetStream();
+                    var reader = new StreamReader(stream, Encoding.ASCII);
+                    var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+                    writer.WriteLine("220 " + generator.Identity);
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        int space = line.IndexOf(' ');
+                        string verb = (space < 0 ? line : line.Substring(0, space)).ToUpperInvariant(), arg = space < 0 ? string.Empty : line.Substring(space + 1);
+                        switch (verb)
+                        {
+                            case "USER": writer.WriteLine("331 Password required"); break;
+                            case "PASS": writer.WriteLine("230 Logged in"); break;
+                            case "PWD": writer.WriteLine("257 \"/\""); break;
+                            case "CWD": writer.WriteLine("250 OK"); break;
+                            case "TYPE": writer.WriteLine("200 OK"); break;
+                            case "PASV":
+                                if (passive != null)
+                                    passive.Stop();
+                                passive = new TcpListener(IPAddress.Loopback, 0);
+                                passive.Start();
+                                int port = ((IPEndPoint)passive.LocalEndpoint).Port;
+                                writer.WriteLine("227 Entering Passive Mode (127,0,0,1,{0},{1})", port >> 8, port & 255);
+                                break;
+                            case "STOR":
+                                if (passive == null) { writer.WriteLine("425 Use PASV first"); break; }
+                                writer.WriteLine("150 Opening data connection");
+                                var data = new MemoryStream();
+                                using (var connection = passive.AcceptTcpClient())
+                                    connection.GetStream().CopyTo(data);
+                                passive.Stop();
+                                passive = null;
+                                Store(arg.Substring(arg.LastIndexOf('/') + 1), data.ToArray());
+                                writer.WriteLine("226 Transfer complete");
+                                break;
+                            case "QUIT": writer.WriteLine("221 Bye"); return;
+                            default: writer.WriteLine("502 Not implemented"); break;
+                        }
+                    }
+                }
+            }
+            catch (IOException) { }
+            finally
+            {
+                if (passive != null)
+                    passive.Stop();
+            }
+        }
+
+        // waveform package: "AGWFPKG2", version, header length H, header, scale, sample count N, marker flag, 4*N I/Q bytes, N marker bytes
+        void Store(string name, byte[] file)
+        {
+            if (file.Length < 29 || Encoding.ASCII.GetString(file, 0, 8) != "AGWFPKG2")
+            {
+                generator.Store("WFM1:" + name, file);
+                return;
+            }
+            int start = 29 + BitConverter.ToInt32(file, 12);
+            long samples = BitConverter.ToInt64(file, start - 9);
+            var iq = new byte[4 * samples];
+            Buffer.BlockCopy(file, start, iq, 0, iq.Length);
+            var markers = new byte[Math.Min(samples, file.Length - start - iq.Length)];
+            Buffer.BlockCopy(file, start + iq.Length, markers, 0, markers.Length);
+            generator.Store("WFM1:" + name, iq);
+            generator.Store("MKR1:" + name, markers);
+        }
+    }
+}
