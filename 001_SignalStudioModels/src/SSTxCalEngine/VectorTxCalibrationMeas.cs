@@ -126,7 +126,7 @@ namespace SignalStudio.Hardware.Calibration.Engine
                         {
                             ind[i] = i;
                         }
-                        Array.Sort(corr, ind);
+                        Array.Sort(corr, ind, new ComplexComparer());
                         Array.Reverse(corr);
                         Array.Reverse(ind);
                         Complex[] corr1 = new Complex[numAverages + 3];

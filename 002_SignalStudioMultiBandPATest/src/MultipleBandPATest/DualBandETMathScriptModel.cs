@@ -18,16 +18,16 @@ namespace SignalStudio.MultiBandPATest.Models
         public StringSetting FileNameSetting = new StringSetting("FileName")
         {
             Value = String.Empty,
-            Text = "File Name",
+            DisplayName = "File Name",
             Editor = new OpenFileEditor(),
             DisplayIndex = 10,
-            IsVisible = false,
+            Visible = false,
         };
         public StringSetting MatlabFilePathSetting = new StringSetting("MatlabFilePath")
         {
             Value = @"",
-            Text = "Matlab File",
-            IsVisible = true,
+            DisplayName = "Matlab File",
+            Visible = true,
             Category = catBasic,
             Editor = new OpenMathScriptFileEditor2(),
             DisplayIndex = 9,
@@ -37,16 +37,16 @@ namespace SignalStudio.MultiBandPATest.Models
         public StringSetting CommandLineSetting = new StringSetting("CommandLine")
         {
             Value = @"combinedEnvelope=DualBandET(etInputIQ1,etInputIQ2,dutInputPower1,dutInputPower2)",
-            Text = "Command",
+            DisplayName = "Command",
             DisplayIndex = 10,
             Category = catBasic,
-            IsVisible = true,
+            Visible = true,
         };
 
         public StringSetting ETInputIQ1Setting = new StringSetting("ETInputIQ1")
         {
             Value = "etInputIQ1",
-            Text = "ET Input IQ 1",
+            DisplayName = "ET Input IQ 1",
             Category = catInput,
             DisplayIndex = 30,
         };
@@ -54,56 +54,56 @@ namespace SignalStudio.MultiBandPATest.Models
         public StringSetting ETInputIQ2Setting = new StringSetting("ETInputIQ2")
         {
             Value = "etInputIQ2",
-            Text = "ET Input IQ 2",
+            DisplayName = "ET Input IQ 2",
             Category = catInput,
             DisplayIndex = 31,
         };
         public StringSetting PAInputPower1Setting = new StringSetting("PAInputPower1")
         {
             Value = "dutInputPower1",
-            Text = "PA Input Power 1",
+            DisplayName = "PA Input Power 1",
             Category = catInput,
             DisplayIndex = 32,
         };
         public StringSetting PAInputPower2Setting = new StringSetting("PAInputPower2")
         {
             Value = "dutInputPower2",
-            Text = "PA Input Power 2",
+            DisplayName = "PA Input Power 2",
             Category = catInput,
             DisplayIndex = 33,
         };
         public StringSetting PAInputFrequency1Setting = new StringSetting("PAInputFrequency1")
         {
             Value = "dutInputFrequency1",
-            Text = "PA Input Frequency 1",
+            DisplayName = "PA Input Frequency 1",
             Category = catInput,
             DisplayIndex = 34,
         };
         public StringSetting PAInputFrequency2Setting = new StringSetting("PAInputFrequency2")
         {
             Value = "dutInputFrequency2",
-            Text = "PA Input Frequency 2",
+            DisplayName = "PA Input Frequency 2",
             Category = catInput,
             DisplayIndex = 35,
         };
         public StringSetting InputIQSampleRateSetting = new StringSetting("InputIQSampleRate")
         {
             Value = "inputIQSampleRate",
-            Text = "Input IQ Sample Rate",
+            DisplayName = "Input IQ Sample Rate",
             Category = catInput,
             DisplayIndex = 35,
         };
         public StringSetting CombinedEnvelopeSetting = new StringSetting("CombinedEnvelope")
         {
             Value = "combinedEnvelope",
-            Text = "Combined Envelope",
+            DisplayName = "Combined Envelope",
             Category = catOutput,
             DisplayIndex = 34,
         };
         public StringSetting OutputEnvelopeSampleRateSetting = new StringSetting("OutputEnvelopeSampleRate")
         {
             Value = "outputEnvelopeSampleRate",
-            Text = "Output Envelope Sample Rate",
+            DisplayName = "Output Envelope Sample Rate",
             Category = catOutput,
             DisplayIndex = 36,
         };

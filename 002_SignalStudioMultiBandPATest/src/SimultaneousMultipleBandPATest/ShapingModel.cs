@@ -12,7 +12,7 @@ namespace SignalStudio.MultiBandPATest.Models
         public StringSetting NameSetting = new StringSetting("Name")
         {
             Value = "Untitled",
-            Text = "Name",
+            DisplayName = "Name",
             DisplayIndex = 10,
         };
 
@@ -39,7 +39,7 @@ namespace SignalStudio.MultiBandPATest.Models
         private EnumSetting<ShapingType> ShapingTypeSetting = new EnumSetting<ShapingType>("ShapingType")
         {
             Value = ShapingType.Table,
-            IsReadOnly = true,
+            ReadOnly = true,
         };
 
         public ShapingType ShapingType
@@ -48,7 +48,7 @@ namespace SignalStudio.MultiBandPATest.Models
             set { ShapingTypeSetting.Value = value; }
         }
 
-        private Setting<ModelCollection<VoltageMapping>> ItemsSetting = ModelBase.CreateModelSetting((ShapingModel model) => model.Items, new ModelCollection<VoltageMapping>());
+        private Setting<ModelCollection<VoltageMapping>> ItemsSetting = ModelBase.CreateModelSetting((ShapingModel model) => model.Items).Init(new ModelCollection<VoltageMapping>());
         [JsonIgnore]
         public ModelCollection<VoltageMapping> Items { get { return ItemsSetting.Value; } set { ItemsSetting.Value = value; } }
 

@@ -9,8 +9,8 @@ namespace SignalStudio.MultiBandPATest.Models
         public DoubleSetting RFSetting = new DoubleSetting("RF")
         {
             Value = 0.0,
-            Minimum = 0,
-            Maximum = 10,
+            Min = 0,
+            Max = 10,
             DefaultValue = 0
         };
 
@@ -23,8 +23,8 @@ namespace SignalStudio.MultiBandPATest.Models
         public DoubleSetting ETSetting = new DoubleSetting("ET")
         {
             Value = 0.0,
-            Minimum = 0,
-            Maximum = 10,
+            Min = 0,
+            Max = 10,
             DefaultValue = 0
         };
 

@@ -50,7 +50,7 @@ namespace SignalStudio.PATest.Engine
             app.Get<Storage>()["DPD_Scale"] = StaticMethods.Average(Extractor.AmplitudeAjustedSigV);
             app.Get<Storage>()["DPD_MemoryOrder"] = _memoryOrder;
             app.Get<Storage>()["DPD_NonlinearOrder"] = _nonlinearOrder;
-            app.Get<Storage>()["DPD_OddOrderOnly"] = _nonlinearOrderSelection == 0 ? false : true;
+            app.Get<Storage>()["DPD_OddOrderOnly"] = _nonlinearOrderSelection == 0;
             app.Get<Storage>()["DPD_CrossTermOrder"] = _crossTermOrder;
         }
 

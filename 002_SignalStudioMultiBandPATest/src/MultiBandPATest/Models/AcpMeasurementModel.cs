@@ -3,6 +3,7 @@ using System;
 using System.Linq.Expressions;
 using System.Reflection;
 using SignalStudio.Measurements.ACP;
+using AcpSettings = SignalStudio.PATest.Measurement.ACP.AcpMeasurmentSetting;
 
 namespace SignalStudio.MultiBandPATest.Models
 {
@@ -106,7 +107,7 @@ namespace SignalStudio.MultiBandPATest.Models
 
             if (SignalAnalyzerState == InstrumentStateRegister.Current)
             {
-                AcpSettings.Configure(AcpMethod.Swept, MeasureNoiseBandwidth, 0, AdjacentChannelCount, FreqOffset, IntegBW);
+                AcpSettings.Configure(1, MeasureNoiseBandwidth, 0, AdjacentChannelCount, FreqOffset, IntegBW);
             }
 
             if (SignalAnalyzerState != InstrumentStateRegister.Current)

@@ -208,10 +208,10 @@ namespace SignalStudio.MultiBandPATest.Models
             {
                 text.AppendLine("ACP Result");
 
-                Measurements.ACP.AcpChannelResult[] acpMeasurementResultsRef = null;
-                Measurements.ACP.AcpChannelResult[] acpMeasurementResultsDPD = null;
-                Measurements.ACP.AcpOffsetResult[] acpMeasurementOffsetsRef = null;
-                Measurements.ACP.AcpOffsetResult[] acpMeasurementOffsetsDPD = null;
+                PATest.Measurement.ACP.AcpChannelResult[] acpMeasurementResultsRef = null;
+                PATest.Measurement.ACP.AcpChannelResult[] acpMeasurementResultsDPD = null;
+                PATest.Measurement.ACP.AcpOffsetResult[] acpMeasurementOffsetsRef = null;
+                PATest.Measurement.ACP.AcpOffsetResult[] acpMeasurementOffsetsDPD = null;
 
                 if (engine.AcpMeasurePA[i].Valid)
                 {

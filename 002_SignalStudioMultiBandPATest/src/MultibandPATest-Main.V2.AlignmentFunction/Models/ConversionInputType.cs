@@ -6,6 +6,7 @@ namespace SignalStudio.MultiBandPATest.Models
     {
         [Description("Normalized I/Q Amplitude")]
         NormalizedIQAmplitude,
+        NormalizedEnvelope = NormalizedIQAmplitude,
         [Description("Absolute RF Output Voltage")]
         AbsoluteRFOutputVoltage,
         [Description("Override Absolute RF")]

@@ -7,6 +7,7 @@ namespace SignalStudio.MultiBandPATest.Models
     {
         [Description("Memory Polynomial")]
         Internal,
+        BuiltinJdaAlgorithm = Internal,
         [Description("User Defined Matlab Script")]
         UserDefinedMatlabScript
     }

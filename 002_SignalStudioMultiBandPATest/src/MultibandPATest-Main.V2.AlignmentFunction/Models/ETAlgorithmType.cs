@@ -6,6 +6,9 @@ namespace SignalStudio.MultiBandPATest.Models
     {
         [Description("2D Supply Modulation Technique")]
         Internal,
+        BuiltInAlgorithm = Internal,
+        HWPreparation = Internal,
+        WBET = Internal,
         [Description("User Defined Matlab Script")]
         UserDefinedMatlabScript
     }

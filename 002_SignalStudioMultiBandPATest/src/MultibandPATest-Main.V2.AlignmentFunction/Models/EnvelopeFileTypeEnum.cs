@@ -7,6 +7,8 @@ namespace SignalStudio.MultiBandPATest.Models
     {
         [Description("Big Endian 16 bits")]
         BigEndian16bit,
+        BinFile = BigEndian16bit,
+        SignedInt16 = BigEndian16bit,
         [Description("MATLAB")]
         Matlab
     }

@@ -6,6 +6,7 @@ namespace SignalStudio.MultiBandPATest.Models
     {
         [Description("From Non-predistorted Signal")]
         NonPredistorted,
+        Original = NonPredistorted,
         [Description("From Predistorted Signal")]
         Predistorted,
         [Description("User Defined")]

@@ -8,6 +8,7 @@ namespace SignalStudio.MultiBandPATest.Models
     {
         [Description("CSV / Text")]
         CsvOrText,
+        Text = CsvOrText,
         [Description("Big Endian 16 Bits")]
         BigEndian16bit,
         [Description("MATLAB")]

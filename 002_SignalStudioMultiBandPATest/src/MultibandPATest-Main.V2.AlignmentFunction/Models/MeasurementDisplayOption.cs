@@ -6,6 +6,8 @@ namespace SignalStudio.MultiBandPATest.Models
     {
         [Description("Show w/o DPD")]
         WithOutDpdOnly,
+        WithoutDpdOnly = WithOutDpdOnly,
+        WithoutDpd = WithOutDpdOnly,
         [Description("Show w/ DPD")]
         WithDpdOnly,
         [Description("Show Both")]

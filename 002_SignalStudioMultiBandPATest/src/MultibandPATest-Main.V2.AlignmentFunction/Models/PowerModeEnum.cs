@@ -7,6 +7,7 @@ namespace SignalStudio.MultiBandPATest.Models
     {
         [Description("PA Input")]
         PAInput,
+        SgPower = PAInput,
         [Description("PA Output")]
         PAOutput
     }

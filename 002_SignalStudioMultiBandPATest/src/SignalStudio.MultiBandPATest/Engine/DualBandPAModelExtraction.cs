@@ -1,5 +1,4 @@
 using System;
-using Keysight.SignalStudio;
 
 namespace SignalStudio.MultiBandPATest.Engine
 {
@@ -22,7 +21,7 @@ namespace SignalStudio.MultiBandPATest.Engine
             m_NumOfInputSamples = NumOfInputSamples;
         }
 
-        public override void Run(Keysight.SignalStudio.Connection connection = null)
+        public override void Run(SignalStudio.Connection connection = null)
         {
             int N_band1, N_band2, Band1_coefLen, Band2_coefLen;
 

@@ -1,5 +1,4 @@
 using System;
-using Keysight.SignalStudio;
 
 namespace SignalStudio.MultiBandPATest.Engine
 {
@@ -20,7 +19,7 @@ namespace SignalStudio.MultiBandPATest.Engine
             return coef_len;
         }
 
-        public void RunOnce(Keysight.SignalStudio.Connection connection = null)
+        public void RunOnce(SignalStudio.Connection connection = null)
         {
             if ((MainBandSig == null) || (NeighberBandSig == null) || (DpdModel == null))
                 return;
@@ -41,7 +40,7 @@ namespace SignalStudio.MultiBandPATest.Engine
             MatrixOperation.MultiplyMatrix(basisFunc, DpdModel, ref m_Output, sampleLen, modelCoefLen);
         }
 
-        public override void Run(Keysight.SignalStudio.Connection connection = null)
+        public override void Run(SignalStudio.Connection connection = null)
         {
             if ((MainBandSig == null) || (NeighberBandSig == null) || (DpdModel == null))
                 return;

@@ -1,5 +1,4 @@
 using SignalStudio.MultiBandPATest.Models;
-using Keysight.SignalStudio;
 using System;
 using System.Diagnostics;
 using System.IO;

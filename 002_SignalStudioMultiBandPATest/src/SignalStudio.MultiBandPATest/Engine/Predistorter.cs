@@ -1,4 +1,3 @@
-using Keysight.SignalStudio;
 
 namespace SignalStudio.MultiBandPATest.Engine
 {

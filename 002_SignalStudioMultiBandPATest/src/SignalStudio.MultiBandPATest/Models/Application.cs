@@ -10,6 +10,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using SignalStudio.MultiBandPATest.Engine;
+using EtpsModel = SignalStudio.PATest.Models.EtpsModel;
 
 namespace SignalStudio.MultiBandPATest.Models
 {
@@ -121,54 +122,59 @@ namespace SignalStudio.MultiBandPATest.Models
         public MultiBandPATestApplication()
         {
             StopwatchEnabledSettings = new BoolSetting("StopwatchEnabled").Init(false).Visible(false);
-            WaveformModelsSetting = CreateModelSetting(app => app.WaveformModels).Init(new ModelCollection<WaveformModel>
+            WaveformModelsSetting = CreateModelSetting((MultiBandPATestApplication app) => app.WaveformModels).Init(new ModelCollection<WaveformModel>
             {
                 CopyFixedSizeEnabled = true
             });
-            CrestFactorReductionModelsSetting = CreateModelSetting(app => app.CrestFactorReductionModels).Init(new ModelCollection<CrestFactorReductionModel>
+            CrestFactorReductionModelsSetting = CreateModelSetting((MultiBandPATestApplication app) => app.CrestFactorReductionModels).Init(new ModelCollection<CrestFactorReductionModel>
             {
                 CopyFixedSizeEnabled = true
             });
             PAModelSetting = new Setting<PAModel>("PAModel").Init(new PAModel());
             DigitalPredistortionModelSetting = new Setting<DigitalPredistortionModel>("DigitalPredistortionModel").Init(new DigitalPredistortionModel());
-            PlaybackManagersSetting = CreateModelSetting(app => app.PlaybackManagers).Init(new ModelCollection<SignalStudio.Hardware.Playback.PlaybackManager>
+            PlaybackManagersSetting = CreateModelSetting((MultiBandPATestApplication app) => app.PlaybackManagers).Init(new ModelCollection<SignalStudio.Hardware.Playback.PlaybackManager>
             {
                 CopyFixedSizeEnabled = true
             });
             EnvelopePlaybackManagerSetting = new Setting<SignalStudio.Hardware.EnvelopePlayback.EnvelopePlaybackManager>("EnvelopePlaybackManager").Init(new SignalStudio.Hardware.EnvelopePlayback.EnvelopePlaybackManager());
             EnvelopeTrackingModelSetting = new Setting<EnvelopeTrackingModel>("EnvelopeTrackingModel").Init(new EnvelopeTrackingModel());
-            CaptureManagerSetting = CreateModelSetting(app => app.CaptureManager).Init(new SignalStudio.Hardware.Capture.CaptureManager());
-            MeasurementModelsSetting = CreateModelSetting(app => app.MeasurementModel).Init(new MeasurementModel());
+            CaptureManagerSetting = CreateModelSetting((MultiBandPATestApplication app) => app.CaptureManager).Init(new SignalStudio.Hardware.Capture.CaptureManager());
+            MeasurementModelsSetting = CreateModelSetting((MultiBandPATestApplication app) => app.MeasurementModel).Init(new MeasurementModel());
             EtpsModelSetting = new Setting<EtpsModel>("EtpsModel").Init(new EtpsModel());
 
             m_numberMultiBand = 2;
         }
 
         [ImportingConstructor]
-        public MultiBandPATestApplication(SignalStudio.Hardware.Playback.PlaybackManager playbackManager, SignalStudio.Hardware.Capture.CaptureManager captureManager, SignalStudio.Hardware.EnvelopePlayback.EnvelopePlaybackManager envelopePlaybackManager)
+        public MultiBandPATestApplication([Import(RequiredCreationPolicy = CreationPolicy.NonShared)] SignalStudio.Hardware.Playback.PlaybackManager playbackManager, [Import(RequiredCreationPolicy = CreationPolicy.NonShared)] SignalStudio.Hardware.Capture.CaptureManager captureManager, [Import(RequiredCreationPolicy = CreationPolicy.NonShared)] SignalStudio.Hardware.EnvelopePlayback.EnvelopePlaybackManager envelopePlaybackManager)
         {
             StopwatchEnabledSettings = new BoolSetting("StopwatchEnabled").Init(false).Visible(false);
-            WaveformModelsSetting = CreateModelSetting(app => app.WaveformModels).Init(new ModelCollection<WaveformModel>
+            WaveformModelsSetting = CreateModelSetting((MultiBandPATestApplication app) => app.WaveformModels).Init(new ModelCollection<WaveformModel>
             {
                 CopyFixedSizeEnabled = true
             });
-            CrestFactorReductionModelsSetting = CreateModelSetting(app => app.CrestFactorReductionModels).Init(new ModelCollection<CrestFactorReductionModel>
+            CrestFactorReductionModelsSetting = CreateModelSetting((MultiBandPATestApplication app) => app.CrestFactorReductionModels).Init(new ModelCollection<CrestFactorReductionModel>
             {
                 CopyFixedSizeEnabled = true
             });
             PAModelSetting = new Setting<PAModel>("PAModel").Init(new PAModel());
             DigitalPredistortionModelSetting = new Setting<DigitalPredistortionModel>("DigitalPredistortionModel").Init(new DigitalPredistortionModel());
-            PlaybackManagersSetting = CreateModelSetting(app => app.PlaybackManagers).Init(new ModelCollection<SignalStudio.Hardware.Playback.PlaybackManager>
+            PlaybackManagersSetting = CreateModelSetting((MultiBandPATestApplication app) => app.PlaybackManagers).Init(new ModelCollection<SignalStudio.Hardware.Playback.PlaybackManager>
             {
                 CopyFixedSizeEnabled = true
             });
             EnvelopePlaybackManagerSetting = new Setting<SignalStudio.Hardware.EnvelopePlayback.EnvelopePlaybackManager>("EnvelopePlaybackManager").Init(new SignalStudio.Hardware.EnvelopePlayback.EnvelopePlaybackManager());
             EnvelopeTrackingModelSetting = new Setting<EnvelopeTrackingModel>("EnvelopeTrackingModel").Init(new EnvelopeTrackingModel());
-            CaptureManagerSetting = CreateModelSetting(app => app.CaptureManager).Init(new SignalStudio.Hardware.Capture.CaptureManager());
-            MeasurementModelsSetting = CreateModelSetting(app => app.MeasurementModel).Init(new MeasurementModel());
+            CaptureManagerSetting = CreateModelSetting((MultiBandPATestApplication app) => app.CaptureManager).Init(new SignalStudio.Hardware.Capture.CaptureManager());
+            MeasurementModelsSetting = CreateModelSetting((MultiBandPATestApplication app) => app.MeasurementModel).Init(new MeasurementModel());
             EtpsModelSetting = new Setting<EtpsModel>("EtpsModel").Init(new EtpsModel());
 
             m_numberMultiBand = 2;
+            WaveformModels.Resize(m_numberMultiBand);
+            CrestFactorReductionModels.Resize(m_numberMultiBand);
+            MeasurementModel.AcpMeasurementModels.Resize(m_numberMultiBand);
+            DigitalPredistortionModel.DpdExtractionModels.Resize(m_numberMultiBand);
+            PAModel.PASubSettingModels.Resize(m_numberMultiBand);
 
             importedPlaybackManager = playbackManager;
             for (int i = importedPlaybackManager.Items.Count - 1; i >= 0; i--)

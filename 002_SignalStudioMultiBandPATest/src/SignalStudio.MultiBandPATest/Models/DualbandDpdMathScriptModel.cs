@@ -129,12 +129,12 @@ namespace SignalStudio.MultiBandPATest.Models
            .Text("Matlab File", catBasic)
            .Editor(new OpenMathScriptFileEditor2())
            .DisplayIndex(9)
-           .Visible();
+           .Visible(true);
 
         public StringSetting CommandLineSetting = new StringSetting("CommandLine") { Value = "[dpdOut1,dpdOut2]=DualBandDPD(dpdIn1,dpdIn2,captured1,captured2,dutIn1,dutIn2)" }
            .Text("Command", catBasic)
            .DisplayIndex(10)
-           .Visible();
+           .Visible(true);
 
         public StringSetting DpdIn1Setting = new StringSetting("DpdIn1") { Value = "dpdIn1" }
            .Text("Normalized DPD Input 1", catInput)

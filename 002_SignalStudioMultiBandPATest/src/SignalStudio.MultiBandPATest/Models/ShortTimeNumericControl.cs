@@ -1,6 +1,8 @@
 namespace SignalStudio.MultiBandPATest.Models
 {
-    public class ShortTimeNumericControl : NumericControlBase
+    using SignalStudio.PATest.Models;
+
+    public class ShortTimeNumericControl : NumericControlBaseEx
     {
         public ShortTimeNumericControl()
         {

@@ -153,7 +153,7 @@ namespace SignalStudio.Hardware.Capture
             if (connection == null)
                 connection = new Connection();
 
-            connection.SA = new SignalAnalyzer(Address);
+            connection.SA = new SignalAnalyzer(Address) { Log = this.Get<Log>() };
             connection.SignalAnalyzer = connection.SA;
 
             return connection;

@@ -128,7 +128,7 @@ namespace SignalStudio.MultiBandPATest.Engine
                 {
                     string variableName = null;
                     var dataFile = new MatlabDataFile(fileName, variableName);
-                    envelope = ((DataFile)dataFile).ReadSingle().ToArray();
+                    envelope = dataFile.ReadSingle().ToArray();
                 }
             }
             else

@@ -3,7 +3,7 @@ namespace SignalStudio.MultiBandPATest.Content.Graph.Traces {
     using SignalStudio.MultiBandPATest.Content.Graph;
     using SignalStudio.MultiBandPATest.Details;
     using SignalStudio.MultiBandPATest.Models;
-    using SignalStudio.Measurements.ACP;
+    using SignalStudio.PATest.Measurement.ACP;
     using System.Windows.Media;
 
     public class TraceViewModel : Caliburn.Micro.Screen {

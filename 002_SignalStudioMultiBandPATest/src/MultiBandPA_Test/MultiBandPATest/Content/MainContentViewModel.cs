@@ -6,6 +6,7 @@ using SignalStudio.MultiBandPATest.Content.BlockDiagram;
 using SignalStudio.MultiBandPATest.Content.Graph;
 using SignalStudio.MultiBandPATest.Models;
 using SignalStudio.MultiBandPATest.Bottom;
+using HintsContentViewModel = SignalStudio.PATest.Bottom.HintsContentViewModel;
 using SignalStudio.MultiBandPATest.Details;
 using Caliburn.Micro;
 using SignalStudio.MultiBandPATest.Content;

@@ -34,7 +34,7 @@ namespace SignalStudio.MultiBandPATest.Content.Graph
 
             foreach (Setting setting in PATestApp.MeasurementModel.SettingList)
             {
-                setting.Category("1. General");
+                setting.Category = "1. General";
 
                 settings.Add(setting);
             }
@@ -43,7 +43,7 @@ namespace SignalStudio.MultiBandPATest.Content.Graph
             {
                 foreach (Setting setting in PATestApp.MeasurementModel.AcpMeasurementModels[i].SettingList)
                 {
-                    setting.Category((2 + i) + ". Band " + (1 + i));
+                    setting.Category = (2 + i) + ". Band " + (1 + i);
 
                     settings.Add(setting);
                 }

@@ -40,7 +40,7 @@ namespace SignalStudio.PATest.Engine
             m_CcdfTrace = m_Ccdf.CurveData;
 
             // 处理  CCDF List 数据
-            m_CcdfList = new double[m_CcdfTrace[0].Length][];
+            m_CcdfList = new double[m_CcdfTrace.Length][];
 
             if (m_CcdfTrace[0] != null)
             {

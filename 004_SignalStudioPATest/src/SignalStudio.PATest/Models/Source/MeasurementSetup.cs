@@ -71,7 +71,10 @@ namespace SignalStudio.PATest.Measurement.ACP
     {
         Neg = 0,
         Both = 1,
-        Pos = 2
+        Pos = 2,
+        Lower = Neg,
+        Asymmetric = Both,
+        Upper = Pos
     }
 
     public enum OffsetFreqDefine
@@ -79,7 +82,11 @@ namespace SignalStudio.PATest.Measurement.ACP
         CenterToCenter = 0,
         CenterToEdge = 1,
         EdgeToCenter = 2,
-        EdgeToEdge = 3
+        EdgeToEdge = 3,
+        AbsoluteFromTwoCarrierCenter = CenterToCenter,
+        RelativeFromTwoCarrier = CenterToEdge,
+        RelativeFromTwoCarrierCenter = EdgeToCenter,
+        RelativeFromTwoCarrierEdge = EdgeToEdge
     }
 
     public enum AcpMeasMethod

@@ -29,13 +29,13 @@ namespace SignalStudio.Hardware
         public Int32Setting NumberOfChannelsSetting = new Int32Setting("NumberOfChannels")
                                             .ReadOnly()
                                             .Init(1)
-                                            .Resettable()
+                                            .Resettable(false)
                                             .Copyable();
 
         public Int32Setting ChannelIndexSetting = new Int32Setting("ChannelIndex")
                                             .ReadOnly()
                                             .Init(0)
-                                            .Resettable()
+                                            .Resettable(false)
                                             .Copyable();
         // MultiSourceMode
         public BoolSetting SelectedSetting = new BoolSetting("Selected")

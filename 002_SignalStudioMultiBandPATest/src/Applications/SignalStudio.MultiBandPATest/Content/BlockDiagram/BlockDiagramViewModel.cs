@@ -6,12 +6,16 @@ using Caliburn.Micro;
 using SignalStudio.Controls;
 using SignalStudio.Hardware;
 using SignalStudio.MultiBandPATest.Bottom;
+using HintsContentViewModel = SignalStudio.PATest.Bottom.HintsContentViewModel;
+using SignalStudio.MultiBandPATest.Details;
 using SignalStudio.MultiBandPATest.Details.CrestFactorReduction;
+using SignalStudio.MultiBandPATest.Details.EnvelopeTracking;
 using SignalStudio.MultiBandPATest.Details.PA;
 using SignalStudio.MultiBandPATest.Details.Waveform;
 using SignalStudio.MultiBandPATest.Details.Etps;
+using EtpsViewModel = SignalStudio.PATest.Details.Etps.EtpsViewModel;
 using SignalStudio.MultiBandPATest.Models;
-using CrestFactorReductionModel = SignalStudio.MultiBandPATest.Models.CrestFactorReductionModel;
+using CrestFactorReductionModel = SignalStudio.CrestFactorReductionModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Documents;
@@ -275,7 +279,7 @@ namespace SignalStudio.MultiBandPATest.Content.BlockDiagram
             if (m_view == null)
                 return;
             
-            dict.Where(kvp => kvp.Key != text).ForEach(x => x.Value.Visibility = Visibility.Hidden);
+            dict.Where(kvp => kvp.Key != text).ToList().ForEach(x => x.Value.Visibility = Visibility.Hidden);
 
             UIElement element = null;
             if (text == BlockNames.Waveform1)

@@ -9,6 +9,7 @@ using Numerics = SignalStudio.Engine.Numerics;
 using System.Threading;
 using System.Security.Cryptography;
 using SignalStudio.Hardware.Playback;
+using SignalStudio.PATest.Engine;
 namespace SignalStudio.MultiBandPATest.Engine
 {
     /// <summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using Caliburn.Micro;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
 using SignalStudio.Controls;
+using SignalStudio.PATest.Details;
 using System.Collections.Specialized;
 
 namespace SignalStudio.MultiBandPATest.Details.CrestFactorReduction

@@ -93,14 +93,14 @@ namespace SignalStudio.MultiBandPATest.Details.CrestFactorReduction
                 waveData = new double[iqArray.Length * 2];
                 StaticMethods.ComplexToDouble(iqArray, 0, waveData, 0, (uint)iqArray.Length);
 
-                m_view.control.SetPlot(waveData, markerData, 0);
+                m_view.control.SetPlot(iqArray, markerData, 0);
             }
 
             if (plotCFROutput)
             {
                 iqArray = cfrOutput.IQArray();
                 StaticMethods.ComplexToDouble(iqArray, 0, waveData, 0, (uint)iqArray.Length);
-                m_view.control.SetPlot(waveData, markerData, 1);
+                m_view.control.SetPlot(iqArray, markerData, 1);
             }
 
             m_view.control.DrawPlot(deltaEvm);

@@ -55,7 +55,7 @@ namespace SignalStudio.MultiBandPATest.Engine
         {
             var mappings = new MarkerMappingEnum[] { waveformModel.Marker1Mapping, waveformModel.Marker2Mapping, waveformModel.Marker3Mapping, waveformModel.Marker4Mapping };
             var bits = new string[] { waveformModel.Marker1Bits, waveformModel.Marker2Bits, waveformModel.Marker3Bits, waveformModel.Marker4Bits };
-            var builder = new MarkerBuilder(waveformModel.WaveformType, mappings, bits);
+            var builder = new MarkerBuilder(waveformModel.WaveformType == WaveformType.UserFile || waveformModel.WaveformType == WaveformType.MatlabScript ? SignalStudio.PATest.Models.WaveformType.UserDefinedWaveform : SignalStudio.PATest.Models.WaveformType.SignalStudioWaveform, mappings, bits);
             return builder;
         }
 
@@ -85,7 +85,7 @@ namespace SignalStudio.MultiBandPATest.Engine
                 coefficients = ParksMcClellanLowPassFilterDesigner.Generate(filterModel.PassFrequency, filterModel.StopFrequency, filterModel.PassRipple, filterModel.StopRipple, sampleRate, filterModel.MaximumOrder);
             }
 
-            var filter = new Filter(coefficients, filterModel.Enabled);
+            var filter = new Filter(coefficients, filterModel.Enabled, true);
             return filter;
         }
 
@@ -102,11 +102,11 @@ namespace SignalStudio.MultiBandPATest.Engine
             {
                 if (model.CfrAlgorithm == CfrAlgorithmEnum.ClippingAndFiltering)
                 {
-                    cfr = new ClippingFilterringCfr(model.MaxIteration, model.TargetPapr, model.FilterModel.PassFrequency, model.FilterModel.StopFrequency, model.FilterModel.PassRipple, model.FilterModel.StopRipple, sampleFrequency, model.FilterModel.MaximumOrder);
+                    cfr = new ClippingFilterringCfr(model.MaxIteration, model.TargetPapr, model.FilterModel.PassFrequency, model.FilterModel.StopFrequency, model.FilterModel.PassRipple, model.FilterModel.StopRipple, sampleFrequency, model.FilterModel.MaximumOrder, true);
                 }
                 else if (model.CfrAlgorithm == CfrAlgorithmEnum.PeakWindowing)
                 {
-                    cfr = new PeakWindowingCfr(model.TargetPapr, model.Beta, model.MaxWindowLength, model.MaxIteration);
+                    cfr = new PeakWindowingCfr(model.TargetPapr, model.Beta, model.MaxWindowLength, model.MaxIteration, -1);
                 }
                 else if (model.CfrAlgorithm == CfrAlgorithmEnum.PeakFreqCancellation)
                 {
@@ -149,7 +149,7 @@ namespace SignalStudio.MultiBandPATest.Engine
         /// <returns>A <see cref="IQDownloader"/>.</returns>
         public static IQDownloader CreateDownloader(Models.MultiBandPATestApplication app)
         {
-            var downloader = new SGDownloader(app.Get<Services.ExportServiceBase>(), false);
+            var downloader = new SGDownloader(app.Get<ExportServiceBase>(), false);
             return downloader;
         }
 
@@ -218,7 +218,7 @@ namespace SignalStudio.MultiBandPATest.Engine
         public static WaveformCapture CreateWaveformCapture(Models.MultiBandPATestApplication app)
         {
             var captureModel = app.CaptureManager.CurrentModel;
-            WaveformCapture capture = new WaveformCapture(app, captureModel.Frequency, captureModel.TriggerSource, captureModel.TriggerDelay, captureModel.SampleRate, captureModel.RefPowerMode, captureModel.RefPower, captureModel.CaptureLength, captureModel.MirrorSpectrumEnabled);
+            WaveformCapture capture = new WaveformCapture(app, captureModel.Frequency, captureModel.TriggerSource, captureModel.TriggerDelay, captureModel.SampleRate, captureModel.RefPowerMode, captureModel.RefPower, captureModel.CaptureLength, captureModel.MirrorSpectrumEnabled, false);
             return capture;
         }
 
@@ -265,7 +265,7 @@ namespace SignalStudio.MultiBandPATest.Engine
             }
             else
             {
-                var matlabService = app.Get<Services.MatlabServiceBase>();
+                var matlabService = app.Get<MatlabServiceBase>();
                 var localSettings = app.Get<LocalSettings>();
 
                 EnvelopeGenerator2 generator2 = new EnvelopeGenerator2(

@@ -33,7 +33,7 @@ namespace SignalStudio.MultiBandPATest.Details.PA
 
             foreach (var setting in PAModel.SettingList)
             {
-                setting.Category("1. General");
+                setting.Category = "1. General";
                 settings.Add(setting);
             }
 
@@ -41,7 +41,7 @@ namespace SignalStudio.MultiBandPATest.Details.PA
             {
                 foreach (var setting in PAModel.PASubSettingModels[i].SettingList)
                 {
-                    setting.Category(string.Format("{0}. Band{1}", (i + 2), (i + 1)));
+                    setting.Category = string.Format("{0}. Band{1}", (i + 2), (i + 1));
                     settings.Add(setting);
                 }
             }

@@ -12,6 +12,8 @@ using SignalStudio.Hardware.Playback;
 using SignalStudio.MultiBandPATest.Models;
 using SignalStudio.Measurements;
 using SignalStudio.Measurements.ACP;
+using AcpMeasurmentResult = SignalStudio.PATest.Measurement.ACP.AcpMeasurmentResult;
+using SpectrumPoint = SignalStudio.PATest.Measurement.SpectrumPoint;
 
 namespace SignalStudio.MultiBandPATest.Engine
 {
@@ -324,7 +326,7 @@ namespace SignalStudio.MultiBandPATest.Engine
 
             if (App.DigitalPredistortionModel.Enabled == true)
             {
-                if (App.DigitalPredistortionModel.DualbandDpdAlgorithmType == Dualband_Dpd_AlgorithmType.Dualband_Dpd_Builtin)
+                if (App.DigitalPredistortionModel.DualbandDpdAlgorithmType == DualbandDpdAlgorithmType.Internal)
                 {
                     // ******************************Calculate coefficient*****************************
                     ModelExtraction(PAInput_woDPD, PAOutput_woDPD, deltaN);
