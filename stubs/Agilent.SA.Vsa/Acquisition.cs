@@ -2,8 +2,9 @@
 // acquisition of a measurement. The analyzer of the selected hardware configuration is set up and read through the
 // project's SignalAnalyzer driver (SignalStudio.Models), as the instrument simulator serves it: I/Q basic mode,
 // center frequency, sample rate (1.28 times the span), capture time, trigger, then the I/Q of the time record in
-// volts. Only logical channel 1 (the analyzer's input) is acquired; the simulated hardware and user-defined sources
-// have no data.
+// volts. Logical channel 1 is the analyzer's RF input; logical channels 2 and 3 are the I and Q inputs of an analyzer
+// with baseband I/Q inputs (option BBA), each acquired alone as a real signal (input path I/Q, I only or Q only). An
+// oscilloscope's other channels, the simulated hardware and user-defined sources have no data.
 using System;
 using System.Collections.Generic;
 using SignalStudio;
@@ -98,12 +99,15 @@ namespace Agilent.SA.Vsa
             for (int i = 0; i < count; i++)
             {
                 centers[i] = measurement.Frequency.Channels[i].Center;
-                if (measurement.Input.LogicalChannel(i) != 1)
+                var logical = measurement.Input.LogicalChannel(i);
+                if (logical == 1)
                 {
-                    continue;
+                    channels[i] = Capture(instrument.Driver(), measurement, centers[i], sampleRate);
                 }
-
-                channels[i] = Capture(instrument.Driver(), measurement, centers[i], sampleRate);
+                else if ((logical == 2 || logical == 3) && !instrument.IsInfiniium)
+                {
+                    channels[i] = CaptureBaseband(instrument.Driver(), measurement, logical == 2 ? "IONL" : "QONL", centers[i], sampleRate);
+                }
             }
 
             var acquisition = new Acquisition(version, sampleRate, measurement.Frequency.Span, centers, channels, false);
@@ -115,6 +119,26 @@ namespace Agilent.SA.Vsa
 
             acquisition.Overload = overload;
             return acquisition;
+        }
+
+        // one baseband input of the analyzer (option BBA) alone, as a real signal; the analyzer goes back to its RF input
+        private static float[] CaptureBaseband(SignalAnalyzer analyzer, Measurement measurement, string input, double center, double sampleRate)
+        {
+            if (!analyzer.GetOptions().ToUpperInvariant().Contains("BBA"))
+            {
+                throw new InvalidOperationException("The analyzer at " + analyzer.Address + " has no baseband I/Q inputs (option BBA) for the logical channels 2 and 3.");
+            }
+
+            analyzer.Send(":SENS:FEED IQ");
+            analyzer.Send(":SENS:FEED:IQ:TYPE " + input);
+            try
+            {
+                return Capture(analyzer, measurement, center, sampleRate);
+            }
+            finally
+            {
+                analyzer.Send(":SENS:FEED RF");
+            }
         }
 
         private static float[] Capture(SignalAnalyzer analyzer, Measurement measurement, double center, double sampleRate)

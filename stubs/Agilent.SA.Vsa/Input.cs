@@ -1,8 +1,9 @@
 // Stand-in for the input object model of the Keysight 89600 VSA .NET API (Agilent.SA.Vsa.Input, Analog, AnalogChannel,
 // Trigger and the input's hardware extensions): channel configuration, ranges, trigger. The measurement channels
-// index the logical channels; logical channel 1 is the analyzer's input, the one input that the stand-in acquires
-// (other channels have no data). The trigger is set on the analyzer at each acquisition. A range is the peak
-// voltage of the input: a signal above it sets the ADC overload bit of the status.
+// index the logical channels; logical channel 1 is the analyzer's RF input, 2 and 3 the I and Q inputs of an analyzer
+// with baseband inputs (option BBA), the inputs that the stand-in acquires (other channels have no data). The trigger
+// is set on the analyzer at each acquisition. A range is the peak voltage of the input: a signal above it sets the ADC
+// overload bit of the status.
 using System;
 using System.Collections;
 using System.Collections.Generic;

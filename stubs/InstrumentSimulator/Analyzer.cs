@@ -2,6 +2,8 @@
 // selected waveform, or CW with the ARB off) is shifted by their frequency offset from the analyzer's center, resampled
 // crudely to the analyzer's sample rate, summed, passed through a simple amplifier model (gain, Rapp AM/AM compression
 // and AM/PM) and given the analyzer's noise; the I/Q capture, the waveform statistics, channel power and ACP come from it.
+// With its baseband I/Q inputs selected (option BBA, :FEED IQ) the analyzer sees the amplifier's supply instead: the
+// supply voltage before the shunt on I and the voltage at the amplifier after it on Q (:FEED:IQ:TYPE IONL / QONL: one alone).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,6 +17,11 @@ namespace InstrumentSimulator
     class Amplifier
     {
         public double GainDb = 20, PsatDbm = 30, Smoothness = 2, AmPmDeg = 10, NoiseDbmPerHz = -150;
+
+        // its supply: 5 V through a 0.1 ohm shunt; biased in class A, it draws a constant current, twice its saturated power
+        public double SupplyV = 5, ShuntOhm = 0.1;
+
+        public double SupplyA { get { return 2 * Math.Pow(10, PsatDbm / 10) / 1000 / SupplyV; } }
 
         // I/Q in volts as the analyzer gives them: P[W] = |x|^2 / (2 * 50 ohm), so |x|^2 = 0.1 * 10^(dBm / 10)
         public static double Amplitude(double dbm) { return Math.Sqrt(0.1 * Math.Pow(10, dbm / 10)); }
@@ -197,6 +204,8 @@ namespace InstrumentSimulator
             var x = new Complex[Math.Max(0, count)];
             if (bench == null)
                 return x;
+            if (Get("FEED") == "IQ")
+                return Supply(x, rate);
             var conf = Get("CONF");
             var trigger = Get(conf == "SAN" || conf.Length == 0 ? "TRIG:SOUR" : Scpi.Normalize("TRIG:" + conf + ":SOUR"));
             long start = trigger.Length == 0 || trigger == "0" || trigger.StartsWith("IMM", StringComparison.Ordinal)
@@ -208,6 +217,23 @@ namespace InstrumentSimulator
                 lock (generator.Sync)
                     Play(generator, x, rate, Number("FREQ:CENT"), start);
             bench.Amplifier.Apply(x);
+            return AddNoise(x, rate);
+        }
+
+        // the baseband I/Q inputs: the amplifier's supply voltage before (I) and after (Q) the shunt
+        Complex[] Supply(Complex[] x, double rate)
+        {
+            var pa = bench.Amplifier;
+            double v1 = pa.SupplyV, v2 = v1 - pa.SupplyA * pa.ShuntOhm;
+            var type = Get("FEED:IQ:TYPE");
+            var level = type == "IONL" ? new Complex(v1, 0) : type == "QONL" ? new Complex(v2, 0) : new Complex(v1, v2);
+            for (int k = 0; k < x.Length; k++)
+                x[k] = level;
+            return AddNoise(x, rate);
+        }
+
+        Complex[] AddNoise(Complex[] x, double rate)
+        {
             double sigma = Amplifier.Amplitude(bench.Amplifier.NoiseDbmPerHz + 10 * Math.Log10(rate)) / Math.Sqrt(2);
             for (int k = 0; k < x.Length; k++)
             {

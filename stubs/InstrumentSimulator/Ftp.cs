@@ -2,13 +2,17 @@
 // Studio downloads secure waveforms to a LAN generator (DownloadItem.FtpDownload: ftp://<ip>/bbg1/securewave/<name>).
 // A minimal passive-mode server, only what WebClient's upload sends: USER, PASS, PWD, CWD, TYPE, PASV, STOR, QUIT.
 // A stored waveform package (stubs/AgtWfmPkgLib2) becomes the generator's WFM1:<name> (its I/Q) and MKR1:<name> (its
-// markers), as the generator unpacks a secure waveform; any other file is kept as WFM1:<name> as it came.
+// markers), as the generator unpacks a secure waveform, and its header's Platform_SampleRate becomes the ARB sample clock
+// when the waveform is selected; any other file is kept as WFM1:<name> as it came. Each generator has its own server,
+// on its own address.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Agilent.BasebandStudio.AgtWfmPkgLib2;
 
 namespace InstrumentSimulator
 {
@@ -18,10 +22,10 @@ namespace InstrumentSimulator
 
         FtpServer(Instrument generator) { this.generator = generator; }
 
-        public static void Start(int port, Instrument generator)
+        public static void Start(IPAddress address, int port, Instrument generator)
         {
             var server = new FtpServer(generator);
-            var listener = new TcpListener(IPAddress.Loopback, port);
+            var listener = new TcpListener(address, port);
             listener.Start();
             new Thread(() =>
             {
@@ -59,10 +63,10 @@ namespace InstrumentSimulator
                             case "PASV":
                                 if (passive != null)
                                     passive.Stop();
-                                passive = new TcpListener(IPAddress.Loopback, 0);
+                                passive = new TcpListener(generator.Address, 0);
                                 passive.Start();
                                 int port = ((IPEndPoint)passive.LocalEndpoint).Port;
-                                writer.WriteLine("227 Entering Passive Mode (127,0,0,1,{0},{1})", port >> 8, port & 255);
+                                writer.WriteLine("227 Entering Passive Mode ({0},{1},{2})", generator.Address.ToString().Replace('.', ','), port >> 8, port & 255);
                                 break;
                             case "STOR":
                                 if (passive == null) { writer.WriteLine("425 Use PASV first"); break; }
@@ -98,12 +102,13 @@ namespace InstrumentSimulator
                 return;
             }
             int start = 29 + BitConverter.ToInt32(file, 12);
+            var header = new WaveformHeader { Header = file.Skip(16).Take(start - 29).ToArray() };
             long samples = BitConverter.ToInt64(file, start - 9);
             var iq = new byte[4 * samples];
             Buffer.BlockCopy(file, start, iq, 0, iq.Length);
             var markers = new byte[Math.Min(samples, file.Length - start - iq.Length)];
             Buffer.BlockCopy(file, start + iq.Length, markers, 0, markers.Length);
-            generator.Store("WFM1:" + name, iq);
+            generator.Store("WFM1:" + name, iq, header.Platform_SampleRate);
             generator.Store("MKR1:" + name, markers);
         }
     }

@@ -1,10 +1,12 @@
 // Stand-in for the instrument bench (stubs/InstrumentSimulator): one simulated instrument keeps every setting it is
 // sent under a normalized SCPI key and answers queries from that state; it reports its identity and hardware options
-// and no licence option. Generators keep the waveform files downloaded to them.
+// and no licence option. Generators keep the waveform files downloaded to them, and take the ARB sample clock from the
+// header of the waveform selected when it came with one (a secure waveform package, Ftp.cs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -17,9 +19,10 @@ namespace InstrumentSimulator
 
         public Bench(Amplifier amplifier) { Amplifier = amplifier; }
 
-        public Instrument Add(string kind, int serial)
+        public Instrument Add(string kind, int serial, IPAddress address)
         {
             var instrument = kind == "sa" ? new Analyzer(this, serial) : new Instrument(kind, serial);
+            instrument.Address = address;
             if (kind == "sg")
                 lock (Generators) Generators.Add(instrument);
             return instrument;
@@ -31,8 +34,10 @@ namespace InstrumentSimulator
         const long Memory = 1L << 30;
         public readonly string Kind, Identity, Options;
         public readonly object Sync = new object();
+        public IPAddress Address = IPAddress.Loopback;
         readonly Dictionary<string, string> state = new Dictionary<string, string>();
         readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, double> clocks = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase); // sample rate of a waveform's header
         readonly string[] preset;
         readonly Dictionary<string, double[]> limits = new Dictionary<string, double[]>();
 
@@ -45,7 +50,7 @@ namespace InstrumentSimulator
             { "awg", new[] { "Agilent Technologies,M8190A,MY{0:D8},5.3.0.0", "002,12G,14B,AMP,SEQ",
                 ":MMEM:CDIR \"C:\\Users\\Public\\Documents\"|:TRAC1:DWID WSP|:TRAC2:DWID WSP|:ROSC:SOUR INT|:FREQ:RAST 7.2e9|:FUNC1:MODE ARB|:FUNC2:MODE ARB|:INIT:CONT1:ENAB SELF|:INIT:CONT2:ENAB SELF",
                 "FREQ:RAST 125e6 12e9|ARM:DEL 0 30e-12|ARM:DEL2 0 30e-12|ARM:CDEL 0 10e-9|ARM:CDEL2 0 10e-9" } },
-            { "sa", new[] { "Keysight Technologies,N9030B,MY{0:D8},A.33.03", "526,B1X,EA3,P26",
+            { "sa", new[] { "Keysight Technologies,N9030B,MY{0:D8},A.33.03", "526,B1X,BBA,EA3,P26",
                 ":INST:SEL SA|:CONF:SAN|:FREQ:CENT 1e9|:FORM:DATA ASC,8|:FORM:BORD NORM|:CAL:AUTO ON|:INIT:CONT ON|:IFP:AUTO ON|:POW:ATT 10|:POW:EATT 0" +
                 "|:WAV:SRAT 15e6|:WAV:SWE:TIME 2e-3|:WAV:DIF:BAND 10e6|:FCAP:LENG 1e6|:FCAP:BLOC 4096|:CHP:BAND:INT 2e6" +
                 "|:ACP:CARR:COUN 1|:ACP:CARR:LIST:BAND 3.84e6|:ACP:CARR:LIST:WIDT 5e6|:ACP:OFFS:LIST 5e6,10e6,15e6,20e6,25e6,30e6" +
@@ -106,6 +111,7 @@ namespace InstrumentSimulator
                 case "MEM:DATA":
                 case "MMEM:DATA":
                     files[FileKey(Scpi.FirstQuoted(args))] = block ?? new byte[0];
+                    clocks.Remove(FileKey(Scpi.FirstQuoted(args)));
                     return;
                 case "MEM:DATA:APP":
                 case "MMEM:DATA:APP":
@@ -118,6 +124,12 @@ namespace InstrumentSimulator
                     var target = FileKey(Scpi.FirstQuoted(args));
                     foreach (var k in files.Keys.Where(k => string.Equals(k, target, StringComparison.OrdinalIgnoreCase) || string.Equals(NamePart(k), target, StringComparison.OrdinalIgnoreCase)).ToList())
                         files.Remove(k);
+                    return;
+                case "RAD:ARB:WAV":
+                    state[key] = Scpi.Value(args, false);
+                    double clock;
+                    if (clocks.TryGetValue(FileKey(Scpi.FirstQuoted(args)), out clock))
+                        state["RAD:ARB:CLOC:SRAT"] = clock.ToString("R", CultureInfo.InvariantCulture);
                     return;
                 case "MEM:COPY":
                 case "MMEM:COPY":
@@ -189,9 +201,17 @@ namespace InstrumentSimulator
             return files.TryGetValue(FileKey(name), out data) ? data : null;
         }
 
-        public void Store(string name, byte[] data)
+        // a file as it comes from outside SCPI; a waveform with a header sample rate (clock > 0) sets the clock when selected
+        public void Store(string name, byte[] data, double clock = 0)
         {
-            lock (Sync) files[FileKey(name)] = data;
+            lock (Sync)
+            {
+                files[FileKey(name)] = data;
+                if (clock > 0)
+                    clocks[FileKey(name)] = clock;
+                else
+                    clocks.Remove(FileKey(name));
+            }
         }
 
         long Used() { return files.Values.Sum(x => (long)x.Length); }

@@ -1,12 +1,15 @@
 // Stand-in for the instrument bench (stubs/InstrumentSimulator): not the real instruments. One program serves SCPI over
 // raw TCP sockets on 127.0.0.1, one port per instrument (VISA resource TCPIP0::127.0.0.1::<port>::SOCKET), for the
-// signal generators, the AWG, the signal analyzer and the scope that the drivers of SignalStudio.Models talk to.
+// signal generators, the AWG, the signal analyzer and the scope that the drivers of SignalStudio.Models talk to. An
+// instrument given as <address>:<port> listens on that loopback address instead (127.0.0.2, ...: all this machine), so
+// that generators are told apart by address as on a LAN, where each one's FTP server is on port 21.
 // Commands end in '\n' (a '\r' is ignored); a query is answered with one line, or with a definite-length block
 // "#<n><len><bytes>\n" where the drivers read one.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -29,10 +32,10 @@ namespace InstrumentSimulator
                 if (name == "log") { log = true; continue; }
                 if (name == "help" || name == "h" || i + 1 >= args.Length)
                 {
-                    Console.WriteLine("InstrumentSimulator [--sg 5025[,5029...]] [--awg 5026] [--sa 5027] [--scope 5028] (port 0: none)");
+                    Console.WriteLine("InstrumentSimulator [--sg 5025[,5029...]] [--awg 5026] [--sa 5027] [--scope 5028] (port 0: none; [address:]port, address 127.0.0.1 by default)");
                     Console.WriteLine("    [--gain 20] [--psat 30] [--smooth 2] [--ampm 10] [--noise -150] [--ftp 21] [--log]");
                     Console.WriteLine("  amplifier between generators and analyzer: gain dB, saturated output dBm, Rapp smoothness, AM/PM at saturation in degrees, analyzer noise dBm/Hz");
-                    Console.WriteLine("  --ftp: the first generator's FTP server for secure waveform downloads (LAN generators are reached on port 21)");
+                    Console.WriteLine("  --ftp: each generator's FTP server for secure waveform downloads, on that port of the generator's address (LAN generators are reached on port 21)");
                     return name == "help" || name == "h" ? 0 : 2;
                 }
                 var value = args[++i];
@@ -56,20 +59,25 @@ namespace InstrumentSimulator
             {
                 foreach (var text in ports[kind].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    int port = int.Parse(text, CultureInfo.InvariantCulture);
+                    int colon = text.LastIndexOf(':');
+                    var address = colon < 0 ? IPAddress.Loopback : IPAddress.Parse(text.Substring(0, colon));
+                    int port = int.Parse(text.Substring(colon + 1), CultureInfo.InvariantCulture);
                     if (port <= 0)
                         continue;
-                    var instrument = bench.Add(kind, serial++);
-                    var listener = new TcpListener(IPAddress.Loopback, port);
+                    var instrument = bench.Add(kind, serial++, address);
+                    var listener = new TcpListener(address, port);
                     listener.Start();
                     new Thread(() => Accept(listener, instrument)) { IsBackground = true }.Start();
-                    Console.WriteLine("{0,-6} {1,-40} TCPIP0::127.0.0.1::{2}::SOCKET", kind, instrument.Identity, port);
+                    Console.WriteLine("{0,-6} {1,-40} TCPIP0::{2}::{3}::SOCKET", kind, instrument.Identity, address, port);
                 }
             }
-            if (ftp > 0 && bench.Generators.Count > 0)
+            if (ftp > 0)
             {
-                FtpServer.Start(ftp, bench.Generators[0]);
-                Console.WriteLine("{0,-6} {1,-40} ftp://127.0.0.1:{2}/", "ftp", bench.Generators[0].Identity, ftp);
+                foreach (var generator in bench.Generators.GroupBy(x => x.Address.ToString()).Select(x => x.First()))
+                {
+                    FtpServer.Start(generator.Address, ftp, generator);
+                    Console.WriteLine("{0,-6} {1,-40} ftp://{2}:{3}/", "ftp", generator.Identity, generator.Address, ftp);
+                }
             }
             Console.WriteLine("ready");
             Thread.Sleep(Timeout.Infinite);
@@ -105,7 +113,7 @@ namespace InstrumentSimulator
                                 continue;
                             var reply = instrument.Handle(command, block);
                             if (log)
-                                Console.WriteLine("{0} <- {1}{2}{3}", instrument.Kind, command, block != null ? " #<" + block.Length + " bytes>" : "",
+                                Console.WriteLine("{0} {1} <- {2}{3}{4}", instrument.Kind, instrument.Address, command, block != null ? " #<" + block.Length + " bytes>" : "",
                                     reply is string ? " -> " + Shorten((string)reply) : reply is byte[] ? " -> #<" + ((byte[])reply).Length + " bytes>" : "");
                             if (reply != null)
                                 Write(stream, reply);

@@ -65,14 +65,12 @@ namespace SignalStudio.Hardware
             set { SequenceSetting.Value = value; }
         }
 
-        [JsonIgnore]
         public int NumberOfChannels
         {
             get { return NumberOfChannelsSetting.Value; }
             set { NumberOfChannelsSetting.Value = value; }
         }
 
-        [JsonIgnore]
         public int ChannelIndex
         {
             get { return ChannelIndexSetting.Value; }
