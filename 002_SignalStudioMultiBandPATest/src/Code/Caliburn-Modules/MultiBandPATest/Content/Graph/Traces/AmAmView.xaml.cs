@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
-using System.Windows.Media;
 using Microsoft.Research.DynamicDataDisplay;
-using Microsoft.Research.DynamicDataDisplay.DataSources;
-using Microsoft.Research.DynamicDataDisplay.PointMarkers;
 
 namespace SignalStudio.MultiBandPATest.Content.Graph.Traces
 {
@@ -36,38 +32,13 @@ namespace SignalStudio.MultiBandPATest.Content.Graph.Traces
                     return;
                 loaded = true;
 
-                graphs.Add(AddMarkers(vm.Trace_NoneDpd, vm.NoneDpdColor, vm, "Trace_NoneDpdVisible"));
-                graphs.Add(AddMarkers(vm.Trace_FinalDpd, vm.FinalDpdColor, vm, "Trace_FinalDpdVisible"));
-                graphs.Add(AddLine(vm.Curve_NoneDpd, vm.NoneDpdColor, "w/o DPD fit", vm, "Curve_NoneDpdVisible"));
-                graphs.Add(AddLine(vm.Curve_FinalDpd, vm.FinalDpdColor, "with DPD fit", vm, "Curve_FinalDpdVisible"));
+                graphs.Add(TraceGraphs.AddMarkers(plotterAMAM, vm.Trace_NoneDpd, vm.NoneDpdColor, vm, "Trace_NoneDpdVisible"));
+                graphs.Add(TraceGraphs.AddMarkers(plotterAMAM, vm.Trace_FinalDpd, vm.FinalDpdColor, vm, "Trace_FinalDpdVisible"));
+                graphs.Add(TraceGraphs.AddLine(plotterAMAM, vm.Curve_NoneDpd, vm.NoneDpdColor, "w/o DPD fit", vm, "Curve_NoneDpdVisible"));
+                graphs.Add(TraceGraphs.AddLine(plotterAMAM, vm.Curve_FinalDpd, vm.FinalDpdColor, "with DPD fit", vm, "Curve_FinalDpdVisible"));
                 plotterAMAM.LegendVisible = false;
                 plotterAMAM.FitToView();
             }
-        }
-
-        private PointsGraphBase AddMarkers(IPointDataSource source, Brush brush, object vm, string visibleProperty)
-        {
-            var graph = new MarkerPointsGraph { DataSource = source, Marker = new CirclePointMarker { Size = 2.0, Fill = brush, Pen = new Pen(brush, 0.5) } };
-            plotterAMAM.Children.Add(graph);
-            BindVisibility(graph, vm, visibleProperty);
-            return graph;
-        }
-
-        private PointsGraphBase AddLine(IPointDataSource source, SolidColorBrush brush, string description, object vm, string visibleProperty)
-        {
-            var graph = plotterAMAM.AddLineGraph(source, brush.Color, 1, description);
-            BindVisibility(graph, vm, visibleProperty);
-            return graph;
-        }
-
-        private static void BindVisibility(UIElement graph, object vm, string visibleProperty)
-        {
-            BindingOperations.SetBinding(graph, UIElement.VisibilityProperty, new Binding(visibleProperty)
-            {
-                Source = vm,
-                Mode = BindingMode.OneWay,
-                Converter = new BooleanToVisibilityConverter()
-            });
         }
 
         public void PlotterFitToView()
@@ -80,12 +51,7 @@ namespace SignalStudio.MultiBandPATest.Content.Graph.Traces
             lock (syncObject)
             {
                 closed = true;
-                foreach (var graph in graphs)
-                {
-                    plotterAMAM.Children.Remove(graph);
-                    graph.DataSource = null;
-                }
-                graphs.Clear();
+                TraceGraphs.Remove(plotterAMAM, graphs);
             }
         }
     }
