@@ -83,7 +83,7 @@ namespace SignalStudio
             Service().Started = false;
 
             var WindowsNameRandom = "Signal Studio Started MATLAB";
-            var arguments = String.Format(@"-sd c:\ -r ""enableservice('AutomationServer',true);figure('Name', '{0}')", WindowsNameRandom);
+            var arguments = String.Format(@"-sd ""c:\\"" -r ""enableservice('AutomationServer',true);figure('Name', '{0}')""", WindowsNameRandom);
             Process.Start("matlab", arguments); 
 
             try

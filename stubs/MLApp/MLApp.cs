@@ -1,7 +1,10 @@
 // Stands in for the MATLAB automation server (COM "Matlab.Application": the MLApp interface of MATLAB's interop
-// assembly Interop.MLApp), which is not here. The stand-in runs one GNU Octave process (octave-cli) for as long as it
-// lives and hands it the commands, so the workspace persists between calls; values move through a data file in the
-// stand-in's own folder (WorkspaceFile, signalstudio_mlapp.m). Octave runs without a command window.
+// assembly Interop.MLApp), which is not here. As COM does, it attaches to the shared automation server of a running
+// MATLAB session that enabled it (enableservice('AutomationServer', true) in a session that the stand-in launcher
+// MATLAB/matlab runs: MATLAB/signalstudio_mlapp_server.m, reached through the FIFOs it registers); when none runs it
+// starts its own server, one GNU Octave process (octave-cli) for as long as it lives. Either way the commands go to one
+// Octave, so the workspace persists between calls; values move through a data file in the stand-in's own folder
+// (WorkspaceFile, signalstudio_mlapp.m). Its own Octave runs without a command window.
 namespace MLApp
 {
     using System;
@@ -24,9 +27,12 @@ namespace MLApp
         private readonly string dataFile;
         private Process octave;
         private StreamWriter input;
+        private TextReader output;
+        private bool attached;
 
         /// <summary>
-        /// Starts the automation server: an Octave process whose path holds the stand-in's script.
+        /// Attaches to the shared automation server of a running MATLAB session, or starts one: an Octave process whose
+        /// path holds the stand-in's script.
         /// </summary>
         public MLApp()
         {
@@ -37,6 +43,11 @@ namespace MLApp
             using (var file = File.Create(Path.Combine(this.folder, ScriptName + ".m")))
             {
                 script.CopyTo(file);
+            }
+
+            if (this.Attach())
+            {
+                return;
             }
 
             var startInfo = new ProcessStartInfo("octave-cli", "--no-gui --quiet --path \"" + this.folder + "\"")
@@ -67,6 +78,7 @@ namespace MLApp
             };
             this.octave.BeginErrorReadLine();
             this.input = new StreamWriter(this.octave.StandardInput.BaseStream, new UTF8Encoding(false));
+            this.output = this.octave.StandardOutput;
         }
 
         /// <summary>
@@ -256,7 +268,44 @@ namespace MLApp
         }
 
         /// <summary>
-        /// Quits the automation server: Octave ends and the stand-in's folder is removed.
+        /// Attaches to the shared automation server that a running MATLAB session of this desktop (X display) registered:
+        /// the folder signalstudio-matlab-automation-[display] in the temporary folder holds the session's process id and
+        /// the FIFOs of its requests (in) and answers (out). A registration whose session has ended is passed over.
+        /// </summary>
+        /// <returns>True when attached.</returns>
+        private bool Attach()
+        {
+            var server = Path.Combine(Path.GetTempPath(), "signalstudio-matlab-automation-" + Environment.GetEnvironmentVariable("DISPLAY"));
+            int id;
+            if (!File.Exists(Path.Combine(server, "pid")) || !int.TryParse(File.ReadAllText(Path.Combine(server, "pid")).Trim(), out id))
+            {
+                return false;
+            }
+
+            try
+            {
+                this.octave = Process.GetProcessById(id);
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+
+            if (!this.octave.ProcessName.StartsWith("octave", StringComparison.Ordinal))
+            {
+                this.octave = null;
+                return false;
+            }
+
+            this.input = new StreamWriter(new FileStream(Path.Combine(server, "in"), FileMode.Open, FileAccess.Write), new UTF8Encoding(false));
+            this.output = new StreamReader(new FifoStream(Path.Combine(server, "out")), Encoding.UTF8);
+            this.attached = true;
+            return true;
+        }
+
+        /// <summary>
+        /// Quits the automation server: Octave (its own, or the MATLAB session it attached to) ends and the stand-in's
+        /// folder is removed.
         /// </summary>
         public void Quit()
         {
@@ -276,11 +325,19 @@ namespace MLApp
                 {
                 }
 
-                if (!this.octave.WaitForExit(10000))
+                if (this.attached)
+                {
+                    // the session is not a child of this process: its answers end as it exits
+                    while (this.output.ReadLine() != null)
+                    {
+                    }
+                }
+                else if (!this.octave.WaitForExit(10000))
                 {
                     this.octave.Kill();
                 }
 
+                this.output.Dispose();
                 this.octave.Dispose();
                 this.octave = null;
                 Directory.Delete(this.folder, true);
@@ -324,10 +381,10 @@ namespace MLApp
                 var text = new StringBuilder();
                 while (true)
                 {
-                    var line = this.octave.StandardOutput.ReadLine();
+                    var line = this.output.ReadLine();
                     if (line == null)
                     {
-                        throw new COMException("The MATLAB automation server (octave-cli) has ended.");
+                        throw new COMException("The MATLAB automation server (Octave) has ended.");
                     }
 
                     if (line == this.marker + " 0" || line == this.marker + " 1")

@@ -131,7 +131,7 @@ namespace SignalStudio.Tests
 	/// </summary>
 	public sealed class TwoBandBench : IDisposable
 	{
-		private readonly Process process;
+		private Process process;
 
 		public TwoBandBench()
 		{
@@ -140,14 +140,14 @@ namespace SignalStudio.Tests
 			this.AwgAddress = Address("127.0.0.1");
 			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InstrumentSimulator.exe");
 			var arguments = string.Format("\"{0}\" --sg {1},{2} --awg {3} --sa {4} --scope 0 --ftp 21", exe, Endpoint(this.GeneratorAddresses[0]), Endpoint(this.GeneratorAddresses[1]), Endpoint(this.AwgAddress), Endpoint(this.AnalyzerAddress));
-			this.process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
-			string line;
-			while ((line = this.process.StandardOutput.ReadLine()) != "ready")
+			for (int attempt = 0; !this.Start(arguments); attempt++)
 			{
-				if (line == null)
+				if (attempt == 20)
 				{
 					throw new InvalidOperationException("The bench did not start: port 21 of 127.0.0.1 and 127.0.0.2 must be free.");
 				}
+
+				System.Threading.Thread.Sleep(1000); // a bench that is ending may still hold port 21
 			}
 		}
 
@@ -162,6 +162,22 @@ namespace SignalStudio.Tests
 			this.process.Kill();
 			this.process.WaitForExit();
 			this.process.Dispose();
+		}
+
+		private bool Start(string arguments)
+		{
+			this.process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+			string line;
+			while ((line = this.process.StandardOutput.ReadLine()) != "ready")
+			{
+				if (line == null)
+				{
+					this.process.Dispose();
+					return false;
+				}
+			}
+
+			return true;
 		}
 
 		// TCPIP0::<ip>::<a free port of that address>::SOCKET
