@@ -2,7 +2,7 @@
 // MeasurementData, the trace markers and their ACP channels): traces showing a measurement's data by data name.
 // Data names are "[n:]Main Time<ch>" (I/Q in volts), "[n:]Spectrum<ch>" (power per frequency point), "[n:]Acp
 // Summary Trc<A..>" (the ACP results of the ACP markers of trace A, B, ...) and "No Data"; n is the measurement's
-// index (the first measurement without it), ch the measurement channel from 1. A trace's data is the most recent
+// index (the selected measurement without it), ch the measurement channel from 1. A trace's data is the most recent
 // acquisition of its measurement (a running continuous one acquires again after a settings change). There is no
 // window here: scaling and window arrangement leave nothing to draw.
 using System;
@@ -111,7 +111,7 @@ namespace Agilent.SA.Vsa
         public int Channel;
         public int Trace;
 
-        public static TraceSource Parse(string dataName)
+        public static TraceSource Parse(string dataName, int selected)
         {
             if (dataName == "No Data")
             {
@@ -126,7 +126,7 @@ namespace Agilent.SA.Vsa
 
             var source = new TraceSource
             {
-                Measurement = match.Groups["measurement"].Success ? int.Parse(match.Groups["measurement"].Value, CultureInfo.InvariantCulture) : 0,
+                Measurement = match.Groups["measurement"].Success ? int.Parse(match.Groups["measurement"].Value, CultureInfo.InvariantCulture) : selected,
                 Kind = match.Groups["time"].Success ? TraceKind.Time : match.Groups["spectrum"].Success ? TraceKind.Spectrum : TraceKind.AcpSummary,
             };
 
@@ -164,7 +164,7 @@ namespace Agilent.SA.Vsa
             get { return dataName; }
             set
             {
-                Source = TraceSource.Parse(value);
+                Source = TraceSource.Parse(value, application.Measurements.SelectedItem.Index);
                 dataName = value;
             }
         }

@@ -1,7 +1,8 @@
 // Stand-in for the instrument bench (stubs/InstrumentSimulator): the signal analyzer. What the generators play (their
 // selected waveform, or CW with the ARB off) is shifted by their frequency offset from the analyzer's center, resampled
 // crudely to the analyzer's sample rate, summed, passed through a simple amplifier model (gain, Rapp AM/AM compression
-// and AM/PM) and given the analyzer's noise; the I/Q capture, the waveform statistics, channel power and ACP come from it.
+// and AM/PM) and given the analyzer's noise; the I/Q capture, the waveform statistics, channel power and ACP come from it,
+// and the EVM of its WLAN application (N9077A, installed; the LTE application, N9080B, is not) from it and what is played.
 // With its baseband I/Q inputs selected (option BBA, :FEED IQ) the analyzer sees the amplifier's supply instead: the
 // supply voltage before the shunt on I and the voltage at the amplifier after it on Q (:FEED:IQ:TYPE IONL / QONL: one alone).
 using System;
@@ -49,10 +50,15 @@ namespace InstrumentSimulator
         int fastPosition;
         Dictionary<int, double[]> acp;
 
+        // the measurement applications installed (INST:SEL); selecting another leaves the mode as it is
+        static readonly string[] Applications = { "SA", "BASIC", "WLAN" };
+
         public Analyzer(Bench bench, int serial) : base("sa", serial) { this.bench = bench; }
 
         protected override void Command(string key, string args, byte[] block)
         {
+            if (key == "INST" && !Applications.Any(a => Scpi.ShortForm(a, false) == Scpi.Value(args, false)))
+                return;
             base.Command(key, args, block);
             if (!key.StartsWith("INIT", StringComparison.Ordinal))
                 acp = null;
@@ -69,7 +75,7 @@ namespace InstrumentSimulator
         {
             if (key == "FCAP:POIN")
                 return (fastCapture == null ? 0 : fastCapture.Length).ToString(CultureInfo.InvariantCulture);
-            var m = Regex.Match(key, @"^(FETC|READ|MEAS):(WAV|ACP|CHP|FCAP)(\d*)$");
+            var m = Regex.Match(key, @"^(FETC|READ|MEAS):(WAV|ACP|CHP|FCAP|EVM)(\d*)$");
             if (!m.Success)
                 return base.Query(key, args);
             int n = m.Groups[3].Value.Length > 0 ? int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture) : 1;
@@ -100,6 +106,8 @@ namespace InstrumentSimulator
                     var psd = Spectrum(1.5 * width, out bin);
                     double power = Amplifier.Dbm(Band(psd, bin, 0, width)) + offset;
                     return Encode(new[] { power, power - 10 * Math.Log10(width) });
+                case "EVM":
+                    return Encode(MeasureEvm());
                 default:
                     if (acp == null || m.Groups[1].Value != "FETC")
                         acp = MeasureAcp();
@@ -140,6 +148,33 @@ namespace InstrumentSimulator
                 { 4, trace },
                 { 7, new[] { reference } },
             };
+        }
+
+        // the WLAN application's results as READ:EVM1? gives them, 42 values: 1 the RMS EVM in dB, 19 the average burst power
+        // in dBm (less the external gain, CORR:SA:GAIN), 15, 17 and 31 the I/Q gain imbalance, quadrature error and timing
+        // skew (0: the simulated modulator has none). The error is that of what is captured against what the generators
+        // play, at their sample clock, after the best complex gain: the ideal symbols that the demodulation recovers.
+        double[] MeasureEvm()
+        {
+            double rate;
+            lock (bench.Generators)
+                rate = bench.Generators.Select(g => g.Number("RAD:ARB:CLOC:SRAT", 100e6)).DefaultIfEmpty(15e6).Max();
+            Complex[] played;
+            var x = Capture(1 << 14, rate, out played);
+            Complex dot = 0;
+            double reference = 0, error = 0;
+            for (int k = 0; k < x.Length; k++)
+            {
+                dot += x[k] * Complex.Conjugate(played[k]);
+                reference += played[k].Real * played[k].Real + played[k].Imaginary * played[k].Imaginary;
+            }
+            var gain = dot / reference;
+            for (int k = 0; k < x.Length; k++)
+                error += Math.Pow((x[k] - gain * played[k]).Magnitude, 2);
+            var results = new double[42];
+            results[1] = 10 * Math.Log10(error / (reference * gain.Magnitude * gain.Magnitude));
+            results[19] = Amplifier.Dbm(x.Average(v => v.Real * v.Real + v.Imaginary * v.Imaginary)) - Number("CORR:SA:GAIN");
+            return results;
         }
 
         static double Band(double[] psd, double bin, double center, double width)
@@ -201,7 +236,14 @@ namespace InstrumentSimulator
         // what the analyzer sees at its input: free run starts anywhere in the waveform, a trigger at its start plus the delay
         Complex[] Capture(int count, double rate)
         {
-            var x = new Complex[Math.Max(0, count)];
+            Complex[] played;
+            return Capture(count, rate, out played);
+        }
+
+        // played: the generators' sum at the analyzer's input, before the amplifier
+        Complex[] Capture(int count, double rate, out Complex[] played)
+        {
+            var x = played = new Complex[Math.Max(0, count)];
             if (bench == null)
                 return x;
             if (Get("FEED") == "IQ")
@@ -216,6 +258,7 @@ namespace InstrumentSimulator
             foreach (var generator in generators)
                 lock (generator.Sync)
                     Play(generator, x, rate, Number("FREQ:CENT"), start);
+            played = (Complex[])x.Clone();
             bench.Amplifier.Apply(x);
             return AddNoise(x, rate);
         }

@@ -247,6 +247,18 @@ namespace SignalStudio.Tests
 			predistorted = engine.DpdAlgorithm.Output.IQArray();
 		}
 
+		[Fact]
+		public void AutoAlignmentFindsTheDelayWhereTheAdjacentChannelsBalance()
+		{
+			var app = Signals.Application();
+			var alignment = new AutoAlignmentAcp(app) { Rule = new MisalignedEnvelope(app, 12e-9) };
+
+			alignment.Initialize();
+			alignment.Run();
+
+			Assert.InRange(app.EnvelopeTrackingModel.Delay, 11e-9, 13e-9);
+		}
+
 		// delta EVM in percent of a PA output against its input after the Synchronization the DPD measurements use
 		private static double SyncedEvm(Complex[] input, Complex[] output)
 		{
@@ -262,6 +274,28 @@ namespace SignalStudio.Tests
 		{
 			double scale = Math.Sqrt(reference.Sum(v => v.MagnitudeSquared) / signal.Sum(v => v.MagnitudeSquared));
 			return StaticMethods.CalculateDeltaEvm(reference, signal.Select(v => v * scale).ToArray());
+		}
+
+		// the ACP of an envelope tracking PA whose supply is aligned to its RF at a delay: each side grows with the
+		// misalignment, the lower side least 1 ns before it and the upper side 1 ns after it (dB, as AcpRule gives it)
+		private class MisalignedEnvelope : MeasurementRule
+		{
+			private readonly double aligned;
+
+			public MisalignedEnvelope(PATestApplication app, double aligned)
+				: base(app)
+			{
+				this.aligned = aligned;
+				this.Limit = 10;
+			}
+
+			public override void Run(Connection connection = null)
+			{
+				double error = (this.App.EnvelopeTrackingModel.Delay - this.aligned) * 1e9;
+				this.Lower = -50 + 0.2 * (error + 1) * (error + 1);
+				this.Upper = -50 + 0.2 * (error - 1) * (error - 1);
+				this.ChannelPower = 10;
+			}
 		}
 
 		private static void Unwrap(Action action)

@@ -179,18 +179,7 @@ namespace SignalStudio.Tests
 			double ratio = Math.Sqrt(channel.Average(v => v.MagnitudeSquared) / leakage.Average(v => v.MagnitudeSquared));
 			var waveform = channel.Select((v, n) => v + leakage[n] * ratio *
 				(Signals.Polar(Math.Pow(10, -30 / 20.0), 2 * Math.PI * 5e6 * n / rate) + Signals.Polar(Math.Pow(10, -40 / 20.0), -2 * Math.PI * 5e6 * n / rate))).ToArray();
-			using (var sg = new SignalGenerator(bench.GeneratorAddress))
-			{
-				sg.HardwareResource.UpdateConnection(sg);
-				sg.Download(waveform, "ACP", true);
-				sg.Frequency = 1e9;
-				sg.Amplitude = -30;
-				sg.RFOutputEnabled = true;
-				sg.ModulationEnabled = true;
-				sg.ArbEnabled = true;
-				sg.Send("RAD:ARB:CLOC:SRAT 30.72e6");
-				sg.Query("*OPC?");
-			}
+			this.Play(waveform, -30, 30.72e6);
 
 			var app = Signals.Application();
 			app.PlaybackManager.CurrentModel.Frequency = 1e9;
@@ -221,18 +210,7 @@ namespace SignalStudio.Tests
 		{
 			// played at -5 dBm, 3 dB below the input compression of the bench's amplifier
 			var x = Signals.Multitone(8192, 0.4, 1);
-			using (var sg = new SignalGenerator(bench.GeneratorAddress))
-			{
-				sg.HardwareResource.UpdateConnection(sg);
-				sg.Download(x, "EVM", true);
-				sg.Frequency = 1e9;
-				sg.Amplitude = -5;
-				sg.RFOutputEnabled = true;
-				sg.ModulationEnabled = true;
-				sg.ArbEnabled = true;
-				sg.Send("RAD:ARB:CLOC:SRAT 10e6");
-				sg.Query("*OPC?");
-			}
+			this.Play(x, -5, 10e6);
 
 			var app = Signals.Application();
 			app.WaveformModel.SampleRate = 10e6;
@@ -254,6 +232,59 @@ namespace SignalStudio.Tests
 				double expected = Math.Sqrt(input.Select((v, n) => (output[n] * scale - v).MagnitudeSquared).Sum() / input.Sum(v => v.MagnitudeSquared));
 				Assert.InRange(expected, 0.01, 0.015);
 				Assert.InRange(rule.Result / expected, 0.95, 1.05);
+			}
+		}
+
+		[Fact]
+		public void MeasureEvmReadsTheAnalyzersEvmOfTheAmplifiersOutput()
+		{
+			// played at -5 dBm, 3 dB below the input compression of the bench's amplifier; 3 dB lost after it
+			var x = Signals.Multitone(8192, 0.4, 1);
+			this.Play(x, -5, 10e6);
+			var app = Signals.Application();
+			app.CaptureManager.CurrentModel.Address = bench.AnalyzerAddress;
+			app.CaptureManager.CurrentModel.Frequency = 1e9;
+			app.PAModel.LossOut = 3;
+			app.MeasurementModel.WaveformFormat = WaveformFormat.Wlan;
+
+			using (var connection = app.CaptureManager.CurrentModel.Build())
+			{
+				var result = app.MeasurementManager.MeasureEvm(connection, app.MeasurementModel);
+
+				var input = Signals.AtPower(x, -5);
+				var output = Signals.Amplifier(input);
+				Assert.InRange(result.RMS_EVM_Avg - Signals.Nmse(input, output), -0.5, 0.5);
+				Assert.InRange(result.Avg_Burst_Power_Avg - 10 * Math.Log10(output.Average(v => v.MagnitudeSquared) / 0.1), 2.9, 3.1);
+			}
+		}
+
+		[Fact]
+		public void MeasureEvmRefusesAFormatWhoseApplicationTheAnalyzerLacks()
+		{
+			var app = Signals.Application();
+			app.CaptureManager.CurrentModel.Address = bench.AnalyzerAddress;
+			app.ApplicationState = ApplicationState.Connected; // as a Run leaves it
+			app.MeasurementModel.WaveformFormat = WaveformFormat.LteFdd;
+
+			var error = Assert.Throws<NotSupportedException>(() => app.MeasureEVM());
+
+			Assert.Equal("LTE application is not available on signal analyzer. Option N9080B is missing.", error.Message);
+		}
+
+		// the waveform played by the bench's generator at 1 GHz
+		private void Play(Complex[] waveform, double dbm, double rate)
+		{
+			using (var sg = new SignalGenerator(bench.GeneratorAddress))
+			{
+				sg.HardwareResource.UpdateConnection(sg);
+				sg.Download(waveform, "PLAYED", true);
+				sg.Frequency = 1e9;
+				sg.Amplitude = dbm;
+				sg.RFOutputEnabled = true;
+				sg.ModulationEnabled = true;
+				sg.ArbEnabled = true;
+				sg.Send("RAD:ARB:CLOC:SRAT " + rate.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+				sg.Query("*OPC?");
 			}
 		}
 	}

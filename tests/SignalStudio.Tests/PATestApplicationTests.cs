@@ -246,6 +246,50 @@ namespace SignalStudio.Tests
 			Assert.True(points > 100);
 		}
 
+		[Fact]
+		public void AManualEnvelopeDelayGoesToTheGeneratorsTriggerAndIQDelays()
+		{
+			var app = this.NewEnvelopeTrackingApplication();
+
+			app.EnvelopeTrackingModel.Delay = 253e-9;
+
+			// the AWG triggers the generator: whole 100 ns steps of its external trigger delay, the rest on its I/Q delay
+			using (var sg = new SignalGenerator(bench.GeneratorAddress))
+			{
+				sg.HardwareResource.UpdateConnection(sg);
+				Assert.Equal(200e-9, sg.ExternalDelayTime, 12);
+				Assert.Equal(53e-9, sg.IQDelay, 12);
+			}
+		}
+
+		[Fact]
+		public void AlignSweepsTheEnvelopeDelayByAcpAndLeavesItOnTheGenerator()
+		{
+			var app = this.NewEnvelopeTrackingApplication();
+			app.EnvelopeTrackingModel.AlignmentCriteria = AlignmentCriteria.ACP;
+
+			app.Align();
+
+			// moved from 0 to where its sweeps found the least ACP (the bench's ACP does not depend on the delay)
+			Assert.NotEqual(0, app.EnvelopeTrackingModel.Delay);
+			using (var sg = new SignalGenerator(bench.GeneratorAddress))
+			{
+				sg.HardwareResource.UpdateConnection(sg);
+				Assert.Equal(app.SignalGeneratorModel.ExternalDelayTime + app.SignalGeneratorModel.IQDelay, sg.ExternalDelayTime + sg.IQDelay, 10);
+			}
+		}
+
+		// envelope tracking on the bench's AWG, connected as a Run leaves it (Run stops at the licence check here)
+		private PATestApplication NewEnvelopeTrackingApplication()
+		{
+			var app = NewApplication();
+			app.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.Address = bench.AwgAddress;
+			app.EnvelopeTrackingModel.Enabled = true;
+			app.Connect();
+			app.ApplicationState = ApplicationState.Connected;
+			return app;
+		}
+
 		// the ACP measurement of a Run with measurement on, which stops at the licence check here
 		private static void MeasureAcp(PATestApplication app)
 		{
