@@ -136,6 +136,37 @@ namespace SignalStudio.Tests
 			Assert.Throws<ArgumentException>(() => new ComplexFilter(new[] { 1.0 }).Do(input.IQArray(), new Complex[99]));
 		}
 
+		[Fact]
+		public void ProcessingResamplesAFileAndMakesABurstOfItWithItsMarkers()
+		{
+			var samples = Tone(1000, 7, 0.5);
+			new IQTextFile(this.Name("in.csv")).WriteComplex64(samples);
+			var app = Signals.Application();
+			var processing = new SignalStudio.PATest.Details.Processing.ProcessingViewModel(app);
+			var model = processing.ProcessingModel;
+			model.InputFileName = this.Name("in.csv");
+			model.OutputFileName = this.Name("resampled.csv");
+			model.ResamplingRatio = 2;
+			processing.Resample();
+			model.OutputFileName = this.Name("burst.csv");
+			model.SampleRate = 1e6;
+			model.WaveformLength = 1000;
+			model.StartsWithT1Enabled = true;
+			model.T1LeadInterval = 20e-6;
+			model.T3LagInterval = 10e-6;
+			model.T4IdleInterval = 100e-6;
+
+			processing.GenerateBurst();
+
+			Assert.Equal(2000, new IQTextFile(this.Name("resampled.csv")).ReadComplex64().DirectToArray().Length);
+			var burst = new IQTextFile(this.Name("burst.csv")).ReadComplex64().DirectToArray();
+			Assert.Equal(20 + 1000 + 10 + 100, burst.Length);
+			Assert.All(burst.Take(20).Concat(burst.Skip(1020)), x => Assert.Equal(0, x.Magnitude));
+			Assert.All(Enumerable.Range(0, 1000), n => Assert.InRange((burst[20 + n] - samples[n]).Magnitude, 0, 1e-6));
+			Assert.Equal("21,120", app.WaveformModel.Marker1Bits); // the waveform's start
+			Assert.Equal("1,1030", app.WaveformModel.Marker2Bits); // the RF on: lead, waveform and lag
+		}
+
 		// A tone of the given number of cycles over the record.
 		internal static Complex[] Tone(int length, double cycles, double amplitude)
 		{
