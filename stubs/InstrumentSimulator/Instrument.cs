@@ -58,6 +58,8 @@ namespace InstrumentSimulator
                 "|:ACP:OFFS:TYPE CTOC|:ACP:BAND 30e3|:ACP:BAND:VID 300e3|:ACP:SWE:TIME 10e-3|:ACP:FREQ:SPAN 25e6",
                 "FREQ:CENT -79999995 26.5e9|WAV:SRAT 1 1.25e9|POW:ATT 0 70|POW:EATT 0 24|FCAP:LENG 1 536870912" } },
             { "scope", new[] { "Keysight Technologies,DSOS404A,MY{0:D8},06.40.00000", "", "", "" } },
+            { "psg", new[] { "Agilent Technologies,E8267D,MY{0:D8},C.06.20", "016,1EA,520,UNT",
+                ":FREQ 1e9|:POW -135|:OUTP OFF|:OUTP:MOD ON|:DM:STAT OFF|:POW:ALC:STAT ON", "FREQ 250e3 20e9|POW -135 25" } },
         };
 
         public Instrument(string kind, int serial)

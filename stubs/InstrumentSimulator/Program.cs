@@ -23,7 +23,7 @@ namespace InstrumentSimulator
 
         static int Main(string[] args)
         {
-            var ports = new Dictionary<string, string> { { "sg", "5025" }, { "awg", "5026" }, { "sa", "5027" }, { "scope", "5028" } };
+            var ports = new Dictionary<string, string> { { "sg", "5025" }, { "awg", "5026" }, { "sa", "5027" }, { "scope", "5028" }, { "psg", "0" } };
             int ftp = 0;
             var pa = new Amplifier();
             for (int i = 0; i < args.Length; i++)
@@ -32,7 +32,7 @@ namespace InstrumentSimulator
                 if (name == "log") { log = true; continue; }
                 if (name == "help" || name == "h" || i + 1 >= args.Length)
                 {
-                    Console.WriteLine("InstrumentSimulator [--sg 5025[,5029...]] [--awg 5026] [--sa 5027] [--scope 5028] (port 0: none; [address:]port, address 127.0.0.1 by default)");
+                    Console.WriteLine("InstrumentSimulator [--sg 5025[,5029...]] [--awg 5026] [--sa 5027] [--scope 5028] [--psg 0] (port 0: none; [address:]port, address 127.0.0.1 by default)");
                     Console.WriteLine("    [--gain 20] [--psat 30] [--smooth 2] [--ampm 10] [--noise -150] [--ftp 21] [--log]");
                     Console.WriteLine("  amplifier between generators and analyzer: gain dB, saturated output dBm, Rapp smoothness, AM/PM at saturation in degrees, analyzer noise dBm/Hz");
                     Console.WriteLine("  --ftp: each generator's FTP server for secure waveform downloads, on that port of the generator's address (LAN generators are reached on port 21)");
@@ -55,7 +55,7 @@ namespace InstrumentSimulator
 
             var bench = new Bench(pa);
             int serial = 1;
-            foreach (var kind in new[] { "sg", "awg", "sa", "scope" })
+            foreach (var kind in new[] { "sg", "awg", "sa", "scope", "psg" })
             {
                 foreach (var text in ports[kind].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {

@@ -3,7 +3,9 @@ namespace SignalStudio.Tests
 	using System;
 	using System.Diagnostics;
 	using System.IO;
+	using System.Linq;
 	using Newtonsoft.Json.Linq;
+	using SignalStudio.Hardware.Playback;
 	using SignalStudio.PATest.Models;
 	using Xunit;
 
@@ -276,6 +278,29 @@ namespace SignalStudio.Tests
 			{
 				sg.HardwareResource.UpdateConnection(sg);
 				Assert.Equal(app.SignalGeneratorModel.ExternalDelayTime + app.SignalGeneratorModel.IQDelay, sg.ExternalDelayTime + sg.IQDelay, 10);
+			}
+		}
+
+		[Fact]
+		public void AWaveformDownloadedThroughTheAwgAndPsgGoesToTheAwgsMemoryAndTheRFIsSetOnThePsg()
+		{
+			var app = NewApplication();
+			var playback = (AxieAwgAndPsgPlaybackModel)app.PlaybackManager.Items.Single(x => x.Name == "AwgAndUpConverter");
+			playback.AxieAwgModel.Address = bench.AwgAddress;
+			playback.UpconverterModel.Address = bench.UpconverterAddress;
+			playback.Frequency = 2e9;
+			playback.RFOutputEnabled = true;
+
+			playback.Download(WaveformTests.Tone(4000, 40, 1), "AWGPSG");
+
+			using (var awg = new AxieAwg(bench.AwgAddress))
+			using (var psg = new Upconverter(bench.UpconverterAddress))
+			{
+				awg.HardwareResource.UpdateConnection(awg);
+				psg.HardwareResource.UpdateConnection(psg);
+				Assert.Contains("\"AWGPSG,", awg.Query("MMEM:CAT?"));
+				Assert.Equal(2e9, psg.Frequency);
+				Assert.True(psg.RFOutputEnabled);
 			}
 		}
 

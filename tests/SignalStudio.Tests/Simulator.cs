@@ -19,8 +19,9 @@ namespace SignalStudio.Tests
 			this.GeneratorAddress = Address(FreePort());
 			this.AwgAddress = Address(FreePort());
 			this.AnalyzerAddress = Address(FreePort());
+			this.UpconverterAddress = Address(FreePort());
 			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InstrumentSimulator.exe");
-			var info = new ProcessStartInfo("mono", string.Format("\"{0}\" --sg {1} --awg {2} --sa {3} --scope 0", exe, Port(this.GeneratorAddress), Port(this.AwgAddress), Port(this.AnalyzerAddress)))
+			var info = new ProcessStartInfo("mono", string.Format("\"{0}\" --sg {1} --awg {2} --sa {3} --scope 0 --psg {4}", exe, Port(this.GeneratorAddress), Port(this.AwgAddress), Port(this.AnalyzerAddress), Port(this.UpconverterAddress)))
 			{
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
@@ -36,6 +37,8 @@ namespace SignalStudio.Tests
 		public string AwgAddress { get; private set; }
 
 		public string AnalyzerAddress { get; private set; }
+
+		public string UpconverterAddress { get; private set; }
 
 		public void Dispose()
 		{
