@@ -154,6 +154,7 @@ namespace InstrumentSimulator
         // in dBm (less the external gain, CORR:SA:GAIN), 15, 17 and 31 the I/Q gain imbalance, quadrature error and timing
         // skew (0: the simulated modulator has none). The error is that of what is captured against what the generators
         // play, at their sample clock, after the best complex gain: the ideal symbols that the demodulation recovers.
+        // With nothing played there is nothing to demodulate: every result is -999.
         double[] MeasureEvm()
         {
             double rate;
@@ -168,6 +169,8 @@ namespace InstrumentSimulator
                 dot += x[k] * Complex.Conjugate(played[k]);
                 reference += played[k].Real * played[k].Real + played[k].Imaginary * played[k].Imaginary;
             }
+            if (reference == 0)
+                return Enumerable.Repeat(-999.0, 42).ToArray();
             var gain = dot / reference;
             for (int k = 0; k < x.Length; k++)
                 error += Math.Pow((x[k] - gain * played[k]).Magnitude, 2);

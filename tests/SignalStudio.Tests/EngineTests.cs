@@ -119,6 +119,31 @@ namespace SignalStudio.Tests
 		}
 
 		[Fact]
+		public void ALutSavedToCsvOpensAsANewLutAndRemoveDropsTheSelectedOne()
+		{
+			var app = Signals.Application();
+			var dpd = app.DigitalPredistortionModel;
+			dpd.AddLut(); // the LUT view's buttons (its view model holds a WPF view, which Mono does not load)
+			var lut = dpd.GetSelectedLutModel();
+			lut.Text = "AM In,AM Out,AM In,PM Out\n0.1,0.12,0.1,1.5\n0.5,0.55,0.5,2\n1,0.9,1,4";
+			var file = Path.Combine(Path.GetTempPath(), "lut-" + Guid.NewGuid() + ".csv");
+
+			dpd.SaveLut(file);
+			dpd.OpenLut(file);
+			File.Delete(file);
+			var opened = dpd.GetSelectedLutModel();
+
+			Assert.Equal(Path.GetFileNameWithoutExtension(file), opened.Name);
+			Assert.Equal(new[] { 0.12, 0.55, 0.9 }, opened.AmAm.Select(x => x.AMOut));
+			Assert.Equal(new[] { 1.5, 2, 4.0 }, opened.AmPm.Select(x => x.PMOut));
+			Assert.True(dpd.RemoveLut());
+			Assert.Same(lut, dpd.GetSelectedLutModel());
+			Assert.True(dpd.RemoveLut());
+			Assert.Null(dpd.GetSelectedLutModel());
+			Assert.False(dpd.RemoveLut());
+		}
+
+		[Fact]
 		public void FilesThatHoldNoCoefficientsOrNoWaveformAreRefused()
 		{
 			var app = Signals.Application();

@@ -304,6 +304,32 @@ namespace SignalStudio.Tests
 			}
 		}
 
+		[Fact]
+		public void IQCalibrationWithNoBurstAtTheAnalyzerFailsAndRestoresTheRunSettings()
+		{
+			var app = NewApplication();
+			app.PlaybackManager.Select("AwgAndUpConverter");
+			var playback = (AxieAwgAndPsgPlaybackModel)app.PlaybackManager.CurrentModel;
+			playback.AxieAwgModel.Address = bench.AwgAddress;
+			playback.UpconverterModel.Address = bench.UpconverterAddress;
+			app.MeasurementModel.WaveformFormat = WaveformFormat.Wlan;
+			EngineTests.UseWaveform(app, Signals.Multitone(8192, 0.4, 1));
+			app.CrestFactorReductionModel.Enabled = true;
+			var log = new StopOn("I/Q Calibration fail!", app); // the analyzer does not see the PSG's output: no EVM result
+			app.Log.Register(log);
+			using (var sg = new SignalGenerator(bench.GeneratorAddress))
+			{
+				sg.HardwareResource.UpdateConnection(sg);
+				sg.RFOutputEnabled = false; // nor another generator's
+			}
+
+			app.IQCalibrate(app.MeasurementModel);
+
+			Assert.True(log.Seen);
+			Assert.True(app.CrestFactorReductionModel.Enabled);
+			Assert.True(app.MeasurementModel.Enabled);
+		}
+
 		// envelope tracking on the bench's AWG, connected as a Run leaves it (Run stops at the licence check here)
 		private PATestApplication NewEnvelopeTrackingApplication()
 		{
@@ -325,7 +351,7 @@ namespace SignalStudio.Tests
 			}
 		}
 
-		// the shell's Stop button, pressed when the log reports a step
+		// the shell's Stop button, pressed when the log reports a step (which it has Seen)
 		private class StopOn : LogBase
 		{
 			private readonly string step;
@@ -342,9 +368,12 @@ namespace SignalStudio.Tests
 			{
 			}
 
+			public bool Seen { get; private set; }
+
 			public override void WriteLine(TraceLevel level, string text)
 			{
-				this.app.CancellationPending |= text == this.step;
+				this.Seen |= text == this.step;
+				this.app.CancellationPending |= this.Seen;
 			}
 		}
 	}
