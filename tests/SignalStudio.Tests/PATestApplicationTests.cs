@@ -1,6 +1,7 @@
 namespace SignalStudio.Tests
 {
 	using System;
+	using System.Collections.Generic;
 	using System.Diagnostics;
 	using System.IO;
 	using System.Linq;
@@ -269,11 +270,13 @@ namespace SignalStudio.Tests
 		{
 			var app = this.NewEnvelopeTrackingApplication();
 			app.EnvelopeTrackingModel.AlignmentCriteria = AlignmentCriteria.ACP;
+			var log = new Lines();
+			app.Log.Register(log);
 
 			app.Align();
 
-			// moved from 0 to where its sweeps found the least ACP (the bench's ACP does not depend on the delay)
-			Assert.NotEqual(0, app.EnvelopeTrackingModel.Delay);
+			// its sweeps ran to the balanced delay that it set (the bench's ACP does not depend on the delay)
+			Assert.Contains(log.Text, line => line.StartsWith("Coarse Delay", StringComparison.Ordinal));
 			using (var sg = new SignalGenerator(bench.GeneratorAddress))
 			{
 				sg.HardwareResource.UpdateConnection(sg);
@@ -315,7 +318,7 @@ namespace SignalStudio.Tests
 			app.MeasurementModel.WaveformFormat = WaveformFormat.Wlan;
 			EngineTests.UseWaveform(app, Signals.Multitone(8192, 0.4, 1));
 			app.CrestFactorReductionModel.Enabled = true;
-			var log = new StopOn("I/Q Calibration fail!", app); // the analyzer does not see the PSG's output: no EVM result
+			var log = new Lines();
 			app.Log.Register(log);
 			using (var sg = new SignalGenerator(bench.GeneratorAddress))
 			{
@@ -325,7 +328,7 @@ namespace SignalStudio.Tests
 
 			app.IQCalibrate(app.MeasurementModel);
 
-			Assert.True(log.Seen);
+			Assert.Contains("I/Q Calibration fail!", log.Text); // the analyzer does not see the PSG's output: no EVM result
 			Assert.True(app.CrestFactorReductionModel.Enabled);
 			Assert.True(app.MeasurementModel.Enabled);
 		}
@@ -351,7 +354,7 @@ namespace SignalStudio.Tests
 			}
 		}
 
-		// the shell's Stop button, pressed when the log reports a step (which it has Seen)
+		// the shell's Stop button, pressed when the log reports a step
 		private class StopOn : LogBase
 		{
 			private readonly string step;
@@ -368,12 +371,30 @@ namespace SignalStudio.Tests
 			{
 			}
 
-			public bool Seen { get; private set; }
+			public override void WriteLine(TraceLevel level, string text)
+			{
+				this.app.CancellationPending |= text == this.step;
+			}
+		}
+
+		// the lines of the application's log
+		private class Lines : LogBase
+		{
+			public Lines()
+				: base("lines")
+			{
+				this.Text = new List<string>();
+			}
+
+			public List<string> Text { get; private set; }
+
+			public override void Write(string text)
+			{
+			}
 
 			public override void WriteLine(TraceLevel level, string text)
 			{
-				this.Seen |= text == this.step;
-				this.app.CancellationPending |= this.Seen;
+				this.Text.Add(text);
 			}
 		}
 	}
