@@ -157,9 +157,10 @@ namespace InstrumentSimulator
         // With nothing played there is nothing to demodulate: every result is -999.
         double[] MeasureEvm()
         {
-            double rate;
+            List<Instrument> generators;
             lock (bench.Generators)
-                rate = bench.Generators.Select(g => g.Number("RAD:ARB:CLOC:SRAT", 100e6)).DefaultIfEmpty(15e6).Max();
+                generators = bench.Generators.ToList();
+            double rate = generators.Select(g => { lock (g.Sync) return g.Number("RAD:ARB:CLOC:SRAT", 100e6); }).DefaultIfEmpty(15e6).Max();
             Complex[] played;
             var x = Capture(1 << 14, rate, out played);
             Complex dot = 0;
