@@ -4,7 +4,6 @@ namespace SignalStudio.Tests
 	using System.Collections.Generic;
 	using System.Diagnostics;
 	using System.IO;
-	using System.Linq;
 	using Newtonsoft.Json.Linq;
 	using SignalStudio.Hardware.Playback;
 	using SignalStudio.PATest.Models;
@@ -288,9 +287,7 @@ namespace SignalStudio.Tests
 		public void AWaveformDownloadedThroughTheAwgAndPsgGoesToTheAwgsMemoryAndTheRFIsSetOnThePsg()
 		{
 			var app = NewApplication();
-			var playback = (AxieAwgAndPsgPlaybackModel)app.PlaybackManager.Items.Single(x => x.Name == "AwgAndUpConverter");
-			playback.AxieAwgModel.Address = bench.AwgAddress;
-			playback.UpconverterModel.Address = bench.UpconverterAddress;
+			var playback = this.UseAwgAndPsg(app);
 			playback.Frequency = 2e9;
 			playback.RFOutputEnabled = true;
 
@@ -311,10 +308,7 @@ namespace SignalStudio.Tests
 		public void IQCalibrationWithNoBurstAtTheAnalyzerFailsAndRestoresTheRunSettings()
 		{
 			var app = NewApplication();
-			app.PlaybackManager.Select("AwgAndUpConverter");
-			var playback = (AxieAwgAndPsgPlaybackModel)app.PlaybackManager.CurrentModel;
-			playback.AxieAwgModel.Address = bench.AwgAddress;
-			playback.UpconverterModel.Address = bench.UpconverterAddress;
+			this.UseAwgAndPsg(app);
 			app.MeasurementModel.WaveformFormat = WaveformFormat.Wlan;
 			EngineTests.UseWaveform(app, Signals.Multitone(8192, 0.4, 1));
 			app.CrestFactorReductionModel.Enabled = true;
@@ -331,6 +325,16 @@ namespace SignalStudio.Tests
 			Assert.Contains("I/Q Calibration fail!", log.Text); // the analyzer does not see the PSG's output: no EVM result
 			Assert.True(app.CrestFactorReductionModel.Enabled);
 			Assert.True(app.MeasurementModel.Enabled);
+		}
+
+		// the M8190A + PSG playback selected, on the bench's AWG and PSG
+		private AxieAwgAndPsgPlaybackModel UseAwgAndPsg(PATestApplication app)
+		{
+			app.PlaybackManager.Select("AwgAndUpConverter");
+			var playback = (AxieAwgAndPsgPlaybackModel)app.PlaybackManager.CurrentModel;
+			playback.AxieAwgModel.Address = bench.AwgAddress;
+			playback.UpconverterModel.Address = bench.UpconverterAddress;
+			return playback;
 		}
 
 		// envelope tracking on the bench's AWG, connected as a Run leaves it (Run stops at the licence check here)
@@ -394,7 +398,10 @@ namespace SignalStudio.Tests
 
 			public override void WriteLine(TraceLevel level, string text)
 			{
-				this.Text.Add(text);
+				lock (this.Text)
+				{
+					this.Text.Add(text);
+				}
 			}
 		}
 	}
