@@ -1,8 +1,10 @@
 // Stand-in for the instrument bench (stubs/InstrumentSimulator): the signal analyzer. What the generators play (their
-// selected waveform, or CW with the ARB off) is shifted by their frequency offset from the analyzer's center, resampled
-// crudely to the analyzer's sample rate, summed, passed through a simple amplifier model (gain, Rapp AM/AM compression
-// and AM/PM) and given the analyzer's noise; the I/Q capture, the waveform statistics, channel power and ACP come from it,
-// and the EVM of its WLAN application (N9077A, installed; the LTE application, N9080B, is not) from it and what is played.
+// selected waveform, or CW with the ARB off) and what the PSG plays (the M8190A + PSG playback: the AWG's selected
+// waveform at the AWG's sample clock, upconverted) is shifted by their frequency offset from the analyzer's center,
+// resampled crudely to the analyzer's sample rate, summed, passed through a simple amplifier model (gain, Rapp AM/AM
+// compression and AM/PM) and given the analyzer's noise; the I/Q capture, the waveform statistics, channel power and
+// ACP come from it, and the EVM of its WLAN application (N9077A, installed; the LTE application, N9080B, is not) from it
+// and what is played.
 // With its baseband I/Q inputs selected (option BBA, :FEED IQ) the analyzer sees the amplifier's supply instead: the
 // supply voltage before the shunt on I and the voltage at the amplifier after it on Q (:FEED:IQ:TYPE IONL / QONL: one alone).
 using System;
@@ -153,14 +155,12 @@ namespace InstrumentSimulator
         // the WLAN application's results as READ:EVM1? gives them, 42 values: 1 the RMS EVM in dB, 19 the average burst power
         // in dBm (less the external gain, CORR:SA:GAIN), 15, 17 and 31 the I/Q gain imbalance, quadrature error and timing
         // skew (0: the simulated modulator has none). The error is that of what is captured against what the generators
-        // play, at their sample clock, after the best complex gain: the ideal symbols that the demodulation recovers.
+        // and the PSG play, at their sample clock, after the best complex gain: the ideal symbols that the demodulation
+        // recovers.
         // With nothing played there is nothing to demodulate: every result is -999.
         double[] MeasureEvm()
         {
-            List<Instrument> generators;
-            lock (bench.Generators)
-                generators = bench.Generators.ToList();
-            double rate = generators.Select(g => { lock (g.Sync) return g.Number("RAD:ARB:CLOC:SRAT", 100e6); }).DefaultIfEmpty(15e6).Max();
+            double rate = Generators().Select(g => { lock (Source(g).Sync) return Clock(Source(g)); }).DefaultIfEmpty(15e6).Max();
             Complex[] played;
             var x = Capture(1 << 14, rate, out played);
             Complex dot = 0;
@@ -256,12 +256,10 @@ namespace InstrumentSimulator
             var trigger = Get(conf == "SAN" || conf.Length == 0 ? "TRIG:SOUR" : Scpi.Normalize("TRIG:" + conf + ":SOUR"));
             long start = trigger.Length == 0 || trigger == "0" || trigger.StartsWith("IMM", StringComparison.Ordinal)
                 ? random.Next(1 << 20) : (long)Math.Round(Number(Scpi.Normalize("TRIG:" + trigger + ":DEL")) * rate);
-            List<Instrument> generators;
-            lock (bench.Generators)
-                generators = bench.Generators.ToList();
-            foreach (var generator in generators)
+            foreach (var generator in Generators())
                 lock (generator.Sync)
-                    Play(generator, x, rate, Number("FREQ:CENT"), start);
+                    lock (Source(generator).Sync)
+                        Play(generator, x, rate, Number("FREQ:CENT"), start);
             played = (Complex[])x.Clone();
             bench.Amplifier.Apply(x);
             return AddNoise(x, rate);
@@ -290,20 +288,46 @@ namespace InstrumentSimulator
             return x;
         }
 
+        // the generators, and the PSG while its RF output is on within half the AWG's sample clock of the analyzer's center
+        // (so that a PSG left on elsewhere does not set the EVM's sample rate)
+        List<Instrument> Generators()
+        {
+            List<Instrument> generators;
+            lock (bench.Generators)
+                generators = bench.Generators.ToList();
+            var psg = bench.Psg;
+            if (psg != null && bench.Awg != null)
+                lock (psg.Sync)
+                    lock (bench.Awg.Sync)
+                        if (psg.Number("OUTP") == 1 && Math.Abs(psg.Number("FREQ") - Number("FREQ:CENT")) <= Clock(bench.Awg) / 2)
+                            generators.Add(psg);
+            return generators;
+        }
+
+        // what a generator's carrier is modulated with: its own ARB, or for the PSG what the AWG plays at its I/Q inputs
+        Instrument Source(Instrument generator) { return generator.Kind == "psg" ? bench.Awg : generator; }
+
+        // the sample clock of what it plays: a generator's ARB clock, the AWG's sample clock
+        static double Clock(Instrument source)
+        {
+            return source.Kind == "awg" ? source.Number("FREQ:RAST", 7.2e9) : source.Number("RAD:ARB:CLOC:SRAT", 100e6);
+        }
+
         void Play(Instrument generator, Complex[] x, double rate, double center, long start)
         {
             double frequency = generator.Number("FREQ") - center;
             if (generator.Number("OUTP") != 1 || Math.Abs(frequency) > rate / 2)
                 return;
             Complex[] wave = null;
-            if (generator.Number("OUTP:MOD") == 1 && generator.Number("RAD:ARB") == 1)
+            var source = Source(generator);
+            if (generator.Number("OUTP:MOD") == 1 && (source != generator || generator.Number("RAD:ARB") == 1))
             {
-                var data = generator.File(generator.Get("RAD:ARB:WAV").Trim('"'));
+                var data = source.File(source.Get("RAD:ARB:WAV").Trim('"'));
                 if (data == null || data.Length < 4)
                     return;
                 wave = waveforms.GetValue(data, Decode);
             }
-            double amplitude = Amplifier.Amplitude(generator.Number("POW")), clock = generator.Number("RAD:ARB:CLOC:SRAT", 100e6);
+            double amplitude = Amplifier.Amplitude(generator.Number("POW")), clock = Clock(source);
             for (int k = 0; k < x.Length; k++)
             {
                 double t = (start + k) / rate;

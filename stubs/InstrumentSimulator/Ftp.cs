@@ -2,17 +2,15 @@
 // Studio downloads secure waveforms to a LAN generator (DownloadItem.FtpDownload: ftp://<ip>/bbg1/securewave/<name>).
 // A minimal passive-mode server, only what WebClient's upload sends: USER, PASS, PWD, CWD, TYPE, PASV, STOR, QUIT.
 // A stored waveform package (stubs/AgtWfmPkgLib2) becomes the generator's WFM1:<name> (its I/Q) and MKR1:<name> (its
-// markers), as the generator unpacks a secure waveform, and its header's Platform_SampleRate becomes the ARB sample clock
-// when the waveform is selected; any other file is kept as WFM1:<name> as it came. Each generator has its own server,
-// on its own address.
+// markers), as the generator unpacks a secure waveform (Instrument.Unpack), and its header's Platform_SampleRate becomes
+// the ARB sample clock when the waveform is selected; any other file is kept as WFM1:<name> as it came. Each generator
+// has its own server, on its own address.
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Agilent.BasebandStudio.AgtWfmPkgLib2;
 
 namespace InstrumentSimulator
 {
@@ -76,7 +74,7 @@ namespace InstrumentSimulator
                                     connection.GetStream().CopyTo(data);
                                 passive.Stop();
                                 passive = null;
-                                Store(arg.Substring(arg.LastIndexOf('/') + 1), data.ToArray());
+                                generator.Unpack(arg.Substring(arg.LastIndexOf('/') + 1), data.ToArray());
                                 writer.WriteLine("226 Transfer complete");
                                 break;
                             case "QUIT": writer.WriteLine("221 Bye"); return;
@@ -91,25 +89,6 @@ namespace InstrumentSimulator
                 if (passive != null)
                     passive.Stop();
             }
-        }
-
-        // waveform package: "AGWFPKG2", version, header length H, header, scale, sample count N, marker flag, 4*N I/Q bytes, N marker bytes
-        void Store(string name, byte[] file)
-        {
-            if (file.Length < 29 || Encoding.ASCII.GetString(file, 0, 8) != "AGWFPKG2")
-            {
-                generator.Store("WFM1:" + name, file);
-                return;
-            }
-            int start = 29 + BitConverter.ToInt32(file, 12);
-            var header = new WaveformHeader { Header = file.Skip(16).Take(start - 29).ToArray() };
-            long samples = BitConverter.ToInt64(file, start - 9);
-            var iq = new byte[4 * samples];
-            Buffer.BlockCopy(file, start, iq, 0, iq.Length);
-            var markers = new byte[Math.Min(samples, file.Length - start - iq.Length)];
-            Buffer.BlockCopy(file, start + iq.Length, markers, 0, markers.Length);
-            generator.Store("WFM1:" + name, iq, header.Platform_SampleRate);
-            generator.Store("MKR1:" + name, markers);
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the instrument bench (stubs/InstrumentSimulator): one simulated instrument keeps every setting it is
 // sent under a normalized SCPI key and answers queries from that state; it reports its identity and hardware options
-// and no licence option. Generators keep the waveform files downloaded to them, and take the ARB sample clock from the
-// header of the waveform selected when it came with one (a secure waveform package, Ftp.cs).
+// and no licence option. Generators and the AWG keep the waveform files downloaded to them (a secure waveform package,
+// SWFM1:<name> by SCPI or by FTP, Ftp.cs, unpacked into its I/Q and markers); a generator takes the ARB sample clock
+// from the header of the waveform selected when it came with one.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using Agilent.BasebandStudio.AgtWfmPkgLib2;
 
 namespace InstrumentSimulator
 {
@@ -16,6 +18,7 @@ namespace InstrumentSimulator
     {
         public readonly Amplifier Amplifier;
         public readonly List<Instrument> Generators = new List<Instrument>();
+        public Instrument Awg, Psg; // the M8190A + PSG playback: the PSG upconverts what the AWG plays
 
         public Bench(Amplifier amplifier) { Amplifier = amplifier; }
 
@@ -25,6 +28,10 @@ namespace InstrumentSimulator
             instrument.Address = address;
             if (kind == "sg")
                 lock (Generators) Generators.Add(instrument);
+            else if (kind == "awg")
+                Awg = instrument;
+            else if (kind == "psg")
+                Psg = instrument;
             return instrument;
         }
     }
@@ -112,6 +119,11 @@ namespace InstrumentSimulator
                     return;
                 case "MEM:DATA":
                 case "MMEM:DATA":
+                    if (Scpi.FirstQuoted(args).StartsWith("SWFM1:", StringComparison.OrdinalIgnoreCase))
+                    {
+                        Unpack(Scpi.FirstQuoted(args).Substring(6), block ?? new byte[0]);
+                        return;
+                    }
                     files[FileKey(Scpi.FirstQuoted(args))] = block ?? new byte[0];
                     clocks.Remove(FileKey(Scpi.FirstQuoted(args)));
                     return;
@@ -214,6 +226,27 @@ namespace InstrumentSimulator
                 else
                     clocks.Remove(FileKey(name));
             }
+        }
+
+        // a secure waveform as the instrument unpacks it: a waveform package (stubs/AgtWfmPkgLib2) becomes WFM1:<name> and
+        // MKR1:<name>, its header's sample rate the clock when selected; any other file is kept as WFM1:<name> as it came.
+        // waveform package: "AGWFPKG2", version, header length H, header, scale, sample count N, marker flag, 4*N I/Q bytes, N marker bytes
+        public void Unpack(string name, byte[] file)
+        {
+            if (file.Length < 29 || Encoding.ASCII.GetString(file, 0, 8) != "AGWFPKG2")
+            {
+                Store("WFM1:" + name, file);
+                return;
+            }
+            int start = 29 + BitConverter.ToInt32(file, 12);
+            var header = new WaveformHeader { Header = file.Skip(16).Take(start - 29).ToArray() };
+            long samples = BitConverter.ToInt64(file, start - 9);
+            var iq = new byte[4 * samples];
+            Buffer.BlockCopy(file, start, iq, 0, iq.Length);
+            var markers = new byte[Math.Min(samples, file.Length - start - iq.Length)];
+            Buffer.BlockCopy(file, start + iq.Length, markers, 0, markers.Length);
+            Store("WFM1:" + name, iq, header.Platform_SampleRate);
+            Store("MKR1:" + name, markers);
         }
 
         long Used() { return files.Values.Sum(x => (long)x.Length); }

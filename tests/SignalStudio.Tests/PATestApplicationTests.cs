@@ -3,7 +3,9 @@ namespace SignalStudio.Tests
 	using System;
 	using System.Collections.Generic;
 	using System.Diagnostics;
+	using System.Globalization;
 	using System.IO;
+	using System.Text.RegularExpressions;
 	using Newtonsoft.Json.Linq;
 	using SignalStudio.Hardware.Playback;
 	using SignalStudio.PATest.Models;
@@ -305,26 +307,56 @@ namespace SignalStudio.Tests
 		}
 
 		[Fact]
-		public void IQCalibrationWithNoBurstAtTheAnalyzerFailsAndRestoresTheRunSettings()
+		public void IQCalibrationOfThePsgsOutputRunsToItsEndAndRestoresTheRunSettings()
 		{
-			var app = NewApplication();
-			this.UseAwgAndPsg(app);
-			app.MeasurementModel.WaveformFormat = WaveformFormat.Wlan;
-			EngineTests.UseWaveform(app, Signals.Multitone(8192, 0.4, 1));
-			app.CrestFactorReductionModel.Enabled = true;
+			var app = this.NewIQCalibrationApplication(true);
 			var log = new Lines();
 			app.Log.Register(log);
-			using (var sg = new SignalGenerator(bench.GeneratorAddress))
-			{
-				sg.HardwareResource.UpdateConnection(sg);
-				sg.RFOutputEnabled = false; // nor another generator's
-			}
 
 			app.IQCalibrate(app.MeasurementModel);
 
-			Assert.Contains("I/Q Calibration fail!", log.Text); // the analyzer does not see the PSG's output: no EVM result
-			Assert.True(app.CrestFactorReductionModel.Enabled);
-			Assert.True(app.MeasurementModel.Enabled);
+			// in order: a real EVM of what the PSG plays, the EVM after the corrections, the end; no failure
+			int before = log.Text.FindIndex(x => x.StartsWith("Before I/Q Calibration, EVM result:", StringComparison.Ordinal));
+			int after = log.Text.FindIndex(x => x.StartsWith("After I/Q Calibration, EVM result:", StringComparison.Ordinal));
+			Assert.InRange(double.Parse(Regex.Match(log.Text[before], "RMS-EVM=(\\S+) dB").Groups[1].Value, CultureInfo.InvariantCulture), -90, -20);
+			Assert.True(before < after && after < log.Text.IndexOf("I/Q Calibration complete!"));
+			Assert.DoesNotContain(log.Text, x => x.Contains("fail"));
+			Assert.True(app.CrestFactorReductionModel.Enabled && app.DigitalPredistortionModel.Enabled && app.PAModel.PowerSweepState && app.MeasurementModel.Enabled);
+		}
+
+		[Fact]
+		public void IQCalibrationWithNoBurstAtTheAnalyzerFailsAndRestoresTheRunSettings()
+		{
+			var app = this.NewIQCalibrationApplication(false); // the PSG's RF off: nothing reaches the analyzer, no EVM result
+			var log = new Lines();
+			app.Log.Register(log);
+
+			app.IQCalibrate(app.MeasurementModel);
+
+			Assert.Contains("I/Q Calibration fail!", log.Text);
+			Assert.True(app.CrestFactorReductionModel.Enabled && app.DigitalPredistortionModel.Enabled && app.PAModel.PowerSweepState && app.MeasurementModel.Enabled);
+		}
+
+		// AWG I/Q calibration of a WLAN waveform with CFR, DPD and power sweep on, the PSG's RF on or off at 4 GHz (the
+		// analyzer follows it), the bench's generator off
+		private PATestApplication NewIQCalibrationApplication(bool rf)
+		{
+			var app = NewApplication();
+			var playback = this.UseAwgAndPsg(app);
+			playback.Frequency = 4e9;
+			playback.RFOutputEnabled = rf;
+			app.MeasurementModel.WaveformFormat = WaveformFormat.Wlan;
+			EngineTests.UseWaveform(app, Signals.Multitone(8192, 0.4, 1));
+			app.CrestFactorReductionModel.Enabled = true;
+			app.DigitalPredistortionModel.Enabled = true;
+			app.PAModel.PowerSweepState = true;
+			using (var sg = new SignalGenerator(bench.GeneratorAddress))
+			{
+				sg.HardwareResource.UpdateConnection(sg);
+				sg.RFOutputEnabled = false;
+			}
+
+			return app;
 		}
 
 		// the M8190A + PSG playback selected, on the bench's AWG and PSG
