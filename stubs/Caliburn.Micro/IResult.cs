@@ -35,10 +35,5 @@ namespace Caliburn.Micro
         /// Gets or sets the error if one occurred.
         /// </summary>
         public Exception Error;
-
-        /// <summary>
-        /// Gets or sets a value indicating whether the result was cancelled.
-        /// </summary>
-        public bool WasCancelled;
     }
 }

@@ -74,7 +74,14 @@ namespace SignalStudio.Host
                         break;
                     default:
                         var target = this.Application ?? this.Manager.SelectedApplication;
-                        var count = target.GetType().GetMethods().First(x => x.Name == args[i]).GetParameters().Length;
+                        // The shell's buttons call methods, never property accessors.
+                        var method = target.GetType().GetMethods().FirstOrDefault(x => x.Name == args[i] && !x.IsSpecialName);
+                        if (method == null)
+                        {
+                            throw new InvalidOperationException(args[i] + " is not a method of " + target.GetType().Name + ".");
+                        }
+
+                        var count = method.GetParameters().Length;
                         var parameters = args.Skip(i + 1).Take(count).Cast<object>().ToArray();
                         var result = new Invocation(target).DoInvoke(args[i], parameters);
                         this.Log.WriteLine(args[i] + (result == null ? " done" : ": " + Format(result)));

@@ -13,11 +13,8 @@ namespace SignalStudio.Framework.Services
 
         public LogMessage(TraceLevel level, string message)
         {
-            this.Level = level;
             this.Message = message;
         }
-
-        public TraceLevel Level { get; private set; }
 
         public string Message { get; private set; }
 
