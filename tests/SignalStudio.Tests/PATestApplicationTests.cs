@@ -5,6 +5,7 @@ namespace SignalStudio.Tests
 	using System.Diagnostics;
 	using System.Globalization;
 	using System.IO;
+	using System.Linq;
 	using System.Text.RegularExpressions;
 	using Newtonsoft.Json.Linq;
 	using SignalStudio.Hardware.Playback;
@@ -434,6 +435,43 @@ namespace SignalStudio.Tests
 				{
 					this.Text.Add(text);
 				}
+			}
+		}
+	}
+
+	// PA Test playing on a LAN generator, whose secure download goes through its FTP server (the two-band bench's first generator).
+	public class PATestPlaybackTests : IClassFixture<TwoBandBench>
+	{
+		private readonly TwoBandBench bench;
+
+		public PATestPlaybackTests(TwoBandBench bench)
+		{
+			this.bench = bench;
+		}
+
+		[Fact]
+		public void RunPlaysAUserDefinedCsvWaveformOnTheGenerator()
+		{
+			var app = PATestApplicationTests.NewApplication();
+			app.PlaybackManager.CurrentModel.Address = bench.GeneratorAddresses[0];
+			app.CaptureManager.CurrentModel.Address = bench.AnalyzerAddress;
+			var file = Path.GetTempFileName() + ".csv";
+			var tones = WaveformTests.Tone(4000, 200, 0.4).Zip(WaveformTests.Tone(4000, 600, 0.4), (a, b) => a + b);
+			File.WriteAllLines(file, tones.Select(x => x.Real.ToString("R") + "," + x.Imaginary.ToString("R")));
+			app.WaveformModel.WaveformType = WaveformType.UserDefined; // a .csv dropped on the block diagram
+			app.WaveformModel.FileType = FileTypeEnum.CsvOrText;
+			app.WaveformModel.FileName = file;
+			app.WaveformModel.SampleRate = 10e6;
+			app.MeasurementModel.Enabled = false;
+
+			app.Run();
+
+			File.Delete(file);
+			using (var sg = new SignalGenerator(bench.GeneratorAddresses[0]))
+			{
+				sg.HardwareResource.UpdateConnection(sg);
+				Assert.Equal(4000, sg.QueryWaveformPoints(sg.QuerySelectedFileName()));
+				Assert.Equal(10e6, sg.SampleClock);
 			}
 		}
 	}

@@ -296,7 +296,7 @@ namespace SignalStudio.PATest.Engine
                     this.PsgHardwareOptimization = r.PsgHardwareOptimization;
                 }
             }
-            else if (m_WaveformType == WaveformType.UserDefined)
+            else if (m_WaveformType == WaveformType.UserDefined && string.Equals(Path.GetExtension(m_FileName), ".wfm", StringComparison.OrdinalIgnoreCase))
             {
                 //WFM written out in PC but still select the user-defined waveform type.
                 if (!File.Exists(m_FileName))
