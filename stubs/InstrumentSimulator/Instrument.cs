@@ -179,6 +179,8 @@ namespace InstrumentSimulator
                     return Catalog(Scpi.FirstQuoted(args));
                 case "MEM:FREE":
                     return (Memory - Used()).ToString(CultureInfo.InvariantCulture);
+                case "DATA:VOL:FREE": // free points of the volatile waveform memory, two bytes each
+                    return ((Memory - Used()) / 2).ToString(CultureInfo.InvariantCulture);
             }
             var word = args.ToUpperInvariant();
             if (word == "MIN" || word == "MAX" || word == "MINIMUM" || word == "MAXIMUM")

@@ -307,6 +307,27 @@ namespace SignalStudio.Tests
 		}
 
 		[Fact]
+		public void AlignSweepsBothBandsAndLeavesTheDelaysItFoundOnTheInstruments()
+		{
+			var app = NewApplication();
+			app.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.Address = bench.AwgAddress;
+			app.EnvelopeTrackingModel.Enabled = true;
+
+			app.Align();
+
+			using (var sg1 = new SignalGenerator(bench.GeneratorAddresses[0]))
+			using (var sg2 = new SignalGenerator(bench.GeneratorAddresses[1]))
+			using (var awg = new ArbitraryWaveformGenerator(bench.AwgAddress))
+			{
+				sg1.HardwareResource.UpdateConnection(sg1);
+				sg2.HardwareResource.UpdateConnection(sg2);
+				awg.HardwareResource.UpdateConnection(awg);
+				Assert.Equal(app.EnvelopeTrackingModel.Delay, awg.TriggerDelay - sg1.IQDelay, 12); // as a manual delay goes
+				Assert.Equal(app.EnvelopeTrackingModel.DeltaDelay, sg2.IQDelay - sg1.IQDelay, 12);
+			}
+		}
+
+		[Fact]
 		public void RunRefusesBandsOfDifferentDurations()
 		{
 			var app = NewApplication(3000);

@@ -104,7 +104,7 @@ namespace SignalStudio.MultiBandPATest.Engine
             {
                 return;
             }
-            SignalAnalyzer sa = connection.SA;
+            sa = connection.SA;
             sa.Frequency = captureManager.CurrentModel.Frequency;
             acpMeasurmentSetting.AvgCount = 3;
             acpPMeasurement.AcpSettings = acpMeasurmentSetting;
