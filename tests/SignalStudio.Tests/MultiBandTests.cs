@@ -293,17 +293,10 @@ namespace SignalStudio.Tests
 			app.EnvelopeTrackingModel.Delay = 5.3e-9;
 			app.EnvelopeTrackingModel.DeltaDelay = 2e-9;
 
-			using (var sg1 = new SignalGenerator(bench.GeneratorAddresses[0]))
-			using (var sg2 = new SignalGenerator(bench.GeneratorAddresses[1]))
-			using (var awg = new ArbitraryWaveformGenerator(bench.AwgAddress))
-			{
-				sg1.HardwareResource.UpdateConnection(sg1);
-				sg2.HardwareResource.UpdateConnection(sg2);
-				awg.HardwareResource.UpdateConnection(awg);
-				Assert.Equal(5e-9, awg.TriggerDelay, 12); // whole nanoseconds on the AWG's trigger
-				Assert.Equal(-0.3e-9, sg1.IQDelay, 12); // the rest on band 1's I/Q delay
-				Assert.Equal(1.7e-9, sg2.IQDelay, 12); // band 2 follows band 1 by the delta delay
-			}
+			var delays = this.InstrumentDelays();
+			Assert.Equal(5e-9, delays[0], 12); // whole nanoseconds on the AWG's trigger
+			Assert.Equal(-0.3e-9, delays[1], 12); // the rest on band 1's I/Q delay
+			Assert.Equal(1.7e-9, delays[2], 12); // band 2 follows band 1 by the delta delay
 		}
 
 		[Fact]
@@ -315,6 +308,14 @@ namespace SignalStudio.Tests
 
 			app.Align();
 
+			var delays = this.InstrumentDelays(); // where a manual delay goes
+			Assert.Equal(app.EnvelopeTrackingModel.Delay, delays[0] - delays[1], 12);
+			Assert.Equal(app.EnvelopeTrackingModel.DeltaDelay, delays[2] - delays[1], 12);
+		}
+
+		// the AWG's trigger delay and the two generators' I/Q delays, as the instruments report them
+		private double[] InstrumentDelays()
+		{
 			using (var sg1 = new SignalGenerator(bench.GeneratorAddresses[0]))
 			using (var sg2 = new SignalGenerator(bench.GeneratorAddresses[1]))
 			using (var awg = new ArbitraryWaveformGenerator(bench.AwgAddress))
@@ -322,8 +323,7 @@ namespace SignalStudio.Tests
 				sg1.HardwareResource.UpdateConnection(sg1);
 				sg2.HardwareResource.UpdateConnection(sg2);
 				awg.HardwareResource.UpdateConnection(awg);
-				Assert.Equal(app.EnvelopeTrackingModel.Delay, awg.TriggerDelay - sg1.IQDelay, 12); // as a manual delay goes
-				Assert.Equal(app.EnvelopeTrackingModel.DeltaDelay, sg2.IQDelay - sg1.IQDelay, 12);
+				return new[] { awg.TriggerDelay, sg1.IQDelay, sg2.IQDelay };
 			}
 		}
 
