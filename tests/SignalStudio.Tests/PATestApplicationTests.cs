@@ -474,5 +474,40 @@ namespace SignalStudio.Tests
 				Assert.Equal(10e6, sg.SampleClock);
 			}
 		}
+
+		[Fact]
+		public void RunWithEnvelopeTrackingPlaysTheWaveformAndItsEnvelopeOnTwoGenerators()
+		{
+			var app = PATestApplicationTests.NewApplication();
+			app.PlaybackManager.CurrentModel.Address = bench.GeneratorAddresses[0];
+			app.CaptureManager.CurrentModel.Address = bench.AnalyzerAddress;
+			EngineTests.UseWaveform(app, Signals.Multitone(4096, 0.4, 1));
+			app.MeasurementModel.Enabled = false;
+			app.EnvelopePlaybackManager.Select(EnvelopeSignalGeneratorConfigurationType.SignalGenerator); // "MXG/EXG"
+			var envelopeModel = app.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel;
+			envelopeModel.Address = bench.GeneratorAddresses[1];
+			app.EnvelopeTrackingModel.Enabled = true; // trigger master: the envelope generator; the unpredistorted envelope
+
+			app.Run();
+
+			var envelope = app.EnvelopeTrackingModel.CaculateEnvelope(app).ToWaveform();
+			using (var sg = new SignalGenerator(bench.GeneratorAddresses[0]))
+			using (var envelopeSG = new SignalGenerator(bench.GeneratorAddresses[1]))
+			{
+				sg.HardwareResource.UpdateConnection(sg);
+				envelopeSG.HardwareResource.UpdateConnection(envelopeSG);
+				Assert.True(sg.ArbEnabled);
+				Assert.Equal(4096, sg.QueryWaveformPoints(sg.QuerySelectedFileName()));
+
+				// the envelope is the I of WFM1:Envelope, Q zero, at the envelope sample rate and on the common-mode voltage
+				Assert.True(envelopeSG.ArbEnabled);
+				Assert.Equal("Envelope", envelopeSG.QuerySelectedFileName());
+				var iq = envelopeSG.QueryFileBytes("Envelope");
+				Assert.Equal(envelope, iq.Where((x, i) => i % 4 < 2));
+				Assert.All(iq.Where((x, i) => i % 4 >= 2), x => Assert.Equal(0, x));
+				Assert.Equal(envelopeModel.SampleRate, envelopeSG.SampleClock);
+				Assert.Equal(app.EtpsModel.Vcm, envelopeSG.QueryNumber(":DM:IQAD:EXT:IOFF?"));
+			}
+		}
 	}
 }

@@ -36,7 +36,7 @@ namespace SignalStudio.PATest.Engine
           this.App.Log.WriteLine(TraceLevel.Warning, string.Format("Current RF Signal Generator is {0}. Some feature in envelope tracking is limited due to its hardware performance.", (object) this.App.SignalGeneratorModel.ModelNumber));
         if (this.App.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.TriggerSource != AwgTriggerSource.External)
           throw new InvalidSettingException("Envelope Signal Generator's trigger source must be set to \"External\" to make sure current action available.");
-        if (this.App.SignalGeneratorModel.TriggerSource != TriggerSource.External)
+        if (this.App.SignalGeneratorModel.TriggerSource != TriggerSource.Bus)
           this.App.Log.WriteLine(TraceLevel.Warning, "RF Signal Generator's trigger source is not \"Bus\". Application will time out if no trigger to RF Signal Generator in a few seconds.");
       }
       if (this.App.EnvelopeTrackingModel.TriggerMaster != TriggerMaster.EnvelopeSignalGenerator)
@@ -45,7 +45,7 @@ namespace SignalStudio.PATest.Engine
         this.App.Log.Warning("Current RF Signal Generator is N5182A. Trigger Master must be set to RF Signal Generator.");
       if (ModelNumberInfo.IsEsg(this.App.SignalGeneratorModel.ModelNumber))
         throw new InvalidSettingException(string.Format("Current RF Signal Generator is {0}. Trigger Master must be set to RF Signal Generator.", (object) this.App.SignalGeneratorModel.ModelNumber));
-      if (this.App.SignalGeneratorModel.TriggerSource != TriggerSource.Bus)
+      if (this.App.SignalGeneratorModel.TriggerSource != TriggerSource.External)
         throw new InvalidSettingException("RF Signal Generator's trigger source must be set to \"External\" to make sure current action available.");
       if (this.App.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.TriggerSource == AwgTriggerSource.Bus)
         return;
