@@ -177,6 +177,11 @@ namespace SignalStudio
 
             if (System.IO.File.Exists(FileName))
             {
+                if (string.Equals(System.IO.Path.GetFullPath(FileName), System.IO.Path.GetFullPath(filePath), StringComparison.OrdinalIgnoreCase))
+                {
+                    return;
+                }
+
                 if (System.IO.File.Exists(filePath))
                 {
                     System.IO.File.Delete(filePath);
