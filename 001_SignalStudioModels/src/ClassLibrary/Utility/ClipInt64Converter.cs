@@ -73,5 +73,22 @@ namespace SignalStudio
 
             return obj;
         }
+
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+        {
+            try
+            {
+                if (value != null)
+                {
+                    validValue = (long)value;
+                }
+
+                return base.ConvertTo(context, culture, value, destinationType);
+            }
+            catch
+            {
+                return string.Empty;
+            }
+        }
     }
 }
