@@ -481,13 +481,13 @@ namespace SignalStudio
                 switch (TriggerSource)
                 {
                     case SATriggerSource.External1:
-                        Send("TRIG:EXT1:LEV " + value);
+                        Send("TRIG:EXT1:LEV " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         break;
                     case SATriggerSource.External2:
-                        Send("TRIG:EXT2:LEV " + value);
+                        Send("TRIG:EXT2:LEV " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         break;
                     case SATriggerSource.External3:
-                        Send("TRIG:EXT3:LEV " + value);
+                        Send("TRIG:EXT3:LEV " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         break;
                 }
             }
@@ -673,9 +673,9 @@ namespace SignalStudio
                     att = Ceil(val, mechStep);
                 }
 
-                var curEleAtt = this.ElectronicAttenuation;
+                var curEleAtt = useElectronicAttenuator ? this.ElectronicAttenuation : 0;
                 var ele = val - att;
-                if (ele != curEleAtt)
+                if (useElectronicAttenuator && ele != curEleAtt)
                 {
                     ElectronicAttenuation = ele;
                 }
