@@ -47,7 +47,10 @@ namespace SignalStudio.Engine {
                 upsampleFd = upsampleFd.Allocate(Input.Length * OversamplingRatio);
                 for (int i = Input.Length >> 1, k = 0; k < i; ++k) {
                     upsampleFd[k] = fd[k];
-                    upsampleFd[upsampleFd.Length - i + k] = fd[i + k];
+                    upsampleFd[upsampleFd.Length - i + k] = fd[Input.Length - i + k];
+                }
+                if ((Input.Length & 1) != 0) {
+                    upsampleFd[Input.Length >> 1] = fd[Input.Length >> 1];
                 }
 
                 if (Output == null || Output.Length != upsampleFd.Length) {
