@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using SignalStudio.Engine;
 using System.IO;
@@ -102,6 +103,7 @@ namespace SignalStudio.Hardware.Calibration.Engine
             //s inputs are 2mega_raw (100samples) and 8 marker
 
             // compute output sample rate required for nearest integer oversample ratio
+            double oversampleRatio = m_osr;
             int newSignalLength = (int)Math.Floor(waveform.Length * m_osr);
             
             int prevSignalLength = newSignalLength;
@@ -122,12 +124,11 @@ namespace SignalStudio.Hardware.Calibration.Engine
                     newSignalLength = prevSignalLength + 1;
                 }
 
-                m_osr = (double)newSignalLength / waveform.Length;
+                oversampleRatio = (double)newSignalLength / waveform.Length;
 
-                m_final_sample_rate = (long)(m_osr * m_fs);
+                m_final_sample_rate = (long)(oversampleRatio * m_fs);
             }
 
-            double oversampleRatio = m_osr;
             Int32 NumberOfSamples = newSignalLength;
             m_ActiveWaveform = new Complex[NumberOfSamples];
             m_OversampleWaveform_in = new Complex[waveform.Length];
@@ -179,7 +180,7 @@ namespace SignalStudio.Hardware.Calibration.Engine
                 m_ActiveWaveform = FIR_In;
             }
 
-            m_fs *= oversampleRatio;
+            m_final_sample_rate = (long)(m_fs * oversampleRatio);
             m_Marker = new byte[newSignalLength];
             DspMethods.ResampleMarkers(marker, m_Marker);
         }
@@ -216,6 +217,7 @@ namespace SignalStudio.Hardware.Calibration.Engine
 
             Real = (double[])tempList1.ToArray(typeof(double));
             Imag = (double[])tempList2.ToArray(typeof(double));
+            CIRcoef = new Complex[Real.Length];
             for (int k = 0; k < Real.Length; k++)
             {
                 CIRcoef[k] = new Complex(Real[k], Imag[k]);
@@ -277,7 +279,7 @@ namespace SignalStudio.Hardware.Calibration.Engine
                 using (var sr = new StreamReader(fileName, true))
                 {
                     string s1 = sr.ReadLine();
-                    if (double.TryParse(s1, out calSamplingRate))//drops the first line (which is just the sample rate), but also sets the sample rate!
+                    if (double.TryParse(s1, NumberStyles.Float, CultureInfo.InvariantCulture, out calSamplingRate))//drops the first line (which is just the sample rate), but also sets the sample rate!
                     {
                         while ((s1 = sr.ReadLine()) != null)
                         {
@@ -286,14 +288,14 @@ namespace SignalStudio.Hardware.Calibration.Engine
                             double hImag = 0;
                             double gReal = 0;
                             double gImag = 0;
-                            if (double.TryParse(strComma[0], out hReal) && double.TryParse(strComma[1], out hImag))//first item is real h, second item is imag h
+                            if (double.TryParse(strComma[0], NumberStyles.Float, CultureInfo.InvariantCulture, out hReal) && double.TryParse(strComma[1], NumberStyles.Float, CultureInfo.InvariantCulture, out hImag))//first item is real h, second item is imag h
                             {
                                 if (double.IsNaN(hReal) || double.IsNaN(hImag))
                                     proceedH = false;
                                 hImag *= -1;
                                 hResponse.Add(new Complex(hReal, hImag));
                             }
-                            if (double.TryParse(strComma[2], out gReal) && double.TryParse(strComma[3], out gImag))//third item is real g, fourth item is imag g
+                            if (double.TryParse(strComma[2], NumberStyles.Float, CultureInfo.InvariantCulture, out gReal) && double.TryParse(strComma[3], NumberStyles.Float, CultureInfo.InvariantCulture, out gImag))//third item is real g, fourth item is imag g
                             {
                                 if (double.IsNaN(gReal) || double.IsNaN(gImag))
                                     proceedG = false;
@@ -329,6 +331,8 @@ namespace SignalStudio.Hardware.Calibration.Engine
             {
                 exx = ex;
             }
+            if (exx != null)
+                throw exx;
         }
 
 
@@ -384,9 +388,9 @@ namespace SignalStudio.Hardware.Calibration.Engine
             beta = 0.5;
 
             halfFilterSize = (filterSize - 1) / 2;
-            xPad = new Complex[xIn.Length + (2 * halfFilterSize)];
+            xPad = new Complex[xIn.Length + (2 * halfFilterSize) + 1];
             for (i = 0; i < xIn.Length; i++)
-                xPad[i + halfFilterSize] = xIn[i];
+                xPad[i + halfFilterSize + 1] = xIn[i];
             for (i = 0; i < outputLength; i++)
             {
                 outputVals[i] = i;
@@ -417,7 +421,7 @@ namespace SignalStudio.Hardware.Calibration.Engine
 
                 for (i = 0; i < filterSize; i++)
                 {
-                    result[tt] += sinc_vals[i] * xPad[i + fLessThanLen[tt]];
+                    result[tt] += sinc_vals[i] * xPad[i + fLessThanLen[tt] + 1];
                 }
             }
             return result;
