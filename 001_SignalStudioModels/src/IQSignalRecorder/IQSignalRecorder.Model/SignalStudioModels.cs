@@ -120,7 +120,11 @@ namespace SignalStudio
         public List<Setting> GetSettings()
         {
             if (SettingList != null)
+            {
+                if (m_typeIndex == 0)
+                    m_typeIndex = TypeCache.GetIndex(GetType());
                 return SettingList;
+            }
 
             // evaluate setting fields if not already done
             var typeIndex = TypeCache.GetIndex(GetType());
