@@ -52,7 +52,7 @@ namespace SignalStudio
             {
                 long length = Length;
                 byte[] blockBytes = new byte[Math.Min(length * 4, 84984)];
-                using (FileStream swapStream = File.OpenWrite(OutputMarkerFileName))
+                using (FileStream swapStream = new FileStream(OutputMarkerFileName, FileMode.Create, FileAccess.Write))
                 {
                     long existSampleCount = 0;
                     do
