@@ -232,7 +232,7 @@ namespace SignalStudio.Hardware.Calibration.Engine
                     si[j] = Complex.Zero;
             }
 
-            int cycle = 0;
+            int cycle = ix;
             while (iy < ny)
             {
 
