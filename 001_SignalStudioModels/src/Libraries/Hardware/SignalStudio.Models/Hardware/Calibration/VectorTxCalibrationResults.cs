@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace SignalStudio.Hardware.Calibration
@@ -74,10 +75,10 @@ namespace SignalStudio.Hardware.Calibration
             StaticMethods.CreateDirectory(System.IO.Path.GetDirectoryName(fullPath));
             using (System.IO.StreamWriter streamWriter = new System.IO.StreamWriter(fullPath))
             {
-                streamWriter.WriteLine(sampleRate);
+                streamWriter.WriteLine(sampleRate.ToString(CultureInfo.InvariantCulture));
                 for (int i = 0; i < calResult.hImp.Length; i++)
                 {
-                    streamWriter.WriteLine(calResult.gImp[i].Real.ToString() + "," + calResult.gImp[i].Imaginary.ToString() + ", " + calResult.hImp[i].Real.ToString() + "," + calResult.hImp[i].Imaginary.ToString());
+                    streamWriter.WriteLine(calResult.gImp[i].Real.ToString(CultureInfo.InvariantCulture) + "," + calResult.gImp[i].Imaginary.ToString(CultureInfo.InvariantCulture) + ", " + calResult.hImp[i].Real.ToString(CultureInfo.InvariantCulture) + "," + calResult.hImp[i].Imaginary.ToString(CultureInfo.InvariantCulture));
                 }
             }
         }
