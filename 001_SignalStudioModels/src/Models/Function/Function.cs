@@ -678,6 +678,11 @@ namespace SignalStudio
                 }
             }
 
+            if (!bit)
+            {
+                byteArray[index++] = (byte)value;
+            }
+
             byte[] result = new byte[index];
             System.Buffer.BlockCopy(byteArray, 0, result, 0, result.Length);
 
@@ -696,7 +701,7 @@ namespace SignalStudio
 
             string text = FormatString(input, "+-1234567890,. Ee\t");
 
-            string[] values = text.Split(new char[] { ' ' });
+            string[] values = text.Split(new char[] { ' ', ',' });
             ArrayList list = new ArrayList(values.Length);
             for (int i = 0; i < values.Length; i++)
             {
@@ -1696,7 +1701,7 @@ namespace SignalStudio
         private static void ContinuedFractions(double value, List<int> list, int maxSize)
         {
             int a = (int)value;
-            if (a >= 1)
+            if (a >= 0)
             {
                 list.Add(a);
             }
@@ -2347,6 +2352,14 @@ namespace SignalStudio
                     zeroCounter = 0;
                 }
             }
+
+            if (zeroCounter >= maxForeZeroCounter)
+            {
+                for (int j = 0; j < zeroCounter; j++)
+                {
+                    ArrayExtensions.SetBit(markerArray, markerIndex, iqArray.Length - j - 1, 0);
+                }
+            }
         }
 
 
@@ -2644,7 +2657,7 @@ namespace SignalStudio
             double up = 0.0;
             double down = 0.0;
 
-            for (int i = offset; i < referenceSignal.Length - (offset * 2); i++)
+            for (int i = offset; i < referenceSignal.Length - offset; i++)
             {
                 down += (referenceSignal[i].Real * referenceSignal[i].Real) + (referenceSignal[i].Imaginary * referenceSignal[i].Imaginary);
 
