@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using SignalStudio.Engine;
@@ -70,15 +71,15 @@ namespace SignalStudio
 
             if (sa.TriggerSource == SATriggerSource.External1)
             {
-                sa.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (sa.TriggerSource == SATriggerSource.External2)
             {
-                sa.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (sa.TriggerSource == SATriggerSource.External3)
             {
-                sa.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             Thread.Sleep(500);
 
@@ -166,19 +167,19 @@ namespace SignalStudio
             sa.TriggerDelay = TriggerDelay;
             if (sa.TriggerSource == SATriggerSource.External1)
             {
-                sa.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (sa.TriggerSource == SATriggerSource.External2)
             {
-                sa.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (sa.TriggerSource == SATriggerSource.External3)
             {
-                sa.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             Thread.Sleep(500);
             var duration = ((double)output.Length) / SampleRate + 0.00001;
-            sa.Send("WAV:SWE:TIME " + duration.ToString());
+            sa.Send("WAV:SWE:TIME " + duration.ToString(CultureInfo.InvariantCulture));
             sa.Send(":INIT:CONT OFF");
 
             if (RangeWithRefPower)
@@ -232,9 +233,10 @@ namespace SignalStudio
             {
                 captureSampleRate = 45.0e6;
             }
+            sa.SampleRate = captureSampleRate;
 
             var duration = ((double)output.Length) / SampleRate + 0.00001;
-            sa.Send("WAV:SWE:TIME " + duration.ToString());
+            sa.Send("WAV:SWE:TIME " + duration.ToString(CultureInfo.InvariantCulture));
             sa.Send(":INIT:CONT OFF");
 
             if (RangeWithRefPower)
@@ -328,15 +330,15 @@ namespace SignalStudio
             sa.TriggerDelay = TriggerDelay;
             if (sa.TriggerSource == SATriggerSource.External1)
             {
-                sa.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (sa.TriggerSource == SATriggerSource.External2)
             {
-                sa.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (sa.TriggerSource == SATriggerSource.External3)
             {
-                sa.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             Thread.Sleep(500);
             sa.Send(":INIT:CONT OFF");
@@ -392,15 +394,15 @@ namespace SignalStudio
             sa.TriggerDelay = TriggerDelay;
             if (sa.TriggerSource == SATriggerSource.External1)
             {
-                sa.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT1:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (sa.TriggerSource == SATriggerSource.External2)
             {
-                sa.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT2:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (sa.TriggerSource == SATriggerSource.External3)
             {
-                sa.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString());
+                sa.Send("TRIG:EXT3:LEV " + _triggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             Thread.Sleep(500);
             sa.Send(":INIT:CONT OFF");
