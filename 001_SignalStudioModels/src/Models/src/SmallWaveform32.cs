@@ -87,7 +87,7 @@ namespace SignalStudio
 				int count = iq.Count;
 				double dScale = ExtraScaling / PeakValue;
 				byte[] buffer = new byte[Math.Min(count << 2, 84984)];
-				using (FileStream fs = System.IO.File.OpenWrite(OutputFileName))
+				using (FileStream fs = System.IO.File.Create(OutputFileName))
 				{
 					int position = 0;
 					do
