@@ -127,7 +127,7 @@ namespace SignalStudio
 				int count = iq.Count;
 				double dScale = ExtraScaling / PeakValue;
 				byte[] buffer = new byte[Math.Min(count << 2, 84984)];
-				using (FileStream fs = File.OpenWrite(OutputFileName))
+				using (FileStream fs = File.Create(OutputFileName))
 				{
 					int position = 0;
 					do
