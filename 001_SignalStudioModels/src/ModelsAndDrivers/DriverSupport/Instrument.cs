@@ -27,7 +27,6 @@ namespace SignalStudio.Visa
         }
         public virtual string QueryArray(string command)
         {
-            WriteLine(command);
             byte[] rawValues = null;
             ReadIEEEBlock(command, out rawValues);
             if (rawValues == null)
