@@ -65,6 +65,8 @@ namespace SignalStudio.Visa
                         m_tcpClient = new TcpClient();
                         if (m_timeoutInMs > 0)
                         {
+                            m_tcpClient.ReceiveTimeout = m_timeoutInMs;
+                            m_tcpClient.SendTimeout = m_timeoutInMs;
                             var res = m_tcpClient.BeginConnect(ip, m_port, null, null);
                             if (!res.AsyncWaitHandle.WaitOne(m_timeoutInMs, true))
                             {
