@@ -98,6 +98,7 @@ namespace SignalStudio
                 {
                     InstrumentFileName = "SNVWFM:" + InstrumentFileName;
                 }
+                return;
             }
 
             int pos = pcFileName.IndexOf(':');
@@ -352,7 +353,7 @@ namespace SignalStudio
             {
                 if (sg.Address.StartsWith("TCPIP", StringComparison.OrdinalIgnoreCase) && File.Exists(PCFileName))
                 {
-                    string fileName = InstrumentFileName.Substring(6);
+                    string fileName = instrumentFileName.Substring(instrumentFileName.IndexOf(':') + 1);
                     FtpDownload(sg, PCFileName, fileName, downloader);
                 }
                 else
