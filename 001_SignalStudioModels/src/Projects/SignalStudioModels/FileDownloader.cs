@@ -53,7 +53,12 @@ namespace SignalStudio
         {
             this.CurrentDownloadCanceled = false;
             item.Initialize();
-            item.Download(signalGenerator, this);
+
+            // when the item names a file that is already on the instrument, only select it
+            if (!item.InstrumentFileNameOnly)
+            {
+                item.Download(signalGenerator, this);
+            }
 
             if (!this.CurrentDownloadCanceled && item.SelectedAfterDownload)
             {
