@@ -279,11 +279,11 @@ namespace SignalStudio.Hardware.Calibration.Engine
             double filterCutoff = 1d / 2; //removes noise at max image frequency of the resampled version.
             int halftaps = (order - 1) / 2;
 
-            Complex[] xPad = new Complex[xIn.Length + (2 * halftaps)]; //xIn with halftaps of zeros on each side
+            Complex[] xPad = new Complex[xIn.Length + (2 * halftaps) + 1]; //xIn with halftaps of zeros on each side, plus one extra leading zero
 
             for (int i = 0; i < xIn.Length; i++)
             {
-                xPad[i + halftaps] = xIn[i];
+                xPad[i + halftaps + 1] = xIn[i];
             }
 
             double t;
@@ -307,7 +307,7 @@ namespace SignalStudio.Hardware.Calibration.Engine
                 }
                 for (int j = 0; j < order; j++)
                 {
-                    xResampled[i] += tmp[j] * xPad[j + kIndex[i]];
+                    xResampled[i] += tmp[j] * xPad[j + kIndex[i] + 1];
                 }
             }
             return xResampled;
