@@ -481,7 +481,7 @@ namespace SignalStudio
         /// <returns></returns>
         public int GetLength(string arrayName)
         {
-            if (dict.TryGetValue(arrayName, out MemoryBuffer memoryBuffer))
+            if (dict.TryGetValue(arrayName, out MemoryBuffer memoryBuffer) && memoryBuffer != null)
             {
                 return memoryBuffer.ByteLength / memoryBuffer.ElementSize;
             }
@@ -495,7 +495,7 @@ namespace SignalStudio
         /// <returns></returns>
         public int GetByteLength(string arrayName)
         {
-            if (dict.TryGetValue(arrayName, out MemoryBuffer memoryBuffer))
+            if (dict.TryGetValue(arrayName, out MemoryBuffer memoryBuffer) && memoryBuffer != null)
             {
                 return memoryBuffer.ByteLength;
             }
@@ -509,7 +509,7 @@ namespace SignalStudio
         /// <returns></returns>
         public string GetElementTypeName(string arrayName)
         {
-            if (dict.TryGetValue(arrayName, out MemoryBuffer memoryBuffer))
+            if (dict.TryGetValue(arrayName, out MemoryBuffer memoryBuffer) && memoryBuffer != null)
             {
                 return memoryBuffer.ElementType.FullName;
             }
@@ -523,7 +523,7 @@ namespace SignalStudio
         /// <returns></returns>
         public int GetElementSize(string arrayName)
         {
-            if (dict.TryGetValue(arrayName, out MemoryBuffer memoryBuffer))
+            if (dict.TryGetValue(arrayName, out MemoryBuffer memoryBuffer) && memoryBuffer != null)
             {
                 return memoryBuffer.ElementSize;
             }
@@ -536,9 +536,12 @@ namespace SignalStudio
         /// <param name="arrayName"></param>
         public void Remove(string arrayName)
         {
-            if (dict.ContainsKey(arrayName))
+            lock (syncObject)
             {
-                dict.Remove(arrayName);
+                if (dict.ContainsKey(arrayName))
+                {
+                    dict.Remove(arrayName);
+                }
             }
         }
 
@@ -547,7 +550,10 @@ namespace SignalStudio
         /// </summary>
         public void Clear()
         {
-            dict.Clear();
+            lock (syncObject)
+            {
+                dict.Clear();
+            }
         }
 
 
