@@ -33,6 +33,7 @@ namespace SignalStudio
                 if ((index < cacheIndex) || (index >= cacheHi))
                 {
                     // cache miss
+                    FlushCache();
                     stream.Position = index;
                     cacheIndex = index;
                     stream.Read(cache, 0, cache.Length);
@@ -114,6 +115,7 @@ namespace SignalStudio
 
                 // new request does not fit entirely in the cache
                 // read new items from file and copy needed items to the cache
+                FlushCache();
                 stream.Position = cacheHi;
 
                 // invalidate cache so exception will not cause inconsistency
@@ -152,6 +154,7 @@ namespace SignalStudio
 
             // new data starts even before the cache index,
             // scroll data instead of copying it (which would overlap)
+            FlushCache();
             stream.Position = index;
             // invalidate cache so exception will not cause inconsistency
             cacheIndex = index;
@@ -183,6 +186,7 @@ namespace SignalStudio
         /// <param name="data"></param>
         private void ReadNoHit(long index, byte[] data)
         {
+            FlushCache();
             stream.Position = index;
             // invalidate cache so exception will not cause inconsistency
             cacheIndex = index;
@@ -199,9 +203,20 @@ namespace SignalStudio
             Buffer.BlockCopy(data, 0, cache, 0, cache.Length);
         }
 
+        private void FlushCache()
+        {
+            if (cacheIndex >= 0)
+            {
+                stream.Position = cacheIndex;
+                int n = (int)Math.Min(length - cacheIndex, cache.Length);
+                stream.Write(cache, 0, n);
+            }
+        }
+
         public override void Write(long index, byte[] data)
         {
             changed = true;
+            FlushCache();
             stream.Position = index;
 
             // length is the largest index
