@@ -88,9 +88,9 @@ namespace SignalStudio
             if (endOfFrequency > 0)
             {
                 double p1;
-                var f1 = double.TryParse(text.Substring(beginOfFrequency, indexOfComma - beginOfFrequency), out p1);
+                var f1 = double.TryParse(text.Substring(beginOfFrequency, indexOfComma - beginOfFrequency), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out p1);
                 double p2;
-                var f2 = double.TryParse(text.Substring(indexOfComma + 1, (endOfFrequency - indexOfComma)), out p2);
+                var f2 = double.TryParse(text.Substring(indexOfComma + 1, (endOfFrequency - indexOfComma)), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out p2);
                 if (f1 && f2)
                 {
                     return new FrequencyPoint(p1, p2);
