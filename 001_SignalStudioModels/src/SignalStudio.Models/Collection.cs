@@ -369,6 +369,7 @@ namespace SignalStudio
                                 target.CopyFrom(source);
                                 sourceCopied[j] = true;
                                 targetCopied[i] = true;
+                                break;
                             }
                         }
                     }
