@@ -113,7 +113,7 @@ namespace SignalStudio
             bool shouldWorkaroud12Bit = trace1DacWidth == AxieAwgOutputDacWidth.WPRecision && trace2DacWidth == AxieAwgOutputDacWidth.WPRecision;
             bool shouldWorkaroud14Bit = trace1DacWidth == AxieAwgOutputDacWidth.WSPeed && trace2DacWidth == AxieAwgOutputDacWidth.WSPeed;
 
-            if (shouldWorkaroud12Bit && shouldWorkaroud14Bit)
+            if (shouldWorkaroud12Bit || shouldWorkaroud14Bit)
             {
                 Send(":ABOR1");
                 Send(":ABOR2");
