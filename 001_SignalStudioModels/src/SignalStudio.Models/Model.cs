@@ -320,7 +320,14 @@ namespace SignalStudio
                     {
                         app = model.Ancestor<ApplicationBase>();
                     }
-                    app.Log.Error(e.ErrorContext.Error);
+                    if (app != null)
+                    {
+                        app.Log.Error(e.ErrorContext.Error);
+                    }
+                    else
+                    {
+                        System.Diagnostics.Trace.WriteLine(e.ErrorContext.Error);
+                    }
                     e.ErrorContext.Handled = true;
                 }
             };
