@@ -34,9 +34,13 @@ namespace SignalStudio
         public override bool Parse(string text)
         {
             bool parsed = true;
-            if (text == bool.TrueString)
+            if (string.Equals(text, bool.TrueString, System.StringComparison.OrdinalIgnoreCase))
             {
                 this.m_value = true;
+            }
+            else if (string.Equals(text, bool.FalseString, System.StringComparison.OrdinalIgnoreCase))
+            {
+                this.m_value = false;
             }
             else
             {
