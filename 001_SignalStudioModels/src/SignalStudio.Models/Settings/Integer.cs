@@ -59,7 +59,13 @@ namespace SignalStudio
 
         public override bool Parse(string text)
         {
-            return int.TryParse(text, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out this.m_value);
+            int parsed;
+            if (!int.TryParse(text, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out parsed))
+            {
+                return false;
+            }
+            this.m_value = this.ValidateValue(parsed);
+            return true;
         }
 
         public override void Visit(SettingVisitor visitor)
@@ -113,7 +119,13 @@ namespace SignalStudio
 
         public override bool Parse(string text)
         {
-            return long.TryParse(text, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out this.m_value);
+            long parsed;
+            if (!long.TryParse(text, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out parsed))
+            {
+                return false;
+            }
+            this.m_value = this.ValidateValue(parsed);
+            return true;
         }
 
         public override void Visit(SettingVisitor visitor)
