@@ -158,12 +158,12 @@ namespace SignalStudio
         {
             get
             {
-                var value = QueryNumber(":OUTPut:MODulation[:STATe]?") == 1.0;
+                var value = QueryNumber(":OUTPut:MODulation:STATe?") == 1.0;
                 return value;
             }
             set
             {
-                SendNumber(":OUTPut:MODulation[:STATe]", value ? 1 : 0);
+                SendNumber(":OUTPut:MODulation:STATe", value ? 1 : 0);
             }
         }
 
@@ -561,6 +561,7 @@ namespace SignalStudio
                 if (value == PowerSearchMode.Manual)
                 {
                     Send(":POWer:ALC:SEARch 0");
+                    Send(":POWer:ALC:SEARch:SPAN 0");
                     return;
                 }
 
@@ -813,9 +814,9 @@ namespace SignalStudio
                 if (IsEsgPsg(InstrumentModelNumber))
                 {
                     var value1 = Query(":SOUR:RAD:ARB:IQ:EXT:FILTER:AUTO?");
-                    if (value == IQOutputFilter.Auto && value1 != "1")
+                    if (value == IQOutputFilter.Auto)
                     {
-                        Send(":SOUR:RAD:ARB:IQ:EXT:FILTER:AUTO ON");
+                        if (value1 != "1") Send(":SOUR:RAD:ARB:IQ:EXT:FILTER:AUTO ON");
                     }
                     else
                     {
@@ -1830,7 +1831,7 @@ namespace SignalStudio
                 {
                     case Continuous.FreeRun: param = "FREE"; break;
                     case Continuous.TriggerAndRun: param = "TRIG"; break;
-                    case Continuous.ResetAndRun: param = "TRIG"; break;
+                    case Continuous.ResetAndRun: param = "RES"; break;
                 }
 
                 var cmd = ":SOUR:IQ:OUTP:TRIG:CONT:TYPE " + param;
@@ -2477,7 +2478,7 @@ namespace SignalStudio
             }
 
             instrumentFileName = instrumentFileName.Trim('\'', '"');
-            var cmd = string.Format("[:SOURce]:RADio:ARB:MARKer[:SET] '{0}', {1}, {2}, {3}, 0", instrumentFileName, markerIndex, firstPoint, lastPoint);
+            var cmd = string.Format(":SOURce:RADio:ARB:MARKer:SET '{0}', {1}, {2}, {3}, 0", instrumentFileName, markerIndex, firstPoint, lastPoint);
             this.Send(cmd);
         }
 
