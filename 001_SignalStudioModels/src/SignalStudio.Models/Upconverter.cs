@@ -198,6 +198,7 @@ namespace SignalStudio
                 else if (value == PowerSearchMode.Manual)
                 {
                     Send(":POWer:ALC:SEARch 0");
+                    Send(":POWer:ALC:SEARch:SPAN 0");
                 }
                 else if (value == PowerSearchMode.Span)
                 {
@@ -386,7 +387,7 @@ namespace SignalStudio
                 if (ModelNumberInfo.IsSG(HardwareResource.ModelNumber))
                 {
                     Send(string.Format(":CAL:{0}IQ:DC", wideBand ? "WB" : ""));
-                    Query("*OPC?", Math.Max(TimeoutInMS, 20000));
+                    Query("*OPC?", Math.Max(TimeoutInMS, 120000));
                 }
             }
         }
@@ -400,7 +401,7 @@ namespace SignalStudio
                 if (ModelNumberInfo.IsSG(HardwareResource.ModelNumber))
                 {
                     Send(string.Format(":CAL:{0}IQ:FULL", wb ? "WB" : ""));
-                    Query("*OPC?");  //100s max
+                    Query("*OPC?", Math.Max(TimeoutInMS, 100000));  //100s max
                 }
             }
         }
