@@ -65,7 +65,7 @@ namespace SignalStudio
                                 }
                             }
                         }
-                        else
+                        else if (model.WideQuadratureAngleAdjustment != 0)
                         {
                             throw new InvalidSettingException("Below 3.2G, Quadrature Angle Adjustment won't work without option H18!");
                         }
