@@ -93,6 +93,10 @@ namespace SignalStudio
       for(int i = 0; i < args.Length; i++)
       {
         args[i] = Converters[i].ConvertBack(textArgs[i]);
+        if (args[i] == null && this.Method.GetParameters()[i].ParameterType.IsValueType)
+        {
+          return result;
+        }
       }
 
       var value = this.Invoker.Invoke(target, args);
@@ -173,7 +177,7 @@ namespace SignalStudio
         {
           result = Enum.Parse(this.EnumType, text);
         }
-        catch (FormatException)
+        catch (ArgumentException)
         {
 
         }
