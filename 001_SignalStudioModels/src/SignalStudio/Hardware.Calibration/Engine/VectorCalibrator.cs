@@ -50,7 +50,7 @@ namespace SignalStudio.Hardware.Calibration.Engine
             VectorTxCalibrationResults vRes = null;
             this.Prep(odevSettings);
 
-            if(captured != null && 2*captured.Length > (this.XStim.Length*odevSettings.NumAverages+128))
+            if(captured != null && captured.Length >= (this.XStim.Length*odevSettings.NumAverages+128))
             {
                 vRes = this.Run(odevSettings, captured);
                 if (vRes.Ok)
