@@ -194,7 +194,7 @@ namespace SignalStudio
 				ComplexF[] outputComplex = new ComplexF[outputBytes.Length >> 2];
 
 				// open file
-				using (FileStream outputStream = File.OpenWrite(OutputFileName))
+				using (FileStream outputStream = File.Create(OutputFileName))
 				{
 					long index = 0;
 
