@@ -200,7 +200,7 @@ namespace SignalStudio
 				Complex[] outputComplex = new Complex[outputBytes.Length >> 2];
 
 				// open file
-				using (FileStream outputStream = File.OpenWrite(OutputFileName))
+				using (FileStream outputStream = File.Open(OutputFileName, FileMode.Create, FileAccess.Write))
 				{
 					long index = 0;
 
