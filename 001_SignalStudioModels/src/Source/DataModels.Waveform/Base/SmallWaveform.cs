@@ -64,7 +64,7 @@ namespace SignalStudio
 				byte[] outputBytes = new byte[Math.Min(length, 84984)];
 
 				// open file
-				using (FileStream outputStream = File.OpenWrite(OutputMarkerFileName))
+				using (FileStream outputStream = File.Create(OutputMarkerFileName))
 				{
 					int index = 0;
 
