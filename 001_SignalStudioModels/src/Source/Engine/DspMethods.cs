@@ -255,7 +255,10 @@ namespace SignalStudio.Engine {
             ComplexF[] upsampleFd = new ComplexF[(int)(waveform.Length * osr)];
             for (int i = waveform.Length >> 1, k = 0; k < i; ++k) {
                 upsampleFd[k] = fd[k];
-                upsampleFd[upsampleFd.Length - i + k] = fd[i + k];
+                upsampleFd[upsampleFd.Length - i + k] = fd[waveform.Length - i + k];
+            }
+            if ((waveform.Length & 1) != 0) {
+                upsampleFd[waveform.Length >> 1] = fd[waveform.Length >> 1];
             }
 
             ComplexF[] result = new ComplexF[upsampleFd.Length];
@@ -286,7 +289,10 @@ namespace SignalStudio.Engine {
             ComplexF[] upsampleFd = new ComplexF[waveform.Length * osr];
             for (int i = waveform.Length >> 1, k = 0; k < i; ++k) {
                 upsampleFd[k] = fd[k];
-                upsampleFd[upsampleFd.Length - i + k] = fd[i + k];
+                upsampleFd[upsampleFd.Length - i + k] = fd[waveform.Length - i + k];
+            }
+            if ((waveform.Length & 1) != 0) {
+                upsampleFd[waveform.Length >> 1] = fd[waveform.Length >> 1];
             }
 
             ComplexF[] result = new ComplexF[upsampleFd.Length];
@@ -331,7 +337,10 @@ namespace SignalStudio.Engine {
             Complex[] upsampleFd = new Complex[waveform.Length * osr];
             for (int i = waveform.Length >> 1, k = 0; k < i; ++k) {
                 upsampleFd[k] = fd[k];
-                upsampleFd[upsampleFd.Length - i + k] = fd[i + k];
+                upsampleFd[upsampleFd.Length - i + k] = fd[waveform.Length - i + k];
+            }
+            if ((waveform.Length & 1) != 0) {
+                upsampleFd[waveform.Length >> 1] = fd[waveform.Length >> 1];
             }
 
             Complex[] result = new Complex[upsampleFd.Length];
@@ -651,10 +660,12 @@ namespace SignalStudio.Engine {
                 }
                 dft.InverseDFT(fd, block, fftSize);
                 Array.Copy(block, 0, convResult, i * chunkSize, chunkSize);
-                for (int j = 0; j < fold; ++j) {
+                for (int j = 0; j < Math.Min(fold, chunkSize); ++j) {
                     convResult[i * chunkSize + j] += foldBlock[j];
                 }
-                Array.Copy(block, fftSize - fold, foldBlock, 0, fold);
+                for (int j = 0; j < fold; ++j) {
+                    foldBlock[j] = block[fftSize - fold + j] + (j + chunkSize < fold ? foldBlock[j + chunkSize] : Complex.Zero);
+                }
             }
 
             if (remain > 0) {
