@@ -213,9 +213,10 @@ namespace SignalStudio.Engine
 				int
 					fill;
 
-				// Expand the shorter array to the proper length, filling 
-				// empty values with '1' normally and '0' if that is the user's
-				// initial value.
+				// Expand the shorter array to the proper length, keeping the
+				// user's values and filling empty values with '1'.
+
+				int[] original = userSeed;
 
 				if (userSeed[0] == 1)
 				{
@@ -225,11 +226,11 @@ namespace SignalStudio.Engine
 				else
 				{
 					userSeed = new int[n];
-					fill = 0;
+					fill = 1;
 				}
 
 				for (int i = 0; i < userSeed.Length; i++)
-					userSeed[i] = fill;
+					userSeed[i] = i < original.Length ? original[i] : fill;
 
 			}
 
@@ -259,7 +260,7 @@ namespace SignalStudio.Engine
 
 			int depth = m_seed.Length;
 
-			if (sequence.Length < depth)
+			if (sequence.Length < depth + m_shift)
 			{
 				Generate2(sequence);
 				return;
@@ -377,6 +378,12 @@ namespace SignalStudio.Engine
 
 			Array.Copy(sb, m_shift, sequence, 0, sequence.Length);
 			Array.Copy(sb, m_shift + sequence.Length, m_seed, 0, n);
+
+			if (inv)
+			{
+				for (int i = 0; i < sequence.Length; i++)
+					sequence[i] ^= 1;
+			}
 
 			m_shift = 0;  // clear initial shift
 		}
