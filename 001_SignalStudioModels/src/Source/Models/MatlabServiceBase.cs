@@ -282,6 +282,11 @@ namespace SignalStudio
             dynamic real = ConvertToDoubleArray(this.Invoke(string.Format("real({0})", variableName)));
             dynamic imag = ConvertToDoubleArray(this.Invoke(string.Format("imag({0})", variableName)));
             var array = new Complex[0];
+            if (real == null || imag == null)
+            {
+                return array;
+            }
+
             if (real.GetLength(1) == 1)
             {
                 array = new Complex[real.GetLength(0)];
