@@ -32,6 +32,6 @@ namespace SignalStudio
         /// Application has closed.
         /// </summary>
         [System.ComponentModel.Description("Exited")]
-        Exited,
+        Exited = Connected + 1,
     }
 }
