@@ -163,6 +163,11 @@ namespace SignalStudio
                 pos = type.IndexOf(",", pos + 1, StringComparison.Ordinal);
             }
 
+            if (pos < 0)
+            {
+                pos = type.LastIndexOf(']');
+            }
+
             for (int i = 0; i < data.GetLength(order[current]); i++)
             {
                 string nameSegment = type.Insert(pos, i.ToString(CultureInfo.InvariantCulture));
@@ -222,7 +227,7 @@ namespace SignalStudio
             {
                 if (length <= 0)
                 {
-                    length = Math.Min(list1.Count, list2.Count);
+                    length = Math.Min(list1.Count - firstIndex, list2.Count - secondIndex);
                 }
 
                 for (int i = 0; i < length; i++)
@@ -321,6 +326,11 @@ namespace SignalStudio
                 }
 
                 // binary  
+                if (length == 0)
+                {
+                    length = Marshal.SizeOf(item) * 8;
+                }
+
                 byte[] bits = new byte[length];
 
                 // little endian  
@@ -473,6 +483,11 @@ namespace SignalStudio
             PropertyInfo[] properties = type.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             foreach (var property in properties)
             {
+                if (property.GetIndexParameters().Length > 0)
+                {
+                    continue;
+                }
+
                 Console.Write(property.Name);
                 Console.Write(" \t");
                 object obValue = property.GetValue(value, null);
