@@ -44,9 +44,21 @@ namespace SignalStudio
 
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {
-            MethodInfo method = _type.GetMethod(binder.Name,
-                    BindingFlags.Static | BindingFlags.NonPublic
-                    | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+            MethodInfo method;
+            try
+            {
+                method = _type.GetMethod(binder.Name,
+                        BindingFlags.Static | BindingFlags.NonPublic
+                        | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+            }
+            catch (AmbiguousMatchException)
+            {
+                result = _type.InvokeMember(binder.Name,
+                        BindingFlags.InvokeMethod | BindingFlags.Static | BindingFlags.NonPublic
+                        | BindingFlags.Public | BindingFlags.FlattenHierarchy,
+                        null, null, args);
+                return true;
+            }
 
             if (method == null)
             {
