@@ -401,7 +401,7 @@ namespace SignalStudio
                         totalCount++;
                     }
                 }
-                rms = Math.Sqrt(sumSquared / totalCount);
+                rms = totalCount > 0 ? Math.Sqrt(sumSquared / totalCount) : 0.0;
             }
             else
             {
@@ -829,6 +829,7 @@ namespace SignalStudio
                     using (var stream = File.Open(waveform.OutputFileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         DoDownload(signalGenerator, stream, InstrumentFileName, downloader);
+                        success = true;
                     }
                 }
                 else
@@ -863,6 +864,7 @@ namespace SignalStudio
                             return false;
                         }
                         signalGenerator.Download(waveform.OutputFileName, InstrumentFileName);
+                        success = true;
                     }
                 }
                 catch (Exception ex)
