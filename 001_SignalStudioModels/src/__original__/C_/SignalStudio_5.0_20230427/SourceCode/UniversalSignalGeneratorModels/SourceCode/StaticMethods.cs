@@ -1424,7 +1424,7 @@ namespace SignalStudio
             }
 
             double temp = 0, evm = 0;
-            for (int i = offset; i < refV.Length - (2 * offset); i++)
+            for (int i = offset; i < refV.Length - offset; i++)
             {
                 temp += (refV[i].Real * refV[i].Real) + (refV[i].Imaginary * refV[i].Imaginary);
                 evm += ((refV[i].Real - sigV[i].Real) * (refV[i].Real - sigV[i].Real))
@@ -1593,7 +1593,7 @@ namespace SignalStudio
             }
 
             StringBuilder sb = new StringBuilder();
-            int lastIndex = data.Length - (data.Length % step) - 1;
+            int lastIndex = data.Length - 1;
 
             for (int i = 0; i < lastIndex; i++)
             {
@@ -1724,9 +1724,13 @@ namespace SignalStudio
                     {
                         bool negativeExponent = false;
                         index++;
-                        if (f[index] == '-')
+                        if (index < num5 && f[index] == '-')
                         {
                             negativeExponent = true;
+                            index++;
+                        }
+                        else if (index < num5 && f[index] == '+')
+                        {
                             index++;
                         }
 
@@ -1804,7 +1808,7 @@ namespace SignalStudio
             {
                 fixed (float* pResult = result)
                 {
-                    for (int i = 0; i < s.Length; i++)
+                    for (int i = 0; i < s.Length && resIndex < length - 1; i++)
                     {
                         if (p[i] == ',' || p[i] == ';')
                         {
