@@ -71,7 +71,7 @@ namespace SignalStudio
                         {
                             action(lastSequence);
                         }
-                    }, TaskScheduler.FromCurrentSynchronizationContext()).Wait(milliseconds);
+                    }, System.Threading.SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default).Wait(milliseconds);
                 }
             }
 
