@@ -338,6 +338,11 @@ namespace SignalStudio.Models
                     catch (System.Exception)
                     { }
                 }
+                else if (setting.Property.PropertyType == typeof(bool))
+                {
+                    setting.SetValue(model, token.Value<bool>());
+                    return;
+                }
                 else if (setting.Property.PropertyType == typeof(string))
                 {
                     setting.SetValue(model, token.Value<string>());
@@ -383,7 +388,7 @@ namespace SignalStudio.Models
             }
             else
             {
-                var jObject = token;
+                var jObject = token as JObject;
                 if (jObject != null)
                 {
                     var value = setting.CommonValue;
