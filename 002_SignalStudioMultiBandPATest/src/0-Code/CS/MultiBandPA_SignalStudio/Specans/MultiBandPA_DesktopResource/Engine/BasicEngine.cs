@@ -682,6 +682,8 @@ namespace SignalStudio.MultiBandPATest.Engine
                 // cause some customer will complain about that the auto range doesn't following the change of avgpower
                 AcpMeasurePA[i].Run(connection);
                 //SA.Attenuation* mechattenu + elecatten + preapmgain
+                if (connection != null && connection.SA != null)
+                {
                 SignalAnalyzer sa = connection.SA;
                 double extpath = sa.MechanicalAttenuation;
                 if (sa.ElectronicAttenuationEnabled)
@@ -694,6 +696,7 @@ namespace SignalStudio.MultiBandPATest.Engine
 
                 // this is real path loss
                 m_RefPowerAcpForDPD[i] = extpath - 10;
+                }
                 
                 Notify(AcpMeasurePA[i]);
                 
@@ -949,7 +952,9 @@ namespace SignalStudio.MultiBandPATest.Engine
 
         private void DpdModelVerification(int deltaN)
         {
-            int m_CaptureLength = (int)App.CaptureManager.CurrentModel.CaptureLength;
+            int m_CaptureLength = Math.Min((int)App.CaptureManager.CurrentModel.CaptureLength,
+                Math.Min(Math.Min(DpdAlgorithm.Band1Out.Length, DpdAlgorithm.Band2Out.Length),
+                         Math.Min(DpdAlgorithm.Band1In.Length, DpdAlgorithm.Band2In.Length)));
 
             Complex[] tempPAOutput1 = new Complex[m_CaptureLength];
             Complex[] tempPAOutput2 = new Complex[m_CaptureLength];
