@@ -234,7 +234,7 @@ namespace SignalStudio.MultiBandPATest.Engine
             float[] envelope = new float[Input[0].IQArray().ToComplexFArray().Length * this.osrET];
 
             var dualbandmodel = dualBandETMathScriptMode;
-            int indexofFunction = Math.Max(dualbandmodel.CommandLine.IndexOf('='),0);
+            int indexofFunction = Math.Max(dualbandmodel.CommandLine.IndexOf('='),-1);
             int indexOfParam = dualbandmodel.CommandLine.IndexOf('(');
             if (indexOfParam < 0)
             {
