@@ -6,6 +6,7 @@ namespace SignalStudio.MultiBandPATest.Bottom
   {
     public BottomContentView()
     {
+      InitializeComponent();
     }
   }
 }
