@@ -6,6 +6,7 @@ namespace SignalStudio.MultiBandPATest.Content.Graph
   {
     public MultiChartView()
     {
+      InitializeComponent();
     }
   }
 }
