@@ -6,6 +6,7 @@ namespace SignalStudio.MultiBandPATest.Content
   {
     public MainContentView()
     {
+      InitializeComponent();
     }
   }
 }
