@@ -375,7 +375,7 @@ namespace SignalStudio.MultiBandPATest.Engine
         public void SweepAcp(double[] x, List<AcpAlignResult> list,int waveformIndex, Connection connection)
         {
 
-            for (int i = 0; i < x.Length - 1; i++)
+            for (int i = 0; i < x.Length; i++)
             {
                 if (App.CancellationPending)
                     throw new OperationCanceledException();
