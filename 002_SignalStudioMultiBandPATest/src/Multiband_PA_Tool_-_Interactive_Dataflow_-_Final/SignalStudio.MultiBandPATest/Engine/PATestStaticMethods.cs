@@ -240,7 +240,7 @@ namespace SignalStudio.MultiBandPATest.Engine
                 throw new ArgumentOutOfRangeException("Offset is out of range!");
             double refPow = 0;
             double delPow = 0;
-            for (int i = offset; i < refV.Length - 2 * offset; i++)
+            for (int i = offset; i < refV.Length - offset; i++)
             {
                 refPow += refV[i].Real * refV[i].Real + refV[i].Imaginary * refV[i].Imaginary;
                 delPow += (refV[i].Real - sigV[i].Real) * (refV[i].Real - sigV[i].Real) + (refV[i].Imaginary - sigV[i].Imaginary) * (refV[i].Imaginary - sigV[i].Imaginary);
@@ -328,9 +328,13 @@ namespace SignalStudio.MultiBandPATest.Engine
                 if (f[pos] == 'e' || f[pos] == 'E')
                 {
                     pos++;
-                    if (f[pos] == '-')
+                    if (pos < len && f[pos] == '-')
                     {
                         neg = true;
+                        pos++;
+                    }
+                    else if (pos < len && f[pos] == '+')
+                    {
                         pos++;
                     }
                     sum = 0;
@@ -441,7 +445,7 @@ namespace SignalStudio.MultiBandPATest.Engine
 
                     // go through the original floats format data string. Copy every
                     // sample to the destination buffer.
-                    for (int index = 0; index < s.Length; ++index)
+                    for (int index = 0; index < s.Length && resultIndex < length - 1; ++index)
                     {
 
                         if (szPtr[index] == ',' || szPtr[index] == ';')
@@ -507,7 +511,7 @@ namespace SignalStudio.MultiBandPATest.Engine
             StringBuilder sb = new StringBuilder();
 
             //Write waveform data
-            int lastIndex = data.Length - (data.Length % step) - 1;
+            int lastIndex = data.Length - 1;
 
             for (int i = 0; i < lastIndex; i++)
             {
