@@ -207,7 +207,7 @@ namespace SignalStudio.MultiBandPATest.Models
                 result = "User defined matlab script file is not selected";
                 return result;
             }
-            if(File.Exists(Path.GetFileNameWithoutExtension(appl.EnvelopeTrackingModel.DualBandETMathScriptModel.MatlabFilePath)))
+            if(!File.Exists(appl.EnvelopeTrackingModel.DualBandETMathScriptModel.MatlabFilePath))
             {
                 result = "User defined matlab script file is not found";
                 return result;
@@ -450,8 +450,8 @@ namespace SignalStudio.MultiBandPATest.Models
                 }
                 else
                 {
-                    fileName = "";
                     appMgr.IsGuiBusy = false;
+                    return value;
                 }
                 model.CommandLine = fileName;
                 return fileDlg.FileName;
