@@ -208,6 +208,10 @@ namespace SignalStudio.MultiBandPATest.Engine
                 sgModel1.IQDelay = 0;
                 return;
             }
+
+            envelopeSignalGeneratorModel.TriggerDelay = 0;
+            envelopeSignalGeneratorModel.IQDelay = 0;
+            sgModel1.IQDelay = -DelayOfEnvelopeToRFSignal;
         }
 
         public override void CoupleDelayForRF1RF2()
