@@ -100,7 +100,7 @@ namespace SignalStudio.MultiBandPATest.Engine
         {
             Lower = 0;
             Upper = 0;
-            if (connection.SA == null)
+            if (connection == null || connection.SA == null)
             {
                 return;
             }
