@@ -52,6 +52,12 @@ namespace SignalStudio.MultiBandPATest.Engine
             m_Waveform.calculatePowerCash(waveform);
             m_Waveform.calculateIQCash(waveform);
             m_Ccdf.calculateCCDF(waveform, mkrs, 20);
+            if (m_Ccdf.RMS[1] == 0)
+            {
+                m_CcdfTrace = null;
+                m_CcdfList = null;
+                return;
+            }
             m_CcdfTrace = m_Ccdf.CurveData;
             m_CcdfList = new double[m_CcdfTrace.Length][];
             
