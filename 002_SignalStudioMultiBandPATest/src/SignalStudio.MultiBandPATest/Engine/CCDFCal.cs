@@ -295,6 +295,7 @@ namespace SignalStudio.MultiBandPATest.Engine
             {
                 double[] data = m_ccdf[j];
                 m_ccdf_datas[j] = new double[data.Length];
+                Array.Clear(m_results[j], 0, m_results[j].Length);
 
                 // 10log로 변환
                 for (int i = 0; i < data.Length; i++)
@@ -384,7 +385,7 @@ namespace SignalStudio.MultiBandPATest.Engine
 
             // 평균 전력 값 
             this.m_rms[0] = Math.Sqrt(ptotal / cnt);
-            this.m_rms[1] = Math.Sqrt(pmkrtotal / pmkrcnt); // for Marker
+            this.m_rms[1] = (pmkrcnt > 0) ? Math.Sqrt(pmkrtotal / pmkrcnt) : 0; // for Marker
 
             // 최대 Peak
             this.m_peak = ppeak;
