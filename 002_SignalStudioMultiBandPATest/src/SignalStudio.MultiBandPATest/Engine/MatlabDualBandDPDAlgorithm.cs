@@ -46,7 +46,7 @@ namespace SignalStudio.MultiBandPATest.Engine
 
             DualbandDpdMathScriptModel model = app.DigitalPredistortionModel.DualbandDpdMathScriptModel;
 
-            int equalIndex = Math.Max(model.CommandLine.IndexOf('='), 0);
+            int equalIndex = model.CommandLine.IndexOf('=');
             int leftParenIndex = model.CommandLine.IndexOf('(');
             if (leftParenIndex < 0)
             {
