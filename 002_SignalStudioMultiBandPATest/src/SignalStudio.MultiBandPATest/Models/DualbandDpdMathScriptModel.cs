@@ -93,8 +93,8 @@ namespace SignalStudio.MultiBandPATest.Models
                 return matlabSetting;
             }
 
-            var file = System.IO.Path.GetFileNameWithoutExtension(model.DigitalPredistortionModel.DualbandDpdMathScriptModel.MatlabFilePath);
-            if (System.IO.File.Exists(file))
+            var file = model.DigitalPredistortionModel.DualbandDpdMathScriptModel.MatlabFilePath;
+            if (!System.IO.File.Exists(file))
             {
                 matlabSetting = "User defined matlab script file is not found";
                 return matlabSetting;
@@ -335,12 +335,12 @@ namespace SignalStudio.MultiBandPATest.Models
                 }
                 else
                 {
-                    preScript = "";
+                    preScript = model.CommandLine;
                     appMgr.IsGuiBusy = false;
                 }
 
                 model.CommandLine = preScript;
-                return dialog.FileName;
+                return string.IsNullOrEmpty(dialog.FileName) ? value : dialog.FileName;
             } // EditValue
 
         }
