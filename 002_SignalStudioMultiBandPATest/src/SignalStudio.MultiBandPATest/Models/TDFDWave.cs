@@ -386,13 +386,14 @@ namespace SignalStudio.MultiBandPATest.Models
 
             // Freq 0 を中央に配置する
             double[] tmp = new double[dft.Length];
-            for (int i = 0; i < dft.Length / 2; i++)
+            int half = (dataLength / 2) * 2;
+            for (int i = 0; i < dft.Length - half; i++)
             {
-                tmp[i + dft.Length / 2] = dft[i];
+                tmp[i + half] = dft[i];
             }
-            for (int i = 0; i < dft.Length / 2; i++)
+            for (int i = 0; i < half; i++)
             {
-                tmp[i] = dft[i + dft.Length / 2];
+                tmp[i] = dft[i + dft.Length - half];
             }
             for (int i = 0; i < dft.Length; i++)
             {
