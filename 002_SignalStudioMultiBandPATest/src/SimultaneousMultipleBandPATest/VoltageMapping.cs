@@ -118,9 +118,13 @@ namespace SignalStudio.MultiBandPATest.Models
             }
 
             double rf;
-            bool rfParse = Double.TryParse(text.Substring(rfStart, rfEnd - rfStart), out rf);
+            bool rfParse = Double.TryParse(text.Substring(rfStart, rfEnd - rfStart),
+                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.CultureInfo.InvariantCulture, out rf);
             double envelope;
-            bool envelopeParse = Double.TryParse(text.Substring(rfEnd + 1, envelopeEnd - rfEnd), out envelope);
+            bool envelopeParse = Double.TryParse(text.Substring(rfEnd + 1, envelopeEnd - rfEnd),
+                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.CultureInfo.InvariantCulture, out envelope);
             if (rfParse && envelopeParse)
             {
                 return new VoltageMapping(rf, envelope);
