@@ -157,7 +157,7 @@ namespace SignalStudio.MultiBandPATest.Models
                .ValidValues(MarkerMappingEnum.Q120MHz, MarkerMappingEnum.User)
                .DisplayIndex(40).Visible(false);
 
-            Marker4BitsSetting = new StringSetting("Marker2Bits")
+            Marker4BitsSetting = new StringSetting("Marker4Bits")
                 .Init("")
                 .Text("Marker 4 Source", catMarker)
                 .DisplayIndex(40)
