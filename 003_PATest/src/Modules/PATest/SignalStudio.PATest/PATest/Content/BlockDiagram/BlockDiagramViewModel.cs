@@ -365,7 +365,7 @@ namespace SignalStudio.PATest.Content.BlockDiagram
             }
             else if (text == BlockNames.DigitalPredistortion)
             {
-                foreach(var fileName in array)
+                foreach(var fileName in array ?? new string[0])
                 {
                     if (fileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                     {
@@ -392,7 +392,7 @@ namespace SignalStudio.PATest.Content.BlockDiagram
             }
             else if (text == BlockNames.EnvelopeTracking)
             {
-                foreach (var fileName in array)
+                foreach (var fileName in array ?? new string[0])
                 {
                     if (fileName.EndsWith(".env", StringComparison.OrdinalIgnoreCase))
                     {
