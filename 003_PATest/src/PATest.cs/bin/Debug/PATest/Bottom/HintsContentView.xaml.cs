@@ -20,7 +20,7 @@ namespace SignalStudio.PATest.Bottom
       if (File.Exists(rtfFile))
       {
         TextRange textRange = new TextRange(rtb.Document.ContentStart, rtb.Document.ContentEnd);
-        using (FileStream fileStream = new FileStream(rtfFile, FileMode.OpenOrCreate))
+        using (FileStream fileStream = new FileStream(rtfFile, FileMode.Open, FileAccess.Read))
         {
           textRange.Load(fileStream, System.Windows.DataFormats.Rtf);
         }
