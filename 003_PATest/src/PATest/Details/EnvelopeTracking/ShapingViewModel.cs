@@ -176,7 +176,12 @@ namespace SignalStudio.PATest.Details.EnvelopeTracking
 
             if (mappings.Length >= 2)
             {
-                this.Add();
+                this.EnvelopeTrackingModel.AddShaping(ShapingType.Table);
+                if (this.Items.Count > 0)
+                {
+                    this.ActivateItem(this.Items[this.Items.Count - 1]);
+                }
+
                 var shaping = this.EnvelopeTrackingModel.Shapings.LastOrDefault();
                 if (shaping != null)
                 {
