@@ -41,8 +41,8 @@ namespace SignalStudio.Hardware.MultiChannelAnalyzer
         {
             if (this.GetView() != null)
             {
-                (this.GetView() as ConnectionView).DirectV1V2Probe.Visibility = this.ConnectionModel.CurrentProbling == CurrentProblingEnum.DifferentialConnection ? Visibility.Visible : Visibility.Hidden;
-                (this.GetView() as ConnectionView).DifferentProbe.Visibility = this.ConnectionModel.CurrentProbling == CurrentProblingEnum.DirectV1V2Connection ? Visibility.Visible : Visibility.Hidden;
+                (this.GetView() as ConnectionView).DirectV1V2Probe.Visibility = this.ConnectionModel.CurrentProbling == CurrentProblingEnum.DirectV1V2Connection ? Visibility.Visible : Visibility.Hidden;
+                (this.GetView() as ConnectionView).DifferentProbe.Visibility = this.ConnectionModel.CurrentProbling == CurrentProblingEnum.DifferentialConnection ? Visibility.Visible : Visibility.Hidden;
             }
         }
 
