@@ -180,19 +180,19 @@ namespace PAEAnalyzer.HardWare
 
             var MaxV1V2Delta = new double[1];
             var MinV1V2Delta = new double[1];
-            MaxV1V2Delta[0] = SyncedV2.Max();
-            MinV1V2Delta[0] = SyncedV2.Min();
+            MaxV1V2Delta[0] = SyncedV1.Max();
+            MinV1V2Delta[0] = SyncedV1.Min();
             results.Add("PAE", PAE);
             results.Add("timeline", tTimeLine);
             results.Add("RFPowerLog_dBm", tPsDBm);
-            results.Add("V1-V2", SyncedV2);
-            results.Add("V2RmsValue", rmsValue(SyncedV1));
+            results.Add("V1-V2", SyncedV1);
+            results.Add("V2RmsValue", rmsValue(SyncedV2));
             results.Add("MaxV1V2Delta", MaxV1V2Delta);
             results.Add("MinV1V2Delta", MinV1V2Delta);
-            results.Add("Averagedv1V2Delta", AverageValue(SyncedV2));
+            results.Add("Averagedv1V2Delta", AverageValue(SyncedV1));
             results.Add("AveragedPAE", AverageValue(PAE));
 
-            results.Add("V2", SyncedV1);
+            results.Add("V2", SyncedV2);
             results.Add("RfPower", tPout);
             results.Add("PsPower", tPsPower);
             return results;
@@ -228,6 +228,8 @@ namespace PAEAnalyzer.HardWare
         private void PrintDebugTrace(string fileName, double[] trace)
         {
             var path = @"c:\temp\" + fileName;
+            try
+            {
 
             if (!File.Exists(path))
             // Create a file to write to.
@@ -244,6 +246,13 @@ namespace PAEAnalyzer.HardWare
                 {
                     outputFile.WriteLine(trace[i].ToString());
                 }
+            }
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
             }
         }
 
@@ -294,7 +303,7 @@ namespace PAEAnalyzer.HardWare
 
             for (int i1 = 0; i1 < PAE.Length; i1++)
             {
-                tTimeLine[i1] = (double)(i1 / measurements[0].SampleRate /2);
+                tTimeLine[i1] = (double)(i1 / measurements[0].SampleRate);
             }
 
             results.Add("PAE", PAE);
