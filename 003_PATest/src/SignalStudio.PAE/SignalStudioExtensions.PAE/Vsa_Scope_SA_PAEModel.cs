@@ -146,7 +146,7 @@ namespace SignalStudio.PAE
 
         public override void Couple(Setting currentSetting)
         {
-            double saSampleRate = (int)(SaSampleRate / 1.28) * 1.28;
+            double saSampleRate = (long)(SaSampleRate / 1.28) * 1.28;
             this.SaSampleRate = saSampleRate;
             ScopeVsSaSamplingRateRatio = ScopeSampleRate / SaSampleRate;
             var fraction = Engine.Resampler.GetFraction(ScopeVsSaSamplingRateRatio);
