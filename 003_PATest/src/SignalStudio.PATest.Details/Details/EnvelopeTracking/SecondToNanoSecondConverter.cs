@@ -21,7 +21,7 @@ namespace SignalStudio.PATest.Details.EnvelopeTracking
             {
                 validValue = (double)value;
                 double nano = validValue * 1e9;
-                string res = string.Format("{0:F3}", nano);
+                string res = string.Format(CultureInfo.InvariantCulture, "{0:F3}", nano);
                 return res;
             }
             else
