@@ -412,6 +412,7 @@ namespace SignalStudio.Hardware.Playback
                 if (UpconverterModel.RFOutputEnabled && !UpconverterModel.AlcEnabled)
                 {
                     double rms = iqdl.Waveform.CalculateRms();
+                    RmsDict[iqdl.Waveform.WaveformName] = rms;
 
                     if (ModelNumberInfo.IsEsgPsg(upc.HardwareResource.ModelNumber))
                     {
@@ -457,7 +458,15 @@ namespace SignalStudio.Hardware.Playback
             awg.UpdateModelToInstrument(AxieAwgModel);
             upc.UpdateModelToInstrument(UpconverterModel);
             
-            awg.Send(":INIT:IMM1");
+            if (awg.InstrumentCoupleState)
+            {
+                awg.Send(":INIT:IMM");
+            }
+            else
+            {
+                awg.Send(":INIT:IMM1");
+                awg.Send(":INIT:IMM2");
+            }
             
             upc.RFOutputEnabled = UpconverterModel.RFOutputEnabled;
             if (UpconverterModel.RFOutputEnabled && !UpconverterModel.AlcEnabled)
