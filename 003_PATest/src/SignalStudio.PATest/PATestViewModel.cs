@@ -184,6 +184,9 @@ namespace SignalStudio.PATest
                 .WithIcon("/Resources/Images/Align16.png")
                 .WithToolTip("Auto-align ET and RF signals");
 
+            PAEToolBarItem = (StandardToolBarItem)new ToolBarItem("PAE", PAE)
+                .WithToolTip("Measure PAE");
+
             measureEvmBarItem = (StandardToolBarItem)new ToolBarItem("Measure EVM", MeasureEVM)
                 .WithIcon("/Resources/Images/EVM16.png")
                 .WithToolTip("Measure EVM");
