@@ -164,8 +164,8 @@ namespace SignalStudio.PAE
         {
             if (currentSetting == SampleRateSetting)
             {
-                PowerSupplySignalMeasurementBandwidth = SampleRate * 1.28;
-                RFSignalMeasurementBandwidth = SampleRate * 1.28;
+                PowerSupplySignalMeasurementBandwidth = SampleRate / 1.28;
+                RFSignalMeasurementBandwidth = SampleRate / 1.28;
             }
         }
 
