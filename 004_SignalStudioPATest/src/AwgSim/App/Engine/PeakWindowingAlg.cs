@@ -51,7 +51,7 @@ namespace SignalStudio.PATest.Engine
 
             int vec_size = inputV.Length;
 
-            if (vec_size < m_FrameLength)
+            if (m_FrameLength <= 0 || vec_size < m_FrameLength)
             {
                 m_FrameLength = vec_size;
             }
