@@ -99,7 +99,7 @@ namespace SignalStudio.PATest.Engine
                     for (int i = 0; i < sampleCount; i++)
                     {
                         short p = data[index++];
-                        p = (short)((p << 8) + data[index++]);
+                        p = (short)(p | (data[index++] << 8));
 
                         // normalize
                         envelope[i] = p * 3.051851e-05f;
