@@ -102,7 +102,10 @@ namespace SignalStudio.Engine
                 {
                     int chunkSize = (int)Math.Min(buffer.Length, byteLen);
                     chunkSize = importer.CallGetData(ref buffer, chunkSize);
-
+                    if (chunkSize <= 0)
+                    {
+                        break;
+                    }
                     for (int i = 0, Count = chunkSize; i < Count; i++)
                     {
                         waveform[idx] = buffer[i];
@@ -152,6 +155,10 @@ namespace SignalStudio.Engine
                 {
                     int chunkSize = (int)Math.Min(buffer.Length, byteLen);
                     chunkSize = importer.CallGetData(ref buffer, chunkSize);
+                    if (chunkSize <= 0)
+                    {
+                        break;
+                    }
                     int offset = 0;
                     for (int i = 0, Count = chunkSize / 4; i < Count; i++)
                     {
@@ -208,6 +215,10 @@ namespace SignalStudio.Engine
                 {
                     int chunkSize = (int)Math.Min(buffer.Length, byteLen);
                     chunkSize = importer.CallGetData(ref buffer, chunkSize);
+                    if (chunkSize <= 0)
+                    {
+                        break;
+                    }
                     int offset = 0;
                     for (int i = 0, Count = chunkSize / 4; i < Count; i++)
                     {
@@ -321,6 +332,11 @@ namespace SignalStudio.Engine
                 {
                     int chunkSize = (int)Math.Min(buffer.Length, byteLen);
                     chunkSize = importer.CallGetData(ref buffer, chunkSize);
+                    if (chunkSize <= 0)
+                    {
+                        retVal = false;
+                        break;
+                    }
                     importer.CallGetMarkers(ref mkrBuffer, chunkSize/4);
                     int offset = 0;
                     for (int i = 0, Count = chunkSize / 4; i < Count; i++)
@@ -384,6 +400,11 @@ namespace SignalStudio.Engine
                 {
                     int chunkSize = (int)Math.Min(buffer.Length, byteLen);
                     chunkSize = importer.CallGetData(ref buffer, chunkSize);
+                    if (chunkSize <= 0)
+                    {
+                        retVal = false;
+                        break;
+                    }
                     importer.CallGetMarkers(ref mkrBuffer, chunkSize / 4);
                     int offset = 0;
                     for (int i = 0, Count = chunkSize / 4; i < Count; i++)
