@@ -303,13 +303,13 @@ namespace SignalStudio.PATest.Models
             }
 
             double[] fd_data_real_sec = new double[fd_data_real.Length];
-            for (int i = 0; i < fd_data_real.Length / 2; i++)
+            for (int i = 0; i < fd_data_real.Length - fftLen / 2 * 2; i++)
             {
-                fd_data_real_sec[i + fd_data_real.Length / 2] = fd_data_real[i];
+                fd_data_real_sec[i + fftLen / 2 * 2] = fd_data_real[i];
             }
-            for (int i = 0; i < fd_data_real.Length / 2; i++)
+            for (int i = 0; i < fftLen / 2 * 2; i++)
             {
-                fd_data_real_sec[i] = fd_data_real[i + fd_data_real.Length / 2];
+                fd_data_real_sec[i] = fd_data_real[i + fd_data_real.Length - fftLen / 2 * 2];
             }
             for (int i = 0; i < fd_data_real.Length; i++)
             {
