@@ -268,13 +268,14 @@ namespace SignalStudio.PATest.Engine
                 }
             }
             double[] realdata = new double[data.Length];
-            for (int i = 0; i < (data.Length / 2); i++)
+            int shift = 2 * (index / 2);
+            for (int i = 0; i < (data.Length - shift); i++)
             {
-                realdata[i + (data.Length / 2)] = data[i];
+                realdata[i + shift] = data[i];
             }
-            for (int i = 0; i < (data.Length / 2); i++)
+            for (int i = 0; i < shift; i++)
             {
-                realdata[i] = data[i + (data.Length / 2)];
+                realdata[i] = data[i + (data.Length - shift)];
             }
             for (int i = 0; i < data.Length; i++)
             {
