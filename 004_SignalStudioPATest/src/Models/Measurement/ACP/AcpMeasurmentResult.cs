@@ -60,6 +60,7 @@ namespace SignalStudio.PATest.Measurement.ACP
             return;
 
             IsResultsValid = src.IsResultsValid;
+            AdcOverRange = src.AdcOverRange;
             IsNew = src.IsNew;
             CenterFreq = src.CenterFreq;
             Span = src.Span;
@@ -137,28 +138,28 @@ namespace SignalStudio.PATest.Measurement.ACP
             int i = 0;
             foreach (string s in strResults1)
             {
-                doubleResults1[i] = double.Parse(s);
+                doubleResults1[i] = double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                 i++;
             }
             //second command result
             i = 0;
             foreach (string s in strResults2)
             {
-                doubleResults2[i] = double.Parse(s);
+                doubleResults2[i] = double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                 i++;
             }
             //third command result
             i = 0;
             foreach (string s in strResults3)
             {
-                doubleResults3[i] = double.Parse(s);
+                doubleResults3[i] = double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                 i++;
             }
             //forth command result
             i = 0;
             foreach (string s in strResults7)
             {
-                doubleResults4[i] = double.Parse(s);
+                doubleResults4[i] = double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                 i++;
             }
 
