@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 
 namespace SignalStudio.PATest.Measurement.ACP
@@ -35,7 +36,7 @@ namespace SignalStudio.PATest.Measurement.ACP
                 int index = 0;
                 foreach (string s in strResults)
                 {
-                    if (!double.TryParse(s, out traceData[index]))
+                    if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out traceData[index]))
                         break;
                     freqData[index] = startFreq + interval * index;
                     ++index;
@@ -61,7 +62,7 @@ namespace SignalStudio.PATest.Measurement.ACP
             {
                 ValidTrace = true;
             }
-            TraceData = Enumerable.Range(0, traceData.Length).Select(j => new SpectrumPoint { Value = traceData[j], Index = freqData[j] });
+            TraceData = traceData == null ? null : Enumerable.Range(0, traceData.Length).Select(j => new SpectrumPoint { Value = traceData[j], Index = freqData[j] });
         }
 
         /// <summary>
