@@ -44,7 +44,7 @@ namespace SignalStudio.PATest.Engine
 			
 			LocalSettings localSettings = app.Get<LocalSettings>();
 			var mathScriptModel = app.DigitalPredistortionModel.MathScriptModel;
-			int start = Math.Max(mathScriptModel.CommandLine.IndexOf('='), 0);
+			int start = Math.Max(mathScriptModel.CommandLine.IndexOf('='), -1);
 			int parenStart = mathScriptModel.CommandLine.IndexOf('(');
 			if (parenStart < 0)
 			{
@@ -104,7 +104,7 @@ namespace SignalStudio.PATest.Engine
 				exists = MatlabLibraryExists(savedCurrentFolder, functionName);
 				if (exists)
 				{
-					matlab.Execute("cd " + savedCurrentFolder);
+					matlab.Execute("cd('" + savedCurrentFolder.Replace("'", "''") + "')");
 				}
 			}
 			return exists;
