@@ -77,7 +77,8 @@ namespace SignalStudio.PATest.Models
             else
             {
                 double amin = 0, amout = 0;
-                if (double.TryParse(pieces[0], out amin) && double.TryParse(pieces[1], out amout))
+                if (double.TryParse(pieces[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amin)
+                    && double.TryParse(pieces[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amout))
                     am = new AmamMapping(amin, amout);
                 else
                 {
@@ -92,7 +93,8 @@ namespace SignalStudio.PATest.Models
             else
             {
                 double amin = 0, pmout = 0;
-                if (double.TryParse(pieces[2], out amin) && double.TryParse(pieces[3], out pmout))
+                if (double.TryParse(pieces[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amin)
+                    && double.TryParse(pieces[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out pmout))
                     pm = new AmpmMapping(amin, pmout);
                 else
                 {
