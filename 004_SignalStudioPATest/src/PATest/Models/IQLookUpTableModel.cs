@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Text;
 using System.Linq;
+using System.Globalization;
 using System.Windows.Forms.Design;
 
 
@@ -38,12 +39,12 @@ namespace SignalStudio.PATest.Models
                 {
                     // AMIn, AMOut
                     if (j < this.AmAm.Count)
-                        text.AppendFormat("{0},{1},", this.AmAm[j].AMIn, this.AmAm[j].AMOut);
+                        text.AppendFormat(CultureInfo.InvariantCulture, "{0},{1},", this.AmAm[j].AMIn, this.AmAm[j].AMOut);
                     else
                         text.Append(",,");
                     // AMIn, PMOut
                     if (j < AmPm.Count)
-                        text.AppendFormat("{0},{1}", this.AmPm[j].AMIn, this.AmPm[j].PMOut);
+                        text.AppendFormat(CultureInfo.InvariantCulture, "{0},{1}", this.AmPm[j].AMIn, this.AmPm[j].PMOut);
                     else
                         text.Append(",");
                     
@@ -56,8 +57,13 @@ namespace SignalStudio.PATest.Models
             {
                 if (string.IsNullOrEmpty(value)) return;
                 var indexOfName = value.IndexOfAny(new[] { ';', '\n' });
-                if (indexOfName <= 0) return;
-                value = value.Substring(indexOfName + 1);
+                var firstSection = indexOfName < 0 ? value : value.Substring(0, indexOfName);
+                double firstValue;
+                if (!double.TryParse(firstSection.Split(',')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out firstValue))
+                {
+                    if (indexOfName <= 0) return;
+                    value = value.Substring(indexOfName + 1);
+                }
                 // Figure out if this is a csv string: 
                 // count how many commas in the first section before ';' or '\n'
                 var countComma = 0;
