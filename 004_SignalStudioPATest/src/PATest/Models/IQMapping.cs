@@ -120,13 +120,15 @@ namespace SignalStudio.PATest.Models
             {
                 double amin;
                 bool pass1 = double.TryParse(text.Substring(itStartNum, it1stComma - itStartNum),
-                    out amin);
+                    NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amin);
                 double amout;
                 bool pass2 = double.TryParse(text.Substring(it1stComma + 1,
-                    it2ndComma - 1 - it1stComma), out amout);
+                    it2ndComma - 1 - it1stComma), NumberStyles.Float | NumberStyles.AllowThousands,
+                    CultureInfo.InvariantCulture, out amout);
                 double pmout;
                 bool pass3 = double.TryParse(text.Substring(it2ndComma + 1,
-                    it3rdComma - it2ndComma), out pmout);
+                    it3rdComma - it2ndComma), NumberStyles.Float | NumberStyles.AllowThousands,
+                    CultureInfo.InvariantCulture, out pmout);
                 if (pass1 && pass2 && pass3)
                     return new IQMapping { AMIn = amin, AMOut = amout, PMOut = pmout };
             }
