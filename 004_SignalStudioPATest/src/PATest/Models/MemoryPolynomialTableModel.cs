@@ -3,6 +3,7 @@ namespace SignalStudio.PATest.Models
 	using System;
 	using System.Collections.Generic;
 	using System.Drawing.Design;
+	using System.Globalization;
 	using System.Linq;
 	using System.Windows.Forms;
 	using System.Xml.Serialization;
@@ -75,7 +76,16 @@ namespace SignalStudio.PATest.Models
 		{
 			get
 			{
-				return this.Items.Join(";");
+				if (this.Items.Count == 0)
+					return string.Empty;
+				return string.Join(Environment.NewLine, new string[] {
+					key_DPD_ModelType + "," + nameof(DpdPAModelEnum.MemoryPolynomial),
+					key_DPD_Scale + "," + this.Scale.ToString("R", CultureInfo.InvariantCulture),
+					key_DPD_MemoryOrder + "," + this.MemoryOrder.ToString(CultureInfo.InvariantCulture),
+					key_DPD_NonlinearOrder + "," + this.NonlinearOrder.ToString(CultureInfo.InvariantCulture),
+					key_DPD_CrossTermOrder + "," + this.CrossTermOrder.ToString(CultureInfo.InvariantCulture),
+					key_DPD_OddOrderOnly + "," + this.OddOrdersOnly.ToString(),
+					this.Items.Join(Environment.NewLine) });
 			}
 			set
 			{
@@ -156,7 +166,10 @@ namespace SignalStudio.PATest.Models
 			
 
 
-			this.Scale = double.Parse( (paramline_scale2[1]));
+			double scale;
+			if (!double.TryParse(paramline_scale2[1], NumberStyles.Float, CultureInfo.InvariantCulture, out scale))
+				return new CoefficientModel[0];
+			this.Scale = scale;
 			this.MemoryOrder =int.Parse( paramline_memoryorder2[1]);
 			this.NonlinearOrder = int.Parse( paramline_nonlinearorder2[1]);
 			this.CrossTermOrder = int.Parse(paramline_crosstermorder2[1]);
