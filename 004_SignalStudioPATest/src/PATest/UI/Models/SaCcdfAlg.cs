@@ -38,6 +38,8 @@ namespace SignalStudio.PATest.Engine
             m_Ccdf.calculateCCDF(waveform, mkrs, 20);
 
             m_CcdfTrace = m_Ccdf.CurveData;
+            if (m_CcdfTrace == null)
+                return;
 
             // 处理  CCDF List 数据
             m_CcdfList = new double[m_CcdfTrace.Length][];
@@ -358,6 +360,7 @@ namespace SignalStudio.PATest.Engine
             for (int j = 0; j < length; j++)
             {
                 double[] data = m_ccdf[j];
+                Array.Clear(m_results[j], 0, m_results[j].Length);
                 m_ccdf_datas[j] = new double[data.Length];
                 for (int i = 0; i < data.Length; i++)
                 {
@@ -424,7 +427,7 @@ namespace SignalStudio.PATest.Engine
             }
             total_powers[0] = Math.Sqrt(tmp1 / length);
             m_peak = peak_values[0];
-            total_powers[1] = Math.Sqrt(tmp2 / ii);
+            total_powers[1] = ii > 0 ? Math.Sqrt(tmp2 / ii) : 0;
             m_rms[0] = total_powers[0];
             m_rms[1] = total_powers[1];
             m_peak_ratio[0] = Math.Log10(peak_values[0] / total_powers[0]) * 20;
