@@ -168,6 +168,7 @@ namespace SignalStudio.PATest.Engine
             WideStep = Function.LinearInterpolate(SampleClocks, WideSteps, sampleRate);
             AcpBalanceStep = Function.LinearInterpolate(SampleClocks, ProbeSteps, sampleRate);
             PreknowStartTime = Function.LinearInterpolate(SampleClocks, MaxDelays, sampleRate);
+            SGSyncTime = 300;
         }
 
         public override void Initialize()
@@ -668,8 +669,9 @@ namespace SignalStudio.PATest.Engine
                     samples.Add(new double[] { extraX[i], extraY[i] });
                 }
 
-                double[] d = extraX.Concat(x).ToArray();
-                double[] r = extraY.Concat(y).ToArray();
+                var sorted = samples.OrderBy(item => item[0]).ToArray();
+                double[] d = sorted.Select(item => item[0]).ToArray();
+                double[] r = sorted.Select(item => item[1]).ToArray();
 
                 return Find(d, r, degree, gridStep);
 
