@@ -427,7 +427,7 @@ namespace SignalStudio.PATest.Models
                 .Text("Marker4 Source", catMarker)
                 .DisplayIndex(40)
                 .Visible(false);    // hide it
-            Marker4BitsSetting = new StringSetting("Marker2Bits")
+            Marker4BitsSetting = new StringSetting("Marker4Bits")
                 .Init("00000000")
                 .MaxLength(MaxMarkerLength)
                 .Text("Marker 4 Source", catMarker)
