@@ -816,6 +816,13 @@ namespace SignalStudio.PATest.Engine
             }
             else
             {
+                if (this.App.PlaybackManager.CurrentModel.MirrorSpectrumEnabled)
+                {
+                    for (int i = 0; i < m_TempWaveform.Length; i++)
+                    {
+                        m_TempWaveform[i].Imaginary = -m_TempWaveform[i].Imaginary;
+                    }
+                }
                 SmallWaveform64 waveform64 = new SmallWaveform64(m_TempWaveform) { WaveformName = waveformName};
                 waveform64.PsgHardwareOptimization = this.PsgHardwareOptimization;
                                 
@@ -1145,7 +1152,15 @@ namespace SignalStudio.PATest.Engine
                 instAWG.UpdateModelToInstrument(m_Application.SignalGeneratorModel.AxieAwgModel);
                 instConverter.UpdateModelToInstrument(m_Application.SignalGeneratorModel.UpconverterModel);
 
-                instAWG.Send(":INIT:IMM1");
+                if (instAWG.InstrumentCoupleState)
+                {
+                    instAWG.Send(":INIT:IMM");
+                }
+                else
+                {
+                    instAWG.Send(":INIT:IMM1");
+                    instAWG.Send(":INIT:IMM2");
+                }
 
                 instConverter.RFOutputEnabled = m_Application.SignalGeneratorModel.UpconverterModel.RFOutputEnabled;
 
