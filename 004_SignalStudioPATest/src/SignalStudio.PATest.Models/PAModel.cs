@@ -189,6 +189,7 @@ namespace SignalStudio.PATest.Models
             if (InputPower > minimumPowerLimit) InputPower = minimumPowerLimit;
             if (OutputPower > maximumPowerLimit) OutputPower = maximumPowerLimit;
             double powerModeLimit = PowerMode == PowerModeEnum.PAInput ? minimumPowerLimit : maximumPowerLimit;
+            if (PowerMin > powerModeLimit) PowerMin = powerModeLimit;
             if (PowerMax > powerModeLimit) PowerMax = powerModeLimit;
             if (ReferenceEquals(currentSetting, PowerMaxSetting) || application.IsRecall)
             {
