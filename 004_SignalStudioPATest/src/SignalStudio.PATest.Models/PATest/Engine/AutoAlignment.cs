@@ -112,7 +112,8 @@ namespace SignalStudio.PATest.Engine
                 {
                     result.Add(new[] { exsweep[i], sweepresult[i] });
                 }
-                return Find(exsweep.Concat(x).ToArray(), sweepresult.Concat(y).ToArray(), degree, gridStep);
+                var sorted = result.OrderBy(item => item[0]).ToArray();
+                return Find(sorted.Select(item => item[0]).ToArray(), sorted.Select(item => item[1]).ToArray(), degree, gridStep);
             }
             return Find(x, y, degree, gridStep);
         }
@@ -371,7 +372,7 @@ namespace SignalStudio.PATest.Engine
            
             if(findMinIndex == 0)
             {
-                if( x[0] - findValue < 0)
+                if( x[0] - findValue > 0)
                     output = y[0];
                 else
                     output = (findValue - x[0]) * (y[0]-y[1])/(x[0] - x[1]) + y[0];
