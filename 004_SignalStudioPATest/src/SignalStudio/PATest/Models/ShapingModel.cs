@@ -201,9 +201,9 @@ namespace SignalStudio.PATest.Models
             if (end > 0)
             {
                 double rf = 0.0;
-                bool results1 = double.TryParse(text.Substring(start, delim - start), out rf);
+                bool results1 = double.TryParse(text.Substring(start, delim - start), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out rf);
                 double power = 0.0;
-                bool results2 = double.TryParse(text.Substring(delim + 1, end - delim), out power);
+                bool results2 = double.TryParse(text.Substring(delim + 1, end - delim), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out power);
                 if (results1 && results2)
                     return new VoltageMapping(rf, power);
             }
