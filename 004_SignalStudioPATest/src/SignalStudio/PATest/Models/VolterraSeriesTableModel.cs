@@ -144,7 +144,7 @@ namespace SignalStudio.PATest.Models
                 return new CoefficientModel[0];
             }
 
-            Scale = double.Parse(scale[1]);
+            Scale = double.Parse(scale[1], System.Globalization.CultureInfo.InvariantCulture);
             MemoryOrder = int.Parse(memOrder[1]);
             NonlinearOrder = int.Parse(nonlinOrder[1]);
             this.CrossTermOrder = int.Parse(CrossTermOrder[1]);
