@@ -45,7 +45,7 @@ namespace SignalStudio.PATest.Engine
                 }
 
             }
-            sum1 = sum1 / sum2;
+            sum1 = sum2 > 0 ? sum1 / sum2 : 0;
 
 
 
