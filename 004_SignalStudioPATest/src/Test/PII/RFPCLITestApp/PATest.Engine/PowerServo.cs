@@ -99,7 +99,7 @@ namespace SignalStudio.PATest.Engine
 
 
 
-            resultPower = origMagnitude;
+            resultPower = paOutputPower;
 
             return true;
         
