@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using SignalStudio.PATest.Measurement.SEM;
 
 namespace SignalStudio.PATest.Measurement.SEM
@@ -67,7 +68,7 @@ namespace SignalStudio.PATest.Measurement.SEM
                 foreach (var item in temp)
                 {
                    
-                    if (!Double.TryParse(item, out traceData[index]))
+                    if (!Double.TryParse(item, NumberStyles.Float, CultureInfo.InvariantCulture, out traceData[index]))
                     {
                         break;
                     }
@@ -215,14 +216,14 @@ namespace SignalStudio.PATest.Measurement.SEM
             Int32 index = 0;
             foreach (var item in sem_1_results)
             {
-                SEMask_1_results[index] = Double.Parse(item);
+                SEMask_1_results[index] = Double.Parse(item, CultureInfo.InvariantCulture);
                 ++index;
             }
             
             index = 0;
             foreach (var item in sem_7_results)
             {
-                SEMask_7_results[index] = Double.Parse(item);
+                SEMask_7_results[index] = Double.Parse(item, CultureInfo.InvariantCulture);
                 ++index;
             }
 
