@@ -692,7 +692,7 @@ namespace SignalStudio.PATest.Models
             // Draw plot data 
             
             double m_ave_spectrumPlot = 0.0;
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < 100 && i < m_spectrumPlot.Length; i++)
              {
                  m_ave_spectrumPlot += m_spectrumPlot[i];
              }
