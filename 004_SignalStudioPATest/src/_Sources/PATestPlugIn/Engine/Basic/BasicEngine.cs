@@ -604,7 +604,7 @@ namespace SignalStudio.PATest.Engine
             }
             else
             {
-                return App.PAModel.PAGain - App.PAModel.LossOut;
+                return Math.Pow(10.0, (App.PAModel.PAGain - App.PAModel.LossOut) / 20.0);
 
             }
 
