@@ -411,6 +411,11 @@ namespace SignalStudio.PATest.Engine
                 app.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.IQDelay = -250.0E-9;
                 app.SignalGeneratorModel.IQDelay = (actualDelay - 250.0E-9);
             }
+            else if (actualDelay >= -500.0E-9 && actualDelay < -250.0E-9)
+            {
+                app.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.IQDelay = 250.0E-9;
+                app.SignalGeneratorModel.IQDelay = (actualDelay + 250.0E-9);
+            }
         }
 
         private void CoupleDelayForSGTriggerMaster(double actualDelay)
@@ -432,6 +437,11 @@ namespace SignalStudio.PATest.Engine
             {
                 app.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.IQDelay = (actualDelay - 250.0E-9);
                 app.SignalGeneratorModel.IQDelay = -250.0E-9;
+            }
+            else if (actualDelay >= -500.0E-9 && actualDelay <= -250.0E-9)
+            {
+                app.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.IQDelay = (actualDelay + 250.0E-9);
+                app.SignalGeneratorModel.IQDelay = 250.0E-9;
             }
         }
     }
