@@ -41,7 +41,7 @@ namespace SignalStudio.PATest.Measurement.EVM
             int intPointer = 0;
             foreach (string itemStr in EVM_1_result_inStrs)
             {
-                EVM_1_results[intPointer] = double.Parse(itemStr);
+                EVM_1_results[intPointer] = double.Parse(itemStr, System.Globalization.CultureInfo.InvariantCulture);
                 intPointer++;
             }
 
