@@ -509,7 +509,7 @@ namespace SignalStudio
                 buffer[i].Imaginary = data[2 * i + 1];
             }
 
-            return buffer.Length;
+            return count;
         }
 
         private bool WaitForMeasurementDone()
