@@ -354,13 +354,14 @@ namespace SignalStudio.MultiBandPATest.Engine
             double[] newTemp = new double[convTemp.Length];
 
             // -33 에서 33으로 이동이 필요
-            for (i = 0; i < convTemp.Length / 2; i++)
+            int half = (totalCnt / 2) * 2;
+            for (i = 0; i < convTemp.Length - half; i++)
             {
-                newTemp[i + convTemp.Length / 2] = convTemp[i];
+                newTemp[i + half] = convTemp[i];
             }
-            for (i = 0; i < convTemp.Length / 2; i++)
+            for (i = 0; i < half; i++)
             {
-                newTemp[i] = convTemp[i + convTemp.Length / 2];
+                newTemp[i] = convTemp[i + convTemp.Length - half];
             }
 
             for (i = 0; i < convTemp.Length; i++)
