@@ -7,6 +7,7 @@ namespace SignalStudio.MultiBandPATest.Content.Graph
     {
         public ChartView()
         {
+            InitializeComponent();
         }
 
         private void ActiveItem_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
