@@ -5,6 +5,11 @@ namespace SignalStudio.PATest.Content.Graph
 {
   public partial class PAEChartView
   {
+    public PAEChartView()
+    {
+      InitializeComponent();
+    }
+
     private void ActiveItem_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
       var viewModel = this.ActiveItem.DataContext as PAEChartViewModel;
