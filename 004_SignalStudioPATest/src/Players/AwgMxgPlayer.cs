@@ -18,8 +18,11 @@ namespace SignalStudio.PATest.Engine
 		{
 			App.Log.WriteLine("Play the envelope waveform and I/Q waveform.");
 
-			App.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.VoltageOffset = App.EtpsModel.Vcm;
-			App.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.Voltage = Swing;
+			if (App.EnvelopeTrackingModel.EnvelopeSource != EnvelopeSource.UserDefined)
+			{
+				App.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.VoltageOffset = App.EtpsModel.Vcm;
+				App.EnvelopePlaybackManager.CurrentModel.EnvelopeSignalGeneratorModel.Voltage = Swing;
+			}
 
 			bool isSgMaster = App.EnvelopeTrackingModel.TriggerMaster == TriggerMaster.EnvelopeSignalGenerator;
 			if (isSgMaster)

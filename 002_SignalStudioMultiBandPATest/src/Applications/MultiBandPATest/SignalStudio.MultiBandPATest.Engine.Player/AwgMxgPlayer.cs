@@ -23,8 +23,11 @@ namespace SignalStudio.MultiBandPATest.Engine
         protected override void UpdateModels()
         {
             App.Log.WriteLine("Play the envelope waveform");
-            envelopeSignalGeneratorModel.VoltageOffset = App.EtpsModel.Vcm;
-            envelopeSignalGeneratorModel.Voltage = Swing;
+            if (App.EnvelopeTrackingModel.EnvelopeSource != EnvelopeSource.UserDefined)
+            {
+                envelopeSignalGeneratorModel.VoltageOffset = App.EtpsModel.Vcm;
+                envelopeSignalGeneratorModel.Voltage = Swing;
+            }
             sgModel1.TriggerType = TriggerType.Continuous;
             sgModel1.Continuous = Continuous.On;
             sgModel1.TriggerSource = TriggerSource.External1;

@@ -22,8 +22,11 @@ namespace SignalStudio.MultiBandPATest.Engine
         protected override void UpdateModels()
         {
             App.Log.WriteLine("Play the envelope waveform");
-            envelopeSignalGeneratorModel.VoltageOffset = App.EtpsModel.Vcm;
-            envelopeSignalGeneratorModel.Voltage = Swing;
+            if (App.EnvelopeTrackingModel.EnvelopeSource != Models.EnvelopeSource.UserDefined)
+            {
+                envelopeSignalGeneratorModel.VoltageOffset = App.EtpsModel.Vcm;
+                envelopeSignalGeneratorModel.Voltage = Swing;
+            }
             sgModel1.TriggerType = TriggerType.Immediate;
             sgModel1.Continuous = Continuous.Continuous;
             sgModel1.TriggerSource = TriggerSource.Bus;
