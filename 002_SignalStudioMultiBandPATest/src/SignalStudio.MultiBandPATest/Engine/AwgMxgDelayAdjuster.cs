@@ -180,6 +180,11 @@ namespace SignalStudio.MultiBandPATest.Engine
                 this.envelopeSignalGeneratorModel.TriggerDelay = 0;
                 this.sgModel1.IQDelay = 0;
             }
+            else
+            {
+                this.envelopeSignalGeneratorModel.TriggerDelay = 0;
+                this.sgModel1.IQDelay = -this.DelayOfEnvelopeToRFSignal;
+            }
         }
 
         public override void CoupleDelayForRF1RF2()
