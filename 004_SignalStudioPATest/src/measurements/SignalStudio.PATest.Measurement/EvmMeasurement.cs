@@ -129,7 +129,7 @@ namespace SignalStudio.PATest.Measurement.EVM
 
                 SignalAnalyzerModel samodel = capturemodel.SignalAnalyzerModel;
 
-                sa.Send("TRIG:EXT1:LEV " + samodel.TriggerLevel.ToString());
+                sa.Send("TRIG:EXT1:LEV " + samodel.TriggerLevel.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                 #endregion
             }
