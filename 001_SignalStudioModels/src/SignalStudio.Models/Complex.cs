@@ -114,7 +114,7 @@ namespace SignalStudio
 		/// </summary>
 		public static Complex Parse(string text)
 		{
-			string value = string.Concat(text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+			string value = string.Concat(text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)).Replace("+-", "-");
 			int comma = value.IndexOf(',');
 			if (comma >= 0)
 			{
