@@ -110,6 +110,7 @@ namespace SignalStudio.Tests
 			app.DigitalPredistortionModel.ExportDpdModel(file);
 			table.Text = File.ReadAllText(file);
 			File.Delete(file);
+			table.Text = table.Text; // as the settings file keeps and recalls it
 			var engine = new DpdMemoryModelApplyEngine();
 			engine.Initialize(table.PAModelType, table.Scale, table.MemoryOrder, table.NonlinearOrder, table.CrossTermOrder,
 				table.OddOrdersOnly, table.Items.Select(c => new Complex(c.Real, c.Imaginary)).ToArray());
@@ -126,6 +127,8 @@ namespace SignalStudio.Tests
 			dpd.AddLut(); // the LUT view's buttons (its view model holds a WPF view, which Mono does not load)
 			var lut = dpd.GetSelectedLutModel();
 			lut.Text = "AM In,AM Out,AM In,PM Out\n0.1,0.12,0.1,1.5\n0.5,0.55,0.5,2\n1,0.9,1,4";
+			lut.Text = lut.Text; // as the settings file keeps and recalls it
+			Assert.Equal(new[] { 0.12, 0.55, 0.9 }, lut.AmAm.Select(x => x.AMOut));
 			var file = Path.Combine(Path.GetTempPath(), "lut-" + Guid.NewGuid() + ".csv");
 
 			dpd.SaveLut(file);

@@ -91,6 +91,10 @@ namespace SignalStudio.Tests
 			Assert.InRange(marked[2] - 10 * Math.Log10(Math.Log(1000)), -0.2, 0.2);
 			Assert.Equal(Signals.Papr(noise), marked[6], 6);
 			Assert.Equal(marked[6] + 10 * Math.Log10(1.25), ccdf.CcdfList[0][6], 6);
+
+			// then a tone, whose power never rises above its mean: no level of the noise is left
+			ccdf.CalculateCCDF(WaveformTests.Tone(1 << 12, 5, 1), new byte[1 << 12].Select(m => (byte)1).ToArray());
+			Assert.All(ccdf.CcdfList[1].Take(6), level => Assert.Equal(0, level, 6));
 		}
 
 		[Fact]
@@ -115,6 +119,12 @@ namespace SignalStudio.Tests
 			Assert.True(results["PAE"].Select((v, n) => Math.Abs(v - expected[n])).Max() < 1e-9);
 			Assert.Equal(expected.Average(), results["AveragedPAE"][0], 9);
 			Assert.Equal(0.1 * supply.Max() / 5, results["MaxV1V2Delta"][0], 9);
+
+			// the same traces through the differential connection's calculation
+			measurements = new List<Measurement> { Traces(supply.Select(p => 5 + p / 5 * 0.1).ToArray(), supply.Select(p => 5.0).ToArray()), Traces(envelope) };
+			results = InFolder(Path.GetTempPath(), () => pae.CalculateDifferentialConnection(measurements));
+			Assert.Equal(0.1 * supply.Max() / 5, results["MaxV1V2Delta"][0], 9);
+			Assert.All(results["V2"], v => Assert.Equal(5, v, 9));
 		}
 
 		// a measurement of one or two channels of real traces at 1 MHz, as the PAE analyzers give them (I/Q pairs)

@@ -101,6 +101,7 @@ namespace SignalStudio.Tests
 				Assert.InRange(Amplitude(resampler.Output.IQArray(), 100), 0.99, 1.01);
 			}
 			Assert.InRange(Amplitude(DspMethods.Interpolate(input.IQArray(), 3), 100), 0.99, 1.01);
+			Assert.InRange(Amplitude(DspMethods.Interpolate(Tone(1001, -100, 1), 3), -100), 0.99, 1.01);
 
 			// The calibration engine's resampler (correction off), which takes a waveform to the calibration bandwidth's rate.
 			File.WriteAllText(this.Name("none.csv"), string.Empty);
@@ -109,6 +110,9 @@ namespace SignalStudio.Tests
 			Assert.Equal(20e6, engine.SamplingRate);
 			Assert.Equal(2000, engine.ActiveWaveform.Length);
 			Assert.InRange(Amplitude(engine.ActiveWaveform, 100), 0.99, 1.01);
+			engine.Run(input.IQArray(), input.MarkerArray());
+			Assert.Equal(20e6, engine.SamplingRate);
+			Assert.Equal(2000, engine.ActiveWaveform.Length);
 		}
 
 		[Fact]
