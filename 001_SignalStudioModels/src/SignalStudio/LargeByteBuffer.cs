@@ -13,6 +13,7 @@ namespace SignalStudio
         private FileStream stream;
         private byte[] cache;
         private long cacheIndex;
+        private bool cacheChanged;
 
         private long length;
         private bool changed;
@@ -48,18 +49,14 @@ namespace SignalStudio
                 if ((index < cacheIndex) || (index >= cacheHi))
                 {
                     // cache miss, always place data where it needs to be
-                    // save the current cache first, if it contains valid data
-                    if (cacheIndex >= 0)
-                    {
-                        stream.Position = cacheIndex;
-                        int n = (int)Math.Min(length - cacheIndex, cache.Length);
-                        stream.Write(cache, 0, n);
-                    }
+                    // save the current cache first, if it holds written data
+                    FlushCache();
                     stream.Position = index;
                     cacheIndex = index;
                     stream.Read(cache, 0, cache.Length);
                 }
                 cache[index - cacheIndex] = value;
+                cacheChanged = true;
             }
         }
 
@@ -205,12 +202,13 @@ namespace SignalStudio
 
         private void FlushCache()
         {
-            if (cacheIndex >= 0)
+            if (cacheChanged && cacheIndex >= 0)
             {
                 stream.Position = cacheIndex;
                 int n = (int)Math.Min(length - cacheIndex, cache.Length);
                 stream.Write(cache, 0, n);
             }
+            cacheChanged = false;
         }
 
         public override void Write(long index, byte[] data)
