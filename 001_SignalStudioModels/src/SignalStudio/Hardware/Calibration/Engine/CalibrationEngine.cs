@@ -180,7 +180,6 @@ namespace SignalStudio.Hardware.Calibration.Engine
                 m_ActiveWaveform = FIR_In;
             }
 
-            m_final_sample_rate = (long)(m_fs * oversampleRatio);
             m_Marker = new byte[newSignalLength];
             DspMethods.ResampleMarkers(marker, m_Marker);
         }
