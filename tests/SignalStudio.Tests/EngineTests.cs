@@ -120,6 +120,25 @@ namespace SignalStudio.Tests
 		}
 
 		[Fact]
+		public void AVolterraCoefficientFileIsKeptThroughTheSettingsFile()
+		{
+			var app = Signals.Application();
+			var file = Path.GetTempFileName();
+			File.WriteAllText(file, string.Join(Environment.NewLine, "DPD_ModelType,Volterra", "DPD_Scale,0.5", "DPD_MemoryOrder,2",
+				"DPD_NonlinearOrder,3", "DPD_CrossTermOrder,1", "DPD_OddOrderOnly,False", "1 + -0.25i", "0.5 + 0i"));
+			app.DigitalPredistortionModel.VolterraSeriesProfile = file;
+			var table = app.DigitalPredistortionModel.VolterraSeriesTableModel;
+
+			// read as DPD.cs reads it in Apply Only mode, then kept and recalled by the settings file
+			typeof(DPD).GetMethod("ReadCoefficientFileVolterra", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new DPD(app, null, null), null);
+			File.Delete(file);
+			table.Text = table.Text;
+
+			Assert.Equal(new[] { new CoefficientModel(1, -0.25), new CoefficientModel(0.5, 0) }, table.Items);
+			Assert.Equal(0.5, table.Scale);
+		}
+
+		[Fact]
 		public void ALutSavedToCsvOpensAsANewLutAndRemoveDropsTheSelectedOne()
 		{
 			var app = Signals.Application();

@@ -41,6 +41,11 @@ namespace SignalStudio.Tests
 
 			Assert.InRange(result.Phase.Max(), 4, 10);
 			Assert.Equal(deltaEvm, result.DeltaEvm, 9);
+
+			// with the reference's mean phase taken out, the powers keep the output loss compensation
+			var reference = x.ToArray();
+			var corrected = app.MeasurementManager.CaculateSyncedMeasurement(x.Length, true, y.Select(v => v * scale).ToArray(), ref reference, gain);
+			Assert.Equal(result.PowerSigOverPowerRef[97], corrected.PowerSigOverPowerRef[97], 6);
 		}
 
 		[Fact]

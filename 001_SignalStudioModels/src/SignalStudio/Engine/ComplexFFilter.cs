@@ -186,8 +186,8 @@ namespace SignalStudio.Engine {
             ComplexF[] s = new ComplexF[taps.Length * osr];
             Array.Copy(x, x.Length - state.Length, state, 0, state.Length);
             DoA(state, s);
-            CyclicShift(y, -s.Length / 2);
             Do(x, y);
+            CyclicShift(y, -s.Length / 2);
         }
 
         private void CheckArguments(ComplexF[] x, ComplexF[] y) {

@@ -212,6 +212,10 @@ namespace SignalStudio.Hardware.Playback
                     {
                         reader = new UserDefinedFileReader(new IQTextFile(fileName), this.Model.SampleClock);
                     }
+                    else if (fileName.EndsWith(".bin", System.StringComparison.OrdinalIgnoreCase))
+                    {
+                        reader = new UserDefinedFileReader(new IQUserFile(fileName), this.Model.SampleClock);
+                    }
                 }
 
                 DoDownload(() =>

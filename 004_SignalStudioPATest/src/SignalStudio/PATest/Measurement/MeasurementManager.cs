@@ -272,19 +272,6 @@ namespace SignalStudio.PATest.Measurement
 
             int retCode = MeasNativeMethods.CaculateAPM(validSampleCount, iqSig, iqRef, powerSig, powerRef, powerSigOverPowerRef, phase, ref deltaEVM);
 
-            double outLossCompensation = 20*Math.Log10(amplitudeGain) + m_App.PAModel.LossOut;
-
-            m_App.Log.WriteLine(String.Format("  PA output amplitude / PA input amplitude is {0:F3} dB", outLossCompensation));
-
-            for (int i = 0; i < powerSig.Length; i++)
-            {
-                powerSig[i] += outLossCompensation;
-            }
-            for (int i = 0; i < powerSigOverPowerRef.Length; i++)
-            {
-                powerSigOverPowerRef[i] += outLossCompensation;
-            }
-
             if (retCode == 0)
             {
                 if (correctRefPhase)
@@ -315,6 +302,19 @@ namespace SignalStudio.PATest.Measurement
                     deltaEVM = -1;
                     retCode = MeasNativeMethods.CaculateAPM(validSampleCount, iqSig, iqRef, powerSig, powerRef, powerSigOverPowerRef, phase, ref deltaEVM);
                 }
+            }
+
+            double outLossCompensation = 20*Math.Log10(amplitudeGain) + m_App.PAModel.LossOut;
+
+            m_App.Log.WriteLine(String.Format("  PA output amplitude / PA input amplitude is {0:F3} dB", outLossCompensation));
+
+            for (int i = 0; i < powerSig.Length; i++)
+            {
+                powerSig[i] += outLossCompensation;
+            }
+            for (int i = 0; i < powerSigOverPowerRef.Length; i++)
+            {
+                powerSigOverPowerRef[i] += outLossCompensation;
             }
 
             AmamAmpmDeltaEvmResult retResult = new AmamAmpmDeltaEvmResult();

@@ -71,7 +71,20 @@ namespace SignalStudio.PATest.Models
         public StringSetting TextSetting = new StringSetting("Text").Init(EmptyCoefficient).Text("Coefficient Table").DisplayIndex(10).Visible(false);
         public string Text
         {
-            get { return Items.Join(";"); }
+            get
+            {
+                if (Items.Count == 0)
+                    return string.Empty;
+                var invariant = System.Globalization.CultureInfo.InvariantCulture;
+                return string.Join(System.Environment.NewLine, new string[] {
+                    key_DPD_ModelType + "," + nameof(DpdPAModelEnum.Volterra),
+                    key_DPD_Scale + "," + Scale.ToString("R", invariant),
+                    key_DPD_MemoryOrder + "," + MemoryOrder.ToString(invariant),
+                    key_DPD_NonlinearOrder + "," + NonlinearOrder.ToString(invariant),
+                    key_DPD_CrossTermOrder + "," + CrossTermOrder.ToString(invariant),
+                    key_DPD_OddOrderOnly + "," + OddOrdersOnly.ToString(),
+                    Items.Join(System.Environment.NewLine) });
+            }
             set
             {
                 CoefficientModel[] items = Parse(value);
